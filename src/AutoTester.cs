@@ -269,7 +269,7 @@ namespace Talsaro
             if (s < 0) { state.guns[2] = legend.uid; s = 2; }
             // Gun slot actions follow SwitchGun in the enum, so slot index 2 maps to SwitchGun +
             // 2.
-            InputMap.TestPress((Act)((int)Act.SwitchGun + s));
+            InputMap.TestPress((Act)((int)Act.Weapon1 + s));
             yield return Wait(0.4f);
             Check("equipment.switch", p.Combat.ActiveGun == legend, $"active {p.Combat.ActiveGun?.def}");
 
@@ -318,7 +318,7 @@ namespace Talsaro
             yield return Wait(1.5f);
             yield return Shot("07_vigil");
 
-            Dialogue.Start("amon", "Brother Amon Thrice");
+            Dialogue.Start("amon", "Brother Amon Thrice", null);
             yield return Wait(0.6f);
             Check("dialogue.open", Dialogue.Active);
             yield return Shot("08_dialogue");

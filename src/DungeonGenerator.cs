@@ -36,7 +36,7 @@ namespace Talsaro
                 if (i > 0) Connect(CriticalPath[i - 1], CriticalPath[i]);
             }
             Rooms[CriticalPath[0]].type = RoomType.Start;
-            Rooms[CriticalPath[^1]].type = bossFloor ? RoomType.Boss : RoomType.Terminus;
+            Rooms[CriticalPath[^1]].type = bossFloor ? RoomType.Boss : RoomType.Exit;
             // On boss floors the shrine sits directly before the boss room.
             if (bossFloor) Rooms[CriticalPath[^2]].type = RoomType.Shrine;
             else Rooms[CriticalPath[CriticalPath.Count / 2]].type = RoomType.Shrine;
@@ -88,7 +88,7 @@ namespace Talsaro
                     Rooms[back].secretDoors.Add(end.cell);
                     end.secretDoors.Add(back);
                 }
-                else end.type = roll < 0.75 ? RoomType.Treasure : RoomType.Trial;
+                else end.type = roll < 0.75 ? RoomType.Treasure : RoomType.Lore;
                 branches--;
             }
             // raise a few big rooms

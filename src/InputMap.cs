@@ -98,7 +98,7 @@ namespace Talsaro
                     var kb = Keyboard.current; if (kb == null) return null;
                     // The text after "Key:" must be a Key enum name, which is the form CaptureAny
                     // writes.
-                    if (!System.Enum.TryParse(btn, out Key k)) return null; return kb[k];
+                    if (!System.Enum.TryParse(btn, out UnityEngine.InputSystem.Key k)) return null; return kb[k];
                 case "Mouse":
                     var m = Mouse.current; if (m == null) return null;
                     switch (btn) { case "Left": return m.leftButton; case "Right": return m.rightButton; case "Middle": return m.middleButton; case "Back": return m.backButton; case "Forward": return m.forwardButton; }

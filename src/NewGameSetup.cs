@@ -25,7 +25,7 @@ namespace Talsaro
             var vesper = Loot.MakeInstance("vesper", Rarity.Aria, 1); vesper.affixes.Clear();
             s.inventory.Add(vesper); s.guns[0] = vesper.uid;
             // Bladeward begins with a finer blade.
-            var blade = Loot.MakeInstance("psalter_blade", s.archetype == "Bladeward" ? Rarity.Aria : Rarity.Orison, 1);
+            var blade = Loot.MakeInstance("psalter_blade", s.archetype == "Bladeward" ? Rarity.Aria : Rarity.Refrain, 1);
             s.inventory.Add(blade); s.melee = blade.uid;
             if (s.archetype == "Gunsong") { var orison = Loot.MakeInstance("orison", Rarity.Refrain, 1); s.inventory.Add(orison); s.guns[1] = orison.uid; }
             if (s.archetype == "Bladeward") { var coat = Loot.MakeInstance("warded_coat", Rarity.Refrain, 1); s.inventory.Add(coat); s.coat = coat.uid; }

@@ -303,7 +303,7 @@ namespace Talsaro
                 // Minions spawn 5 units out at 120° steps, starting 60° off facing. A failed spawn
                 // is skipped.
                 Vector3 p = transform.position + Quaternion.Euler(0, i * 120f + 60, 0) * transform.forward * 5f;
-                var h = EnemyFactory.Spawn("hushling", p, Level);
+                var h = EnemyFactory.Spawn("hushling", p, Level, transform.parent);
                 if (h) { h.Alert(); VFX.Burst(p + Vector3.up, new Color(.7f, .6f, 1f), 1.2f, 20); }
             }
         }

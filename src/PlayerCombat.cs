@@ -82,7 +82,7 @@ namespace Talsaro
 
             // Weapon select
             for (int i = 0; i < 3; i++)
-                if (InputMap.Down(Act.Gun1 + i)) Switch(i);
+                if (InputMap.Down(Act.Weapon1 + i)) Switch(i);
             float sc = InputMap.Scroll();
             if (InputMap.Down(Act.NextWeapon) || sc < -0.1f) Cycle(1);
             else if (sc > 0.1f) Cycle(-1);

@@ -195,7 +195,7 @@ namespace Talsaro
             var go = new GameObject("Shrine_" + id);
             go.transform.SetParent(Root, false);
             go.transform.position = pos;
-            var m = Mats.Lit(new Color(0.85f, 0.82f, 0.72f), roughness: 0.5f, tex: "bone", normal: "bone_n");
+            var m = Mats.Lit(new Color(0.85f, 0.82f, 0.72f), smooth: 0.5f, tex: "bone", normal: "bone_n");
             ModelLib.Prim(PrimitiveType.Cylinder, go.transform, new Vector3(0, 0.15f, 0), new Vector3(2.2f, 0.15f, 2.2f), m, null, true);
             ModelLib.Prim(PrimitiveType.Cube, go.transform, new Vector3(0, 1.3f, 0), new Vector3(0.45f, 2.3f, 0.45f), m, Quaternion.Euler(0, 45, 0), true);
             var orb = ModelLib.Prim(PrimitiveType.Quad, go.transform, new Vector3(0, 2.8f, 0), Vector3.one * 1.1f,
@@ -214,7 +214,7 @@ namespace Talsaro
                 Game.State.SetAmmo("shells", Mathf.Max(Game.State.Ammo("shells"), 16));
                 Game.State.SetFlag("shrine_" + Game.Region + "_" + id, true);
                 // Saves after the flag is set, so the flag is stored in that save.
-                Game.I.SaveGame(manual: true);
+                Game.I.SaveGame(announce: true);
                 VFX.Burst(pos + Vector3.up * 2.8f, new Color(0.5f, 0.9f, 1f), 2f, 30);
                 AudioManager.Play("levelup", pos, 0.5f, 1.2f);
             }, 3f, false);

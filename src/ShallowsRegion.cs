@@ -557,7 +557,7 @@ namespace Talsaro
                     light.intensity = 2.5f;
                     VFX.Burst(p + Vector3.up * 2.6f, new Color(1f, 0.8f, 0.4f), 1f, 20);
                     AudioManager.Play("pickup", p, 0.8f, 0.8f);
-                    Game.State.AddCounter("lanterns");
+                    Game.State.AddCounter("lanterns", 1);
                     Events.RaiseFlag(flag);
                 }, 3f, true);
                 act.canInteract = () => Game.State != null && !Game.State.Flag(flag);

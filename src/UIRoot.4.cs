@@ -432,7 +432,7 @@ namespace Talsaro
                 if (GameSettings.Current.damageNumbers)
                     SpawnFloat(info.point + UnityEngine.Random.insideUnitSphere * 0.2f,
                         Mathf.RoundToInt(amount).ToString(),
-                        info.crit ? new Color(1f, .8f, .3f) : info.key == NoteKey.A ? Color.white : Defs.KeyColor(info.key),
+                        info.crit ? new Color(1f, .8f, .3f) : info.key == Key.Physical ? Color.white : Defs.KeyColor(info.key),
                         info.crit ? 1.25f : 0.85f);
             }
         }

@@ -164,7 +164,7 @@ namespace Talsaro
                 var p = Quaternion.Euler(0, i * 36f + 18, 0) * Vector3.forward * 19f;
                 // A null from Place means no model was placed, so a plain pole stands in. The
                 // light is added either way.
-                if (Place("shell_lantern", p, i * 36, 2.8f, hide: true) == null)
+                if (Place("shell_lantern", p, i * 36, 2.8f) == null)
                     ModelLib.Prim(PrimitiveType.Cylinder, Root, p + Vector3.up * 1.4f, new Vector3(0.15f, 1.4f, 0.15f), gold, null, false);
                 PointLight(p + Vector3.up * 2.8f, new Color(1f, 0.72f, 0.4f), 9, 1.6f);
             }
@@ -224,7 +224,7 @@ namespace Talsaro
             Gateway(new Vector3(0, 0, -64), "Take the Lantern Ferry to the Gilded Shallows", "shallows", "ferry");
             // the orchard gate (locked until Act II content exists)
             Gateway(new Vector3(0, 0, 60), "The Verdigris Orchard (Act II)", "orchard", "default",
-                requires: () => false, requireMsg: "The Orchard Road is drowned in Hush. Brother Amon says it will clear once the Ossuary's song is broken. (Act II, still being written.)");
+                canUse: () => false, lockedText: "The Orchard Road is drowned in Hush. Brother Amon says it will clear once the Ossuary's song is broken. (Act II, still being written.)");
 
             LoreStone(new Vector3(18, 0, -18), "lore_vigil");
             LoreStone(new Vector3(-36, 0, 22), "lore_cantor");

@@ -1,0 +1,137 @@
+// Stand-in for Unity's Transform: the parent-child hierarchy and local-to-world maths.
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine.StandIn;
+
+namespace UnityEngine
+{
+    public class Transform : Component, IEnumerable
+    {
+        Transform parentTransform;
+        internal List<Transform> Children = new List<Transform>();
+        Vector3 localPos;
+        Quaternion localRot = Quaternion.identity;
+        Vector3 localScl = Vector3.one;
+
+        public Vector3 localPosition { get => localPos; set => localPos = value; }
+        public Quaternion localRotation { get => localRot; set => localRot = value; }
+        public Vector3 localScale { get => localScl; set => localScl = value; }
+        public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
+
+        public Vector3 position
+        {
+            get => parentTransform == null ? localPos : parentTransform.TransformPoint(localPos);
+            set => localPos = parentTransform == null ? value : parentTransform.InverseTransformPoint(value);
+        }
+        public Quaternion rotation
+        {
+            get => parentTransform == null ? localRot : parentTransform.rotation * localRot;
+            set => localRot = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
+        }
+        public Vector3 lossyScale => parentTransform == null ? localScl : Vector3.Scale(parentTransform.lossyScale, localScl);
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
+
+        public Transform parent { get => parentTransform; set => SetParent(value, true); }
+        public int childCount => Children.Count;
+        public Transform GetChild(int index) => Children[index];
+        public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
+
+        public Transform Find(string n)
+        {
+            Transform at = this;
+            foreach (var part in n.Split('/'))
+            {
+                Transform next = null;
+                foreach (var c in at.Children) if (c.name == part) { next = c; break; }
+                if (next == null) return null;
+                at = next;
+            }
+            return at;
+        }
+
+        public void SetAsLastSibling()
+        {
+            if (parentTransform == null) return;
+            parentTransform.Children.Remove(this);
+            parentTransform.Children.Add(this);
+        }
+
+        public void SetParent(Transform parent) => SetParent(parent, true);
+        public void SetParent(Transform parent, bool worldPositionStays)
+        {
+            if (parent == parentTransform) return;
+            Vector3 pos = position, scale = lossyScale;
+            Quaternion rot = rotation;
+            bool wasActive = gameObject.activeInHierarchy;
+            parentTransform?.Children.Remove(this);
+            parentTransform = parent;
+            parent?.Children.Add(this);
+            if (worldPositionStays)
+            {
+                position = pos;
+                rotation = rot;
+                localScale = parent == null ? scale : Divide(scale, parent.lossyScale);
+            }
+            if (wasActive != gameObject.activeInHierarchy) Loop.ActivationChanged(gameObject, !wasActive);
+        }
+
+        /// <summary>Moves this transform's place in the hierarchy and its pose to the component that replaces it.</summary>
+        internal void HandOver(Transform to)
+        {
+            to.localPos = localPos; to.localRot = localRot; to.localScl = localScl;
+            to.parentTransform = parentTransform;
+            if (parentTransform != null) parentTransform.Children[parentTransform.Children.IndexOf(this)] = to;
+            to.Children = Children;
+            foreach (var c in Children) c.parentTransform = to;
+            Children = new List<Transform>();
+            parentTransform = null;
+        }
+        internal void Detach()
+        {
+            parentTransform?.Children.Remove(this);
+            parentTransform = null;
+        }
+
+        public Vector3 TransformPoint(Vector3 position)
+        {
+            var p = localPos + localRot * Vector3.Scale(localScl, position);
+            return parentTransform == null ? p : parentTransform.TransformPoint(p);
+        }
+        public Vector3 InverseTransformPoint(Vector3 position)
+        {
+            var p = parentTransform == null ? position : parentTransform.InverseTransformPoint(position);
+            return Divide(Quaternion.Inverse(localRot) * (p - localPos), localScl);
+        }
+        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
+        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
+        public Vector3 TransformVector(Vector3 vector)
+        {
+            var v = localRot * Vector3.Scale(localScl, vector);
+            return parentTransform == null ? v : parentTransform.TransformVector(v);
+        }
+        public Vector3 InverseTransformVector(Vector3 vector)
+        {
+            var v = parentTransform == null ? vector : parentTransform.InverseTransformVector(vector);
+            return Divide(Quaternion.Inverse(localRot) * v, localScl);
+        }
+
+        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(xAngle, yAngle, zAngle, Space.Self);
+        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo)
+        {
+            var q = Quaternion.Euler(xAngle, yAngle, zAngle);
+            if (relativeTo == Space.Self) localRot = localRot * q;
+            else rotation = q * rotation;
+        }
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
+        {
+            this.position = position;
+            this.rotation = rotation;
+        }
+
+        static float Div(float a, float b) => b == 0f ? 0f : a / b;
+        static Vector3 Divide(Vector3 a, Vector3 b) => new Vector3(Div(a.x, b.x), Div(a.y, b.y), Div(a.z, b.z));
+    }
+}
