@@ -13,20 +13,34 @@ namespace UnityEngine
         Quaternion localRot = Quaternion.identity;
         Vector3 localScl = Vector3.one;
 
-        public Vector3 localPosition { get => localPos; set => localPos = value; }
-        public Quaternion localRotation { get => localRot; set => localRot = value; }
-        public Vector3 localScale { get => localScl; set => localScl = value; }
-        public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
+        static int changes;
+        int version = ++changes;
+
+        /// <summary>Grows whenever this transform or any of its parents moves or is reparented, so a cached world pose can tell it is stale.</summary>
+        internal int WorldVersion
+        {
+            get
+            {
+                int v = version;
+                for (var p = parentTransform; p != null; p = p.parentTransform) if (p.version > v) v = p.version;
+                return v;
+            }
+        }
+
+        public Vector3 localPosition { get => localPos; set { localPos = value; version = ++changes; } }
+        public Quaternion localRotation { get => localRot; set { localRot = value; version = ++changes; } }
+        public Vector3 localScale { get => localScl; set { localScl = value; version = ++changes; } }
+        public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
             get => parentTransform == null ? localPos : parentTransform.TransformPoint(localPos);
-            set => localPos = parentTransform == null ? value : parentTransform.InverseTransformPoint(value);
+            set => localPosition = parentTransform == null ? value : parentTransform.InverseTransformPoint(value);
         }
         public Quaternion rotation
         {
             get => parentTransform == null ? localRot : parentTransform.rotation * localRot;
-            set => localRot = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
+            set => localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
         public Vector3 lossyScale => parentTransform == null ? localScl : Vector3.Scale(parentTransform.lossyScale, localScl);
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
@@ -69,6 +83,7 @@ namespace UnityEngine
             parentTransform?.Children.Remove(this);
             parentTransform = parent;
             parent?.Children.Add(this);
+            version = ++changes;
             if (worldPositionStays)
             {
                 position = pos;
@@ -83,6 +98,7 @@ namespace UnityEngine
         {
             to.localPos = localPos; to.localRot = localRot; to.localScl = localScl;
             to.parentTransform = parentTransform;
+            to.version = ++changes;
             if (parentTransform != null) parentTransform.Children[parentTransform.Children.IndexOf(this)] = to;
             to.Children = Children;
             foreach (var c in Children) c.parentTransform = to;
@@ -93,6 +109,7 @@ namespace UnityEngine
         {
             parentTransform?.Children.Remove(this);
             parentTransform = null;
+            version = ++changes;
         }
 
         public Vector3 TransformPoint(Vector3 position)
@@ -122,7 +139,7 @@ namespace UnityEngine
         public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo)
         {
             var q = Quaternion.Euler(xAngle, yAngle, zAngle);
-            if (relativeTo == Space.Self) localRot = localRot * q;
+            if (relativeTo == Space.Self) localRotation = localRot * q;
             else rotation = q * rotation;
         }
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)

@@ -1,5 +1,4 @@
-// Stand-in for Unity's AI Navigation runtime API: baked data keeps its source colliders, samples land on their
-// walkable surfaces through physics rays, and paths are straight lines between sampled points.
+// Stand-in for Unity's AI Navigation runtime API: data keeps its source colliders, samples land on them by ray, paths are straight.
 using System;
 using System.Collections.Generic;
 
