@@ -163,6 +163,7 @@ namespace Talsaro
             // back.
             int spent = (s.resolve - 5) + (s.cadence - 5) + (s.timbre - 5) + (s.poise - 5);
             s.attrPoints += UnityEngine.Mathf.Max(0, spent - ArchetypeBonus(s.archetype));
+            s.resolve = s.cadence = s.timbre = s.poise = 5;
             NewGameSetup.ApplyArchetypeAttributes(s);
             PlayerStats.Invalidate();
             Events.RaiseToast("Your song is unwritten. Points returned.");

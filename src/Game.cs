@@ -328,6 +328,8 @@ namespace Talsaro
             var s = SaveSystem.Load(slot);
             if (s == null) { Events.RaiseToast("No save in that slot."); return; }
             State = s; Slot = slot;
+            // The live hero goes, so the travel spawns one from the loaded state.
+            DestroyPlayer();
             NewGameSetup.EnsureValid(s);
             PlayerStats.Invalidate();
             InMenu = false; Paused = false; Time.timeScale = 1f; UIRoot.I.HideMenus();
@@ -409,6 +411,7 @@ namespace Talsaro
             PlayerStats.Invalidate();
             hp.Init(PlayerStats.Get("maxVigor"), Team.Player, State.heroName);
             hp.aimHeight = 1.3f;
+            hp.armor = PlayerStats.Get("armor");
             // A stored vigor of 0 or less means full health; otherwise it is capped at the
             // maximum.
             if (State.vigor > 0) hp.health = Mathf.Min(State.vigor, hp.maxHealth);

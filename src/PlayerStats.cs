@@ -87,7 +87,7 @@ namespace Talsaro
                 s.attrPoints += 3;
                 s.skillPoints += 1;
                 Invalidate();
-                if (Game.Player) Game.Player.Health.maxHealth = Get("maxVigor");
+                if (Game.Player) { Game.Player.Health.maxHealth = Get("maxVigor"); Game.Player.Health.armor = Get("armor"); }
                 Game.Player?.Health.Heal(9999);
                 Events.RaiseLevelUp(s.level);
             }

@@ -497,7 +497,7 @@ namespace Talsaro
             if (Dialogue.Active) { Dialogue.End(); return; }
             if (modal) Destroy(modal);
             modal = null;
-            loreOpen = false;
+            loreOpen = deathOpen = false;
             // Clears every screen on the menus layer, not just the modal.
             UIKit.Clear(menus);
             Cursor.lockState = CursorLockMode.Locked;

@@ -226,6 +226,7 @@ namespace Talsaro
             if (Game.Player)
             {
                 Game.Player.Health.maxHealth = PlayerStats.Get("maxVigor");
+                Game.Player.Health.armor = PlayerStats.Get("armor");
                 Game.Player.Combat.EquipVisual();
             }
             AudioManager.Play2D("reload", 0.5f, 1.3f);
@@ -329,7 +330,7 @@ namespace Talsaro
             // Points are checked again inside the click, because the button can still be clicked
             // in the frame before a rebuild. Stats are invalidated first, then maxHealth is
             // reapplied, as in Equip.
-            var b = UIKit.Button(r, "+", () => { if (s.attrPoints > 0) { s.attrPoints--; inc(); PlayerStats.Invalidate(); if (Game.Player) Game.Player.Health.maxHealth = PlayerStats.Get("maxVigor"); RefreshCodex(); } }, 28, 60, s.attrPoints > 0);
+            var b = UIKit.Button(r, "+", () => { if (s.attrPoints > 0) { s.attrPoints--; inc(); PlayerStats.Invalidate(); if (Game.Player) { Game.Player.Health.maxHealth = PlayerStats.Get("maxVigor"); Game.Player.Health.armor = PlayerStats.Get("armor"); } RefreshCodex(); } }, 28, 60, s.attrPoints > 0);
             b.GetComponent<LayoutElement>().preferredWidth = 80;
             // Greys the button out when no points are left. The click handler checks on its own.
             b.interactable = s.attrPoints > 0;

@@ -44,7 +44,7 @@ namespace Talsaro.Tests
         public static void Until(Func<bool> done, int maxFrames = 60 * 20)
         {
             for (int i = 0; i < maxFrames; i++) { if (done()) return; Loop.Step(1f / 60f); }
-            Assert.True(done(), "condition not reached in time; log: " + string.Join(" / ", GameFixture.Log.Take(5)) + " errors: " + string.Join("\n", GameFixture.Errors.Take(5)));
+            Assert.True(done(), "condition not reached in time; errors: " + string.Join("\n", GameFixture.Errors.Take(5)));
         }
 
         public static GameObject Find(string name) => UnityEngine.Object.FindObjectsByType<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.name == name);

@@ -1,0 +1,76 @@
+using UnityEngine;
+using Xunit;
+
+namespace Talsaro.Tests
+{
+    /// <summary>The load, death and respec paths, each of which once gave a wrong result when played.</summary>
+    [Collection("game")]
+    public class SlipTests
+    {
+        static void Die()
+        {
+            var p = Game.Player;
+            p.Health.Apply(DamageInfo.Make(99_999, Key.Physical, "test", null, Team.Enemy, p.transform.position, Vector3.forward));
+            Play.Until(() => Play.FindButton("Rise again") != null, 600);
+        }
+
+        [Fact]
+        public void LoadLastSaveOnTheDeathScreenBringsBackTheSavedHero()
+        {
+            Play.NewGame(1);
+            var p = Game.Player;
+            p.Health.health = 61f;
+            p.Combat.Chorus = 37f;
+            Assert.True(Game.I.SaveGame(false));
+            var saved = p.transform.position;
+            Die();
+            Play.Press("Load last save");
+            Play.Until(() => Game.Player != null && !Game.Player.Health.IsDead, 300);
+            Play.Seconds(1f);
+            Assert.Equal(61f, Game.Player.Health.health);
+            Assert.Equal(37f, Game.Player.Combat.Chorus);
+            Assert.True(Vector3.Distance(saved, Game.Player.transform.position) < 0.5f);
+            Assert.False(UIRoot.ModalOpen);
+        }
+
+        [Fact]
+        public void TheDeathScreenClosedByPauseLeavesThePauseMenuReachable()
+        {
+            Play.NewGame(1);
+            Die();
+            InputMap.TestPress(Act.Pause);
+            Play.Frames(3);
+            Assert.False(UIRoot.ModalOpen);
+            InputMap.TestPress(Act.Pause);
+            Play.Frames(3);
+            Assert.True(Game.Paused);
+            Play.Press("Quit to title");
+            Assert.True(Game.InMenu);
+        }
+
+        [Fact]
+        public void RespecLeavesTheArchetypeBonusOnceAndRefundsTheRest()
+        {
+            Play.NewGame(1, "T", "Gunsong");
+            var s = Game.State;
+            Assert.Equal(7, s.cadence);
+            s.cadence += 2; s.attrPoints -= 2;
+            int points = s.attrPoints;
+            Dialogue.Respec();
+            Dialogue.Respec();
+            Assert.Equal(new[] { 5, 7, 5, 5 }, new[] { s.resolve, s.cadence, s.timbre, s.poise });
+            Assert.Equal(points + 2, s.attrPoints);
+        }
+
+        [Fact]
+        public void TheHerosCoatAndPoiseLowerTheDamageTaken()
+        {
+            Play.NewGame(1, "T", "Bladeward");
+            var hp = Game.Player.Health;
+            Assert.True(PlayerStats.Get("armor") > 0);
+            float before = hp.health;
+            hp.Apply(DamageInfo.Make(30, Key.Physical, "test", null, Team.Enemy, hp.transform.position, Vector3.forward));
+            Assert.True(before - hp.health < 30f * GameSettings.DifficultyDamageTaken - 0.01f, $"took {before - hp.health}");
+        }
+    }
+}
