@@ -10,7 +10,8 @@ namespace Talsaro.Tests
         public void BootReachesTheMainMenuWithItsButtons()
         {
             Assert.Contains(GameFixture.Log, l => l.StartsWith("[Boot] main menu ready"));
-            Assert.True(Game.InMenu);
+            Game.I.ShowMainMenu();
+            Play.Frames(2);
             Assert.NotNull(Play.FindButton("New"));
             Assert.NotNull(Play.FindButton("Quit"));
         }

@@ -16,9 +16,7 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public GameObject gameObject => this;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -73,7 +71,7 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => GetComponent(typeof(T)) is T t ? t : default;
-        public Component GetComponent(Type type)
+        internal Component GetComponent(Type type)
         {
             foreach (var c in Components) if (type.IsInstanceOfType(c) && !c.IsDestroyed) return c;
             return null;

@@ -17,7 +17,7 @@ namespace UnityEngine.StandIn
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static readonly List<Routine> routines = new List<Routine>();
         static readonly List<(MonoBehaviour owner, string method, float at)> timers = new List<(MonoBehaviour, string, float)>();
-        static readonly List<(Object obj, float at)> doomed = new List<(Object, float)>();
+        static readonly List<Object> doomed = new List<Object>();
         static bool inEndOfFrame;
 
         public static bool QuitRequested { get; private set; }
@@ -198,19 +198,18 @@ namespace UnityEngine.StandIn
                 if (owner) Call(owner, method);
         }
 
-        internal static void ScheduleDestroy(Object obj, float t)
+        internal static void ScheduleDestroy(Object obj)
         {
-            if (obj) doomed.Add((obj, Time.time + t));
+            if (obj) doomed.Add(obj);
         }
 
         static void RunDestroys()
         {
-            while (true)
+            while (doomed.Count > 0)
             {
-                var due = doomed.Where(d => d.at <= Time.time).ToList();
-                if (due.Count == 0) return;
-                doomed.RemoveAll(d => d.at <= Time.time);
-                foreach (var (obj, _) in due) DestroyNow(obj);
+                var due = doomed.ToArray();
+                doomed.Clear();
+                foreach (var obj in due) DestroyNow(obj);
             }
         }
 

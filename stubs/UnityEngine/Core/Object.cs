@@ -27,8 +27,7 @@ namespace UnityEngine
         public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
         public override string ToString() => $"{name} ({GetType().FullName})";
 
-        public static void Destroy(Object obj) => Loop.ScheduleDestroy(obj, 0f);
-        public static void Destroy(Object obj, float t) => Loop.ScheduleDestroy(obj, t);
+        public static void Destroy(Object obj) => Loop.ScheduleDestroy(obj);
         public static void DestroyImmediate(Object obj) => Loop.DestroyNow(obj);
         /// <summary>There are no scenes to unload, so every object already lives on.</summary>
         public static void DontDestroyOnLoad(Object target) { }

@@ -23,16 +23,6 @@ namespace UnityEngine
             lock (Gate) Store()[key] = value ?? "";
         }
 
-        public static bool HasKey(string key)
-        {
-            lock (Gate) return Store().ContainsKey(key);
-        }
-
-        public static void DeleteKey(string key)
-        {
-            lock (Gate) Store().Remove(key);
-        }
-
         /// <summary>Writes every key to disk; until then changes live only in this process.</summary>
         public static void Save()
         {
