@@ -133,7 +133,7 @@ namespace Talsaro.Tests
             Game.State.scrip = 1;
             Click("Load last save");
             Assert.False(Game.Paused);
-            Play.Until(() => Game.State.scrip == 777, 300);
+            Play.Until(() => Game.State.scrip == 777 && Game.Player != null, 300);
 
             Tap(IKey.Escape);
             Click("Quit to title");
