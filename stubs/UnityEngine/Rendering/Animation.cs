@@ -5,7 +5,7 @@ using UnityEngine.Playables;
 
 namespace UnityEngine
 {
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorCullingMode { AlwaysAnimate }
 
     public sealed class Animator : Behaviour
     {
@@ -23,7 +23,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Playables
 {
-    public enum DirectorUpdateMode { DSPClock, GameTime, UnscaledGameTime, Manual }
+    public enum DirectorUpdateMode { GameTime = 1 }
 
     /// <summary>The graph's state, shared by every copy of the PlayableGraph struct.</summary>
     internal sealed class GraphState
@@ -34,7 +34,6 @@ namespace UnityEngine.Playables
         internal readonly string name;
         internal readonly List<PlayableNode> nodes = new List<PlayableNode>();
         internal readonly List<(string name, Animator target, PlayableNode source)> outputs = new List<(string, Animator, PlayableNode)>();
-        internal DirectorUpdateMode updateMode = DirectorUpdateMode.GameTime;
         internal bool destroyed, playing;
 
         internal GraphState(string name) { this.name = name; }
@@ -60,16 +59,11 @@ namespace UnityEngine.Playables
             foreach (var n in nodes) n.destroyed = true;
         }
 
-        /// <summary>Advances each playing graph's playables by the frame's step times their speed.</summary>
+        /// <summary>Advances each playing graph's playables by the frame's (game time) step times their speed.</summary>
         static void Tick()
         {
             foreach (var g in running)
-            {
-                double dt = g.updateMode == DirectorUpdateMode.GameTime ? Time.deltaTime
-                    : g.updateMode == DirectorUpdateMode.UnscaledGameTime || g.updateMode == DirectorUpdateMode.DSPClock ? Time.unscaledDeltaTime
-                    : 0;
-                foreach (var n in g.nodes) n.time += dt * n.speed;
-            }
+                foreach (var n in g.nodes) n.time += Time.deltaTime * n.speed;
         }
     }
 
@@ -103,7 +97,7 @@ namespace UnityEngine.Playables
         internal PlayableNode node;
 
         internal PlayableHandle(PlayableNode node) { this.node = node; }
-        public bool IsValid() => node != null && !node.destroyed;
+        internal bool IsValid() => node != null && !node.destroyed;
     }
 
     public struct PlayableOutputHandle
@@ -111,7 +105,7 @@ namespace UnityEngine.Playables
         internal GraphState graph;
         internal int index;
 
-        public bool IsValid() => graph != null && !graph.destroyed;
+        internal bool IsValid() => graph != null && !graph.destroyed;
     }
 
     public interface IPlayable
@@ -124,14 +118,6 @@ namespace UnityEngine.Playables
         PlayableOutputHandle GetHandle();
     }
 
-    public struct Playable : IPlayable
-    {
-        readonly PlayableHandle handle;
-
-        internal Playable(PlayableHandle handle) { this.handle = handle; }
-        public PlayableHandle GetHandle() => handle;
-    }
-
     public struct PlayableGraph
     {
         internal GraphState state;
@@ -141,7 +127,8 @@ namespace UnityEngine.Playables
         public bool IsValid() => state != null && !state.destroyed;
         public void Play() { Check(); state.Play(); }
         public void Destroy() { Check(); state.Destroy(); }
-        public void SetTimeUpdateMode(DirectorUpdateMode value) { Check(); state.updateMode = value; }
+        /// <summary>Graphs run in game time, the only mode the game asks for.</summary>
+        public void SetTimeUpdateMode(DirectorUpdateMode value) { Check(); }
 
         /// <summary>Feeds source into destination's input port; false (with an error, as Unity logs) for a port out of range.</summary>
         public bool Connect<U, V>(U source, int sourceOutputPort, V destination, int destinationInputPort)
@@ -180,19 +167,12 @@ namespace UnityEngine.Playables
     {
         public static void SetSpeed<U>(this U playable, double value) where U : struct, IPlayable => Node(playable).speed = value;
         public static void SetTime<U>(this U playable, double value) where U : struct, IPlayable => Node(playable).time = value;
-        public static double GetTime<U>(this U playable) where U : struct, IPlayable => Node(playable).time;
         public static void SetInputCount<U>(this U playable, int value) where U : struct, IPlayable => Node(playable).SetInputCount(value);
 
         public static void SetInputWeight<U>(this U playable, int inputIndex, float weight) where U : struct, IPlayable
         {
             var n = Node(playable);
             if (inputIndex >= 0 && inputIndex < n.weights.Count) n.weights[inputIndex] = weight;
-        }
-
-        public static float GetInputWeight<U>(this U playable, int inputIndex) where U : struct, IPlayable
-        {
-            var n = Node(playable);
-            return inputIndex >= 0 && inputIndex < n.weights.Count ? n.weights[inputIndex] : 0f;
         }
 
         static PlayableNode Node<U>(U playable) where U : struct, IPlayable
@@ -230,8 +210,6 @@ namespace UnityEngine.Animations
 
         public PlayableHandle GetHandle() => handle;
         public void SetApplyFootIK(bool value) { if (handle.IsValid()) handle.node.applyFootIK = value; }
-
-        public static implicit operator Playable(AnimationClipPlayable playable) => new Playable(playable.handle);
     }
 
     public struct AnimationMixerPlayable : IPlayable
@@ -242,8 +220,6 @@ namespace UnityEngine.Animations
             new AnimationMixerPlayable { handle = new PlayableHandle(graph.NewNode(inputCount)) };
 
         public PlayableHandle GetHandle() => handle;
-
-        public static implicit operator Playable(AnimationMixerPlayable playable) => new Playable(playable.handle);
     }
 
     public struct AnimationPlayableOutput : IPlayableOutput

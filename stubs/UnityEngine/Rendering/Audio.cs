@@ -4,15 +4,15 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Logarithmic }
 
     public sealed class AudioClip : Object
     {
         float[] data;
 
         public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
+        internal int channels { get; private set; }
+        internal int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         AudioClip() { }
@@ -36,15 +36,6 @@ namespace UnityEngine
             if (offsetSamples < 0 || offsetSamples >= samples) { Debug.LogError("AudioClip.SetData failed; invalid offsetSamples"); return false; }
             int start = offsetSamples * channels, n = Math.Min(data.Length, this.data.Length);
             for (int i = 0; i < n; i++) this.data[(start + i) % this.data.Length] = data[i];
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null) throw new NullReferenceException("data");
-            if (offsetSamples < 0 || offsetSamples >= samples) { Debug.LogError("AudioClip.GetData failed; invalid offsetSamples"); return false; }
-            int start = offsetSamples * channels, n = Math.Min(data.Length, this.data.Length);
-            for (int i = 0; i < n; i++) data[i] = this.data[(start + i) % this.data.Length];
             return true;
         }
     }

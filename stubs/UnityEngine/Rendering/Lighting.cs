@@ -1,15 +1,15 @@
 // Stand-in for Unity's lights, render and quality settings: they hold the values set on them; nothing is lit.
 namespace UnityEngine.Rendering
 {
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum AmbientMode { Skybox = 0, Trilight = 1 }
 }
 
 namespace UnityEngine
 {
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Rectangle = 3, Disc = 4 }
-    public enum LightShadows { None, Hard, Soft }
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
-    public enum ShadowQuality { Disable, HardOnly, All }
+    public enum LightType { Directional = 1, Point = 2 }
+    public enum LightShadows { None = 0, Soft = 2 }
+    public enum FogMode { ExponentialSquared = 3 }
+    public enum ShadowQuality { HardOnly = 1, All = 2 }
 
     public sealed class Light : Behaviour
     {

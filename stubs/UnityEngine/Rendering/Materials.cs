@@ -4,8 +4,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat, Clamp }
 
     public sealed class Shader : Object
     {
@@ -40,7 +40,7 @@ namespace UnityEngine
         readonly Dictionary<int, Vector2> scales = new Dictionary<int, Vector2>();
         readonly HashSet<string> keywords = new HashSet<string>();
 
-        public Shader shader { get; set; }
+        readonly Shader shader;
 
         public Material(Shader shader)
         {
@@ -58,12 +58,8 @@ namespace UnityEngine
             keywords.UnionWith(source.keywords);
         }
 
-        /// <summary>The main colour: _BaseColor where only that is set (URP Lit), otherwise _Color.</summary>
-        public Color color { get => GetColor(MainName("_BaseColor", "_Color")); set => SetColor(MainName("_BaseColor", "_Color"), value); }
-        public Texture mainTexture { get => GetTexture(MainName("_BaseMap", "_MainTex")); set => SetTexture(MainName("_BaseMap", "_MainTex"), value); }
-
         /// <summary>True for the properties that have been set on this material (there is no shader to declare others).</summary>
-        public bool HasProperty(string name) => Has(Shader.PropertyToID(name));
+        public bool HasProperty(string name) => values.ContainsKey(Shader.PropertyToID(name)) || scales.ContainsKey(Shader.PropertyToID(name));
 
         public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
         public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
@@ -72,28 +68,14 @@ namespace UnityEngine
         public void SetTextureScale(string name, Vector2 value) => scales[Shader.PropertyToID(name)] = value;
 
         public Color GetColor(string name) => values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Color c ? c : default;
-        public float GetFloat(string name) => values.TryGetValue(Shader.PropertyToID(name), out var v) && v is float f ? f : 0f;
-        public Vector4 GetVector(string name) => values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Vector4 x ? x : default;
-        public Texture GetTexture(string name) => values.TryGetValue(Shader.PropertyToID(name), out var v) ? v as Texture : null;
-        public Vector2 GetTextureScale(string name) => scales.TryGetValue(Shader.PropertyToID(name), out var s) ? s : Vector2.one;
-
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-
-        bool Has(int id) => values.ContainsKey(id) || scales.ContainsKey(id);
-        string MainName(string urp, string builtIn) => Has(Shader.PropertyToID(urp)) && !Has(Shader.PropertyToID(builtIn)) ? urp : builtIn;
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<int, object> values = new Dictionary<int, object>();
 
-        public bool isEmpty => values.Count == 0;
-        public void Clear() => values.Clear();
         public void SetColor(int nameID, Color value) => values[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public Color GetColor(int nameID) => values.TryGetValue(nameID, out var v) && v is Color c ? c : default;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
 
         internal void CopyFrom(MaterialPropertyBlock other)
         {
@@ -114,14 +96,11 @@ namespace UnityEngine
         static Texture2D white;
         readonly Color[] pixels;
 
-        public TextureFormat format { get; }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture dimensions must be positive");
             this.width = width;
             this.height = height;
-            format = textureFormat;
             pixels = new Color[width * height];
         }
 
@@ -139,10 +118,9 @@ namespace UnityEngine
 
         /// <summary>Coordinates outside the texture are clamped or repeated by wrapMode.</summary>
         public void SetPixel(int x, int y, Color color) => pixels[Index(x, y)] = color;
-        public Color GetPixel(int x, int y) => pixels[Index(x, y)];
 
         /// <summary>Uploads to the GPU in Unity; there is none here.</summary>
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+        public void Apply() { }
 
         int Index(int x, int y) => Wrap(y, height) * width + Wrap(x, width);
         int Wrap(int v, int size)
@@ -155,41 +133,34 @@ namespace UnityEngine
 
     public sealed class RenderTexture : Texture
     {
-        public int depth { get; set; }
-
+        /// <summary>The depth buffer's bits only matter to a GPU.</summary>
         public RenderTexture(int width, int height, int depth)
         {
             this.width = width;
             this.height = height;
-            this.depth = depth;
         }
     }
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
+        internal Texture2D texture;
+        internal Rect rect;
         /// <summary>In pixels from the rect's bottom-left corner, as in Unity.</summary>
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
+        internal Vector2 pivot;
 
         Sprite() { }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
             if (!texture) { Debug.LogError("Sprite.Create: texture is null"); return null; }
-            return new Sprite
-            {
-                texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height)
-            };
+            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height) };
         }
     }
 
     public sealed class Font : Object
     {
-        public string[] fontNames { get; private set; } = new string[0];
-        public int fontSize { get; private set; }
+        internal string[] fontNames = new string[0];
+        internal int fontSize;
 
         Font() { }
 

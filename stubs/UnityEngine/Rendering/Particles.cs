@@ -4,11 +4,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
+    public enum ParticleSystemRenderMode { Billboard, Stretch }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
 
     public sealed class ParticleSystemRenderer : Renderer
     {
@@ -19,14 +17,14 @@ namespace UnityEngine
 
     public sealed class ParticleSystem : Component
     {
-        // Settings, read and written through the module structs.
-        float duration = 5f;
+        // Settings, read and written through the module structs (Unity's defaults).
+        const float duration = 5f;
         bool loop = true, playOnAwake = true;
         int maxParticles = 1000;
-        MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, gravityModifier = 0f;
+        MinMaxCurve startLifetime = 5f, startSpeed = 5f, gravityModifier = 0f;
         ParticleSystemSimulationSpace simulationSpace;
         bool emissionEnabled = true, shapeEnabled = true, colorEnabled, sizeEnabled;
-        MinMaxGradient colorOverLifetimeColor = Color.white;
+        MinMaxGradient colorOverLifetimeColor;
         MinMaxCurve sizeOverLifetimeSize = 1f;
 
         bool playing;
@@ -40,6 +38,7 @@ namespace UnityEngine
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
 
+        /// <summary>The particles still alive.</summary>
         public int particleCount
         {
             get
@@ -64,12 +63,13 @@ namespace UnityEngine
         internal override void OnStandInAdded()
         {
             if (!GetComponent<ParticleSystemRenderer>()) gameObject.AddComponent<ParticleSystemRenderer>();
-            if (playOnAwake && gameObject.activeInHierarchy) Play(false);
+            if (playOnAwake && gameObject.activeInHierarchy) Play();
         }
 
-        public void Play(bool withChildren = true)
+        /// <summary>Plays this system and its children.</summary>
+        public void Play()
         {
-            foreach (var ps in Family(withChildren))
+            foreach (var ps in GetComponentsInChildren<ParticleSystem>(true))
             {
                 if (ps.isPlaying) continue;
                 ps.playing = true;
@@ -77,27 +77,21 @@ namespace UnityEngine
             }
         }
 
-        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
-            foreach (var ps in Family(withChildren))
+            foreach (var ps in withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this })
             {
                 ps.playing = false;
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) ps.deaths.Clear();
+                ps.deaths.Clear();
             }
         }
 
         /// <summary>Emits count particles; beyond maxParticles live ones, the rest are dropped.</summary>
         public void Emit(EmitParams emitParams, int count)
         {
-            float life = emitParams.lifetimeSet ? emitParams.startLifetime : startLifetime.Evaluate(0f);
+            float life = emitParams.lifetimeSet ? emitParams.startLifetime : startLifetime.constant;
             int room = Math.Max(0, maxParticles - particleCount);
             for (int i = 0; i < Math.Min(count, room); i++) deaths.Add(Time.time + life);
-        }
-
-        IEnumerable<ParticleSystem> Family(bool withChildren)
-        {
-            if (!withChildren) return new[] { this };
-            return GetComponentsInChildren<ParticleSystem>(true);
         }
 
         public struct MainModule
@@ -105,13 +99,11 @@ namespace UnityEngine
             readonly ParticleSystem ps;
             internal MainModule(ParticleSystem ps) { this.ps = ps; }
 
-            public float duration { get => ps.duration; set => ps.duration = value; }
             public bool loop { get => ps.loop; set => ps.loop = value; }
             public bool playOnAwake { get => ps.playOnAwake; set => ps.playOnAwake = value; }
             public int maxParticles { get => ps.maxParticles; set => ps.maxParticles = Math.Max(0, value); }
             public MinMaxCurve startLifetime { get => ps.startLifetime; set => ps.startLifetime = value; }
             public MinMaxCurve startSpeed { get => ps.startSpeed; set => ps.startSpeed = value; }
-            public MinMaxCurve startSize { get => ps.startSize; set => ps.startSize = value; }
             public MinMaxCurve gravityModifier { get => ps.gravityModifier; set => ps.gravityModifier = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => ps.simulationSpace; set => ps.simulationSpace = value; }
         }
@@ -164,41 +156,22 @@ namespace UnityEngine
             public bool applyShapeToPosition { get; set; }
         }
 
+        /// <summary>A constant, or a curve scaled by a multiplier.</summary>
         public struct MinMaxCurve
         {
-            public ParticleSystemCurveMode mode { get; set; }
-            public float constant { get; set; }
-            public float curveMultiplier { get; set; }
-            public AnimationCurve curve { get; set; }
+            internal float constant, curveMultiplier;
+            internal AnimationCurve curve;
 
-            public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; this.constant = constant; }
-            public MinMaxCurve(float multiplier, AnimationCurve curve) : this()
-            {
-                mode = ParticleSystemCurveMode.Curve;
-                curveMultiplier = multiplier;
-                this.curve = curve;
-            }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { curveMultiplier = multiplier; this.curve = curve; }
 
-            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
-
-            public float Evaluate(float time) =>
-                mode == ParticleSystemCurveMode.Curve && curve != null ? curve.Evaluate(time) * curveMultiplier : constant;
+            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve { constant = constant };
         }
 
         public struct MinMaxGradient
         {
-            public ParticleSystemGradientMode mode { get; set; }
-            public Color color { get; set; }
-            public Gradient gradient { get; set; }
+            internal Gradient gradient;
 
-            public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; this.color = color; }
-            public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; this.gradient = gradient; }
-
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
-
-            public Color Evaluate(float time) =>
-                mode == ParticleSystemGradientMode.Gradient && gradient != null ? gradient.Evaluate(time) : color;
+            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient { gradient = gradient };
         }
     }
 }

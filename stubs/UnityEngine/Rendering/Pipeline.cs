@@ -5,11 +5,7 @@ using System.Reflection;
 
 namespace UnityEngine.Rendering
 {
-    public enum BlendMode
-    {
-        Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5,
-        OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10
-    }
+    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
 
     public abstract class RenderPipelineAsset : ScriptableObject { }
 
@@ -24,18 +20,16 @@ namespace UnityEngine.Rendering
 
     public abstract class VolumeParameter
     {
-        public bool overrideState { get; set; }
-        internal abstract void CopyFrom(VolumeParameter other);
+        internal bool overrideState;
     }
 
     public class VolumeParameter<T> : VolumeParameter
     {
         T current;
 
-        public VolumeParameter() { }
-        protected VolumeParameter(T value, bool overrideState) { current = value; this.overrideState = overrideState; }
+        internal VolumeParameter(T value) { current = value; }
 
-        public virtual T value { get => current; set => current = value; }
+        internal virtual T value { get => current; set => current = value; }
 
         /// <summary>Sets the value and marks it as overriding, as the game does for every effect setting.</summary>
         public void Override(T x)
@@ -43,128 +37,70 @@ namespace UnityEngine.Rendering
             overrideState = true;
             value = x;
         }
-
-        internal override void CopyFrom(VolumeParameter other)
-        {
-            overrideState = other.overrideState;
-            current = ((VolumeParameter<T>)other).current;
-        }
     }
 
     public class FloatParameter : VolumeParameter<float>
     {
-        public FloatParameter(float value, bool overrideState = false) : base(value, overrideState) { }
+        internal FloatParameter(float value) : base(value) { }
     }
 
     public class MinFloatParameter : VolumeParameter<float>
     {
-        public float min;
+        readonly float min;
 
-        public MinFloatParameter(float value, float min, bool overrideState = false) : base(Math.Max(value, min), overrideState) { this.min = min; }
-        public override float value { get => base.value; set => base.value = Math.Max(value, min); }
+        internal MinFloatParameter(float value, float min) : base(Math.Max(value, min)) { this.min = min; }
+        internal override float value { get => base.value; set => base.value = Math.Max(value, min); }
     }
 
     public class ClampedFloatParameter : VolumeParameter<float>
     {
-        public float min, max;
+        readonly float min, max;
 
-        public ClampedFloatParameter(float value, float min, float max, bool overrideState = false)
-            : base(Math.Clamp(value, min, max), overrideState) { this.min = min; this.max = max; }
-        public override float value { get => base.value; set => base.value = Math.Clamp(value, min, max); }
+        internal ClampedFloatParameter(float value, float min, float max) : base(Math.Clamp(value, min, max)) { this.min = min; this.max = max; }
+        internal override float value { get => base.value; set => base.value = Math.Clamp(value, min, max); }
     }
 
     public class ColorParameter : VolumeParameter<Color>
     {
-        public ColorParameter(Color value, bool overrideState = false) : base(value, overrideState) { }
-        /// <summary>hdr, showAlpha and showEyeDropper only shape Unity's inspector.</summary>
-        public ColorParameter(Color value, bool hdr, bool showAlpha, bool showEyeDropper, bool overrideState = false)
-            : base(value, overrideState) { }
+        internal ColorParameter(Color value) : base(value) { }
     }
 
     public class BoolParameter : VolumeParameter<bool>
     {
-        public BoolParameter(bool value, bool overrideState = false) : base(value, overrideState) { }
+        internal BoolParameter(bool value) : base(value) { }
     }
 
     public class VolumeComponent : ScriptableObject
     {
-        List<VolumeParameter> all;
-
         public bool active { get; set; } = true;
 
-        /// <summary>The component's parameter fields, in declaration order.</summary>
-        public IReadOnlyList<VolumeParameter> parameters => all ??= Collect();
-
-        public void SetAllOverridesTo(bool state)
+        /// <summary>Marks every parameter field of the component as overriding or not.</summary>
+        internal void SetAllOverridesTo(bool state)
         {
-            foreach (var p in parameters) p.overrideState = state;
-        }
-
-        List<VolumeParameter> Collect()
-        {
-            var list = new List<VolumeParameter>();
-            foreach (var f in GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                if (typeof(VolumeParameter).IsAssignableFrom(f.FieldType) && f.GetValue(this) is VolumeParameter p) list.Add(p);
-            return list;
+            foreach (var f in GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
+                if (f.GetValue(this) is VolumeParameter p) p.overrideState = state;
         }
     }
 
     public sealed class VolumeProfile : ScriptableObject
     {
-        public List<VolumeComponent> components = new List<VolumeComponent>();
+        readonly List<VolumeComponent> components = new List<VolumeComponent>();
 
         /// <summary>Adds a component of type T; overrides marks all its parameters as overriding. A second one of a type is refused, as in Unity.</summary>
         public T Add<T>(bool overrides = false) where T : VolumeComponent
         {
-            if (Has<T>()) throw new InvalidOperationException("Component already exists in the volume");
+            if (components.Exists(c => c is T)) throw new InvalidOperationException("Component already exists in the volume");
             var c = CreateInstance<T>();
             c.SetAllOverridesTo(overrides);
             components.Add(c);
             return c;
         }
-
-        public bool Has<T>() where T : VolumeComponent => components.Exists(c => c is T);
-
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            foreach (var c in components)
-                if (c is T t) { component = t; return true; }
-            component = null;
-            return false;
-        }
-
-        internal VolumeProfile Copy()
-        {
-            var copy = CreateInstance<VolumeProfile>();
-            copy.name = name + " (Instance)";
-            foreach (var c in components)
-            {
-                var clone = (VolumeComponent)Activator.CreateInstance(c.GetType());
-                clone.active = c.active;
-                for (int i = 0; i < c.parameters.Count; i++) clone.parameters[i].CopyFrom(c.parameters[i]);
-                copy.components.Add(clone);
-            }
-            return copy;
-        }
     }
 
     public sealed class Volume : MonoBehaviour
     {
-        VolumeProfile instance;
-
         public bool isGlobal { get; set; } = true;
         public float priority { get; set; }
         public VolumeProfile sharedProfile { get; set; }
-
-        /// <summary>This volume's own copy of the shared profile, made on first access as Unity does.</summary>
-        public VolumeProfile profile
-        {
-            get
-            {
-                if (instance) return instance;
-                return instance = sharedProfile ? sharedProfile.Copy() : ScriptableObject.CreateInstance<VolumeProfile>();
-            }
-            set => instance = value;
-        }
     }
 }

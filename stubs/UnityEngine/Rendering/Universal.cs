@@ -3,19 +3,19 @@ using System;
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum TonemappingMode { None, Neutral, ACES }
-    public enum FilmGrainLookup { Thin1, Thin2, Medium1, Medium2, Medium3, Medium4, Medium5, Medium6, Large01, Large02, Custom }
-    public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing, TemporalAntiAliasing }
-    public enum AntialiasingQuality { Low, Medium, High }
+    public enum TonemappingMode { None = 0, ACES = 2 }
+    public enum FilmGrainLookup { Thin1 }
+    public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing }
+    public enum AntialiasingQuality { High = 2 }
 
     public sealed class TonemappingModeParameter : VolumeParameter<TonemappingMode>
     {
-        public TonemappingModeParameter(TonemappingMode value, bool overrideState = false) : base(value, overrideState) { }
+        internal TonemappingModeParameter(TonemappingMode value) : base(value) { }
     }
 
     public sealed class FilmGrainLookupParameter : VolumeParameter<FilmGrainLookup>
     {
-        public FilmGrainLookupParameter(FilmGrainLookup value, bool overrideState = false) : base(value, overrideState) { }
+        internal FilmGrainLookupParameter(FilmGrainLookup value) : base(value) { }
     }
 
     // Parameter ranges and defaults are those URP gives each effect.
@@ -41,15 +41,15 @@ namespace UnityEngine.Rendering.Universal
 
     public sealed class Vignette : VolumeComponent
     {
-        public ColorParameter color = new ColorParameter(Color.black, false, false, true);
+        public ColorParameter color = new ColorParameter(Color.black);
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
         public ClampedFloatParameter smoothness = new ClampedFloatParameter(0.2f, 0.01f, 1f);
     }
 
     public sealed class SplitToning : VolumeComponent
     {
-        public ColorParameter shadows = new ColorParameter(new Color(0.5f, 0.5f, 0.5f, 1f), false, false, true);
-        public ColorParameter highlights = new ColorParameter(new Color(0.5f, 0.5f, 0.5f, 1f), false, false, true);
+        public ColorParameter shadows = new ColorParameter(new Color(0.5f, 0.5f, 0.5f, 1f));
+        public ColorParameter highlights = new ColorParameter(new Color(0.5f, 0.5f, 0.5f, 1f));
         public ClampedFloatParameter balance = new ClampedFloatParameter(0f, -100f, 100f);
     }
 
