@@ -163,7 +163,7 @@ namespace Talsaro
 
         /// <summary>Primitive fallback piece (collider stripped unless collider=true).</summary>
         public static GameObject Prim(PrimitiveType t, Transform parent, Vector3 pos, Vector3 scale, Material m,
-            Quaternion? rot = null, bool collider = false)
+            Quaternion? rot = null, bool collider = true)
         {
             var go = GameObject.CreatePrimitive(t);
             // Destroy is deferred, so the collider still exists until the end of this frame.
