@@ -115,21 +115,21 @@ namespace Talsaro
             var hairMat = Mats.Lit(new Color(0.85f, 0.85f, 0.9f), 0f, 0.5f);
             var boot = Mats.Lit(new Color(0.08f, 0.08f, 0.09f), 0.2f, 0.4f);
             var fig = new GameObject("Figure").transform; fig.SetParent(root, false); model = fig;
-            ModelLib.Prim(PrimitiveType.Capsule,  fig, new Vector3(0, 1.15f, 0), new Vector3(0.48f, 0.42f, 0.32f), cloth);
-            ModelLib.Prim(PrimitiveType.Cylinder, fig, new Vector3(0, 0.75f, 0), new Vector3(0.50f, 0.28f, 0.36f), cloth);
-            ModelLib.Prim(PrimitiveType.Capsule,  fig, new Vector3(-0.12f, 0.4f, 0), new Vector3(0.14f, 0.42f, 0.14f), boot);
-            ModelLib.Prim(PrimitiveType.Capsule,  fig, new Vector3(0.12f, 0.4f, 0), new Vector3(0.14f, 0.42f, 0.14f), boot);
-            ModelLib.Prim(PrimitiveType.Sphere,   fig, new Vector3(0, 1.62f, 0), new Vector3(0.24f, 0.27f, 0.25f), skin);
-            ModelLib.Prim(PrimitiveType.Sphere,   fig, new Vector3(0, 1.72f, -0.03f), new Vector3(0.27f, 0.17f, 0.28f), hairMat);
-            ModelLib.Prim(PrimitiveType.Cube,     fig, new Vector3(0, 1.32f, 0.17f), new Vector3(0.36f, 0.04f, 0.02f), ornate);
+            ModelLib.Prim(PrimitiveType.Capsule,  fig, new Vector3(0, 1.15f, 0), new Vector3(0.48f, 0.42f, 0.32f), cloth, null, false);
+            ModelLib.Prim(PrimitiveType.Cylinder, fig, new Vector3(0, 0.75f, 0), new Vector3(0.50f, 0.28f, 0.36f), cloth, null, false);
+            ModelLib.Prim(PrimitiveType.Capsule,  fig, new Vector3(-0.12f, 0.4f, 0), new Vector3(0.14f, 0.42f, 0.14f), boot, null, false);
+            ModelLib.Prim(PrimitiveType.Capsule,  fig, new Vector3(0.12f, 0.4f, 0), new Vector3(0.14f, 0.42f, 0.14f), boot, null, false);
+            ModelLib.Prim(PrimitiveType.Sphere,   fig, new Vector3(0, 1.62f, 0), new Vector3(0.24f, 0.27f, 0.25f), skin, null, false);
+            ModelLib.Prim(PrimitiveType.Sphere,   fig, new Vector3(0, 1.72f, -0.03f), new Vector3(0.27f, 0.17f, 0.28f), hairMat, null, false);
+            ModelLib.Prim(PrimitiveType.Cube,     fig, new Vector3(0, 1.32f, 0.17f), new Vector3(0.36f, 0.04f, 0.02f), ornate, null, false);
             ModelLib.Prim(PrimitiveType.Cube, fig, new Vector3(0, 1.50f, 0.12f), new Vector3(0.20f, 0.05f, 0.05f),
                 Mats.Emissive(Color.black, GlowColors[(Game.State?.glowColor ?? 0) % 4], 3f, 0f, 0.5f));
             var ra = new GameObject("RightArm").transform; ra.SetParent(fig, false); ra.localPosition = new Vector3(0.30f, 1.38f, 0);
-            ModelLib.Prim(PrimitiveType.Capsule, ra, new Vector3(0, -0.25f, 0), new Vector3(0.12f, 0.28f, 0.12f), cloth);
+            ModelLib.Prim(PrimitiveType.Capsule, ra, new Vector3(0, -0.25f, 0), new Vector3(0.12f, 0.28f, 0.12f), cloth, null, false);
             var rh = new GameObject("RightHand").transform; rh.SetParent(ra, false); rh.localPosition = new Vector3(0, -0.55f, 0);
             rUpper = ra; rHand = rh;
             var la = new GameObject("LeftArm").transform; la.SetParent(fig, false); la.localPosition = new Vector3(-0.30f, 1.38f, 0);
-            ModelLib.Prim(PrimitiveType.Capsule, la, new Vector3(0, -0.25f, 0), new Vector3(0.12f, 0.28f, 0.12f), cloth);
+            ModelLib.Prim(PrimitiveType.Capsule, la, new Vector3(0, -0.25f, 0), new Vector3(0.12f, 0.28f, 0.12f), cloth, null, false);
             lHand = new GameObject("LeftHand").transform; lHand.SetParent(la, false); lHand.localPosition = new Vector3(0, -0.55f, 0);
             foreach (var r in fig.GetComponentsInChildren<Renderer>())
                 r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;

@@ -36,7 +36,6 @@ namespace UnityEngine
             var start = t.position;
             var end = CharacterMotor.Move(this, start, motion, out var flags, out bool grounded);
             t.position = end;
-            Invalidate();
             isGrounded = grounded;
             float dt = Time.deltaTime;
             velocity = dt > 0f ? (end - start) / dt : Vector3.zero;

@@ -26,43 +26,30 @@ namespace UnityEngine
         public bool isTrigger { get => trigger; set => trigger = value; }
         public Bounds bounds { get { Sync(); return new Bounds((wmin + wmax) * 0.5f, wmax - wmin); } }
 
-        // World placement, re-read from the transform when it changes. Once a collider has kept its pose over a
-        // couple of frames it is checked only once per frame, like Unity, whose queries see transform changes
-        // when physics syncs them rather than at once.
+        // World placement, re-read whenever the transform's world version or the collider's own shape values have
+        // changed since it was last read, so every query sees where the collider is now.
         internal int registryIndex = -1;
         internal PhysPose pose;
         internal Prim shape;
         internal Vector3 wmin, wmax;
         bool cacheValid;
-        int checkedFrame = -1, stableFrames;
-        Vector3 cPos, cScale;
-        Quaternion cRot;
-        int cVersion;
+        int cVersion, cShape;
 
         internal override void OnStandInAdded() => Physics.Register(this);
         internal override void OnStandInDestroyed() => Physics.Unregister(this);
 
-        internal void Invalidate() { cacheValid = false; stableFrames = 0; Physics.MarkMoved(this); }
-        internal bool IsStable => cacheValid && stableFrames >= 2;
+        internal void Invalidate() => cacheValid = false;
         internal virtual int ShapeVersion => 0;
 
         internal void Sync()
         {
-            int frame = Time.frameCount;
-            if (cacheValid && stableFrames >= 2 && checkedFrame == frame) return;
             var t = transform;
-            Vector3 p = t.position, s = t.lossyScale;
-            Quaternion q = t.rotation;
-            int ver = ShapeVersion;
-            if (!cacheValid || !p.Equals(cPos) || !s.Equals(cScale) || !q.Equals(cRot) || ver != cVersion)
-            {
-                cPos = p; cScale = s; cRot = q; cVersion = ver;
-                pose = new PhysPose(p, q, s);
-                UpdateShape();
-                cacheValid = true; stableFrames = 0;
-            }
-            else if (checkedFrame != frame) stableFrames++;
-            checkedFrame = frame;
+            int ver = t.WorldVersion, sv = ShapeVersion;
+            if (cacheValid && ver == cVersion && sv == cShape) return;
+            cVersion = ver; cShape = sv;
+            pose = new PhysPose(t.position, t.rotation, t.lossyScale);
+            UpdateShape();
+            cacheValid = true;
         }
 
         internal virtual void UpdateShape() { }
