@@ -44,7 +44,7 @@ namespace Talsaro
             var glowW = Mats.Emissive(new Color(0.15f, 0.1f, 0.05f), new Color(1f, 0.7f, 0.35f), 2.5f, 0, 0.5f);
 
             // ground: a vast floor under the moon that hangs overhead.
-            ModelLib.Prim(PrimitiveType.Cylinder, Root, new Vector3(0, -1, 0), new Vector3(150, 1, 150), wall, null, true).name = "VigilGround";
+            ModelLib.Prim(PrimitiveType.Cylinder, Root, new Vector3(0, -1, 0), new Vector3(150, 1, 150), wall).name = "VigilGround";
             // The ground's top is at y = 0. This disk, 17 in radius, spans -0.01 to 0.05, so its
             // surface stays above the ground face.
             ModelLib.Prim(PrimitiveType.Cylinder, Root, new Vector3(0, 0.02f, 0), new Vector3(34, 0.03f, 34), floor); // inner tiled plaza
