@@ -35,10 +35,26 @@ namespace UnityEngine
         bool cacheValid;
         int cVersion, cShape;
 
-        internal override void OnStandInAdded() => Physics.Register(this);
+        // Unity places a collider in the physics scene where its object stands when the collider is added (or its shape
+        // or enabled state is set), and later moves of the object reach physics at the next frame's sync.
+        int addedFrame = -1, addedVersion;
+
+        internal override void OnStandInAdded()
+        {
+            addedFrame = Time.frameCount;
+            Physics.Register(this);
+            Invalidate();
+        }
         internal override void OnStandInDestroyed() => Physics.Unregister(this);
 
-        internal void Invalidate() => cacheValid = false;
+        internal void Invalidate()
+        {
+            cacheValid = false;
+            if (gameObject != null) addedVersion = transform.WorldVersion;
+        }
+
+        /// <summary>Added this frame and moved since: physics does not have it where it stands until the next frame.</summary>
+        internal bool Unsynced => addedFrame == Time.frameCount && transform.WorldVersion != addedVersion;
         internal virtual int ShapeVersion => 0;
 
         internal void Sync()

@@ -33,9 +33,9 @@ namespace UnityEngine
 
         /// <summary>Whether a collider takes part in a query: enabled, on a layer in the mask, and not a trigger unless
         /// triggers are asked for (UseGlobal hits them, as queriesHitTriggers is true).</summary>
-        static bool Candidate(Collider c, int mask, QueryTriggerInteraction q)
+        static bool Candidate(Collider c, int mask, QueryTriggerInteraction q, bool baked = false)
         {
-            if (!c.enabled || c.IsDestroyed) return false;
+            if (!c.enabled || c.IsDestroyed || c.Unsynced && !baked) return false;
             if (c.isTrigger && q == QueryTriggerInteraction.Ignore) return false;
             return (mask & (1 << c.gameObject.layer)) != 0;
         }
@@ -43,7 +43,7 @@ namespace UnityEngine
         [ThreadStatic] static List<Collider> found;
 
         /// <summary>Candidates in active objects whose current world box, grown by `grow`, meets the ray o + d*t for t in [0, reach].</summary>
-        static List<Collider> AlongRay(Vector3 o, Vector3 d, float reach, float grow, int mask, QueryTriggerInteraction q)
+        static List<Collider> AlongRay(Vector3 o, Vector3 d, float reach, float grow, int mask, QueryTriggerInteraction q, bool baked = false)
         {
             var list = found ??= new List<Collider>();
             list.Clear();
@@ -52,7 +52,7 @@ namespace UnityEngine
             for (int i = 0; i < colliders.Count; i++)
             {
                 var c = colliders[i];
-                if (!Candidate(c, mask, q)) continue;
+                if (!Candidate(c, mask, q, baked)) continue;
                 c.Sync();
                 if (Geo.RayAabb(o, inv, reach, c.wmin - g, c.wmax + g) && c.gameObject.activeInHierarchy) list.Add(c);
             }
@@ -98,7 +98,8 @@ namespace UnityEngine
             if (len < 1e-12f || !(maxDistance >= 0f)) return false;
             var d = direction / len;
             float best = maxDistance; Collider bestCol = null; Vector3 bestN = Vector3.up;
-            var list = AlongRay(origin, d, float.IsInfinity(best) ? 1e9f : best, 0f, layerMask, q);
+            // NavMesh probes (the filtered casts) see every source where it stands, as a bake reads the transforms.
+            var list = AlongRay(origin, d, float.IsInfinity(best) ? 1e9f : best, 0f, layerMask, q, filter != null);
             for (int i = 0; i < list.Count; i++)
             {
                 var c = list[i];
