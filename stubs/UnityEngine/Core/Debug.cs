@@ -5,7 +5,7 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
     public static class Debug
     {
@@ -14,7 +14,7 @@ namespace UnityEngine
         public static void Log(object message) => Write(LogType.Log, Text(message), "");
         public static void LogWarning(object message) => Write(LogType.Warning, Text(message), "");
         public static void LogError(object message) => Write(LogType.Error, Text(message), Environment.StackTrace);
-        public static void LogException(Exception exception) => Write(LogType.Exception, $"{exception.GetType().Name}: {exception.Message}", exception.StackTrace ?? "");
+        internal static void LogException(Exception exception) => Write(LogType.Exception, $"{exception.GetType().Name}: {exception.Message}", exception.StackTrace ?? "");
 
         static string Text(object message) => message == null ? "Null" : message.ToString();
         static void Write(LogType type, string message, string stackTrace)
@@ -43,7 +43,7 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
+        internal static float maximumDeltaTime { get; set; } = 0.3333333f;
     }
 
     public static partial class Application

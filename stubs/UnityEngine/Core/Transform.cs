@@ -30,7 +30,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPos; set { localPos = value; version = ++changes; } }
         public Quaternion localRotation { get => localRot; set { localRot = value; version = ++changes; } }
         public Vector3 localScale { get => localScl; set { localScl = value; version = ++changes; } }
-        public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -42,13 +41,13 @@ namespace UnityEngine
             get => parentTransform == null ? localRot : parentTransform.rotation * localRot;
             set => localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
-        public Vector3 lossyScale => parentTransform == null ? localScl : Vector3.Scale(parentTransform.lossyScale, localScl);
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        internal Vector3 lossyScale => parentTransform == null ? localScl : Vector3.Scale(parentTransform.lossyScale, localScl);
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
+        internal Vector3 up => rotation * Vector3.up;
 
-        public Transform parent { get => parentTransform; set => SetParent(value, true); }
+        public Transform parent => parentTransform;
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
         public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
@@ -122,18 +121,7 @@ namespace UnityEngine
             var p = parentTransform == null ? position : parentTransform.InverseTransformPoint(position);
             return Divide(Quaternion.Inverse(localRot) * (p - localPos), localScl);
         }
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 TransformVector(Vector3 vector)
-        {
-            var v = localRot * Vector3.Scale(localScl, vector);
-            return parentTransform == null ? v : parentTransform.TransformVector(v);
-        }
-        public Vector3 InverseTransformVector(Vector3 vector)
-        {
-            var v = parentTransform == null ? vector : parentTransform.InverseTransformVector(vector);
-            return Divide(Quaternion.Inverse(localRot) * v, localScl);
-        }
 
         public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(xAngle, yAngle, zAngle, Space.Self);
         public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo)

@@ -1,7 +1,6 @@
 // Stand-in for the Input System's controls: each holds its live state and, for frame queries, the state seen at the start of this frame and of the previous one (see InputSystem.OnFrameStarted).
 using System;
 using System.Collections.Generic;
-using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
@@ -9,10 +8,9 @@ namespace UnityEngine.InputSystem
     {
         internal readonly List<InputControl> children = new List<InputControl>();
 
-        public string name { get; internal set; }
-        public InputControl parent { get; internal set; }
-        public InputDevice device { get; internal set; }
-        public string path => parent == null ? "/" + name : parent.path + "/" + name;
+        internal string name { get; set; }
+        internal InputControl parent { get; set; }
+        internal string path => parent == null ? "/" + name : parent.path + "/" + name;
 
         internal T Add<T>(T child, string childName) where T : InputControl
         {
@@ -49,25 +47,16 @@ namespace UnityEngine.InputSystem
             foreach (var ch in children)
                 foreach (var d in ch.SelfAndDescendants()) yield return d;
         }
-
-        public override string ToString() => $"{GetType().Name}:{path}";
-    }
-
-    public abstract class InputControl<TValue> : InputControl where TValue : struct
-    {
-        public abstract TValue ReadValue();
     }
 }
 
 namespace UnityEngine.InputSystem.Controls
 {
-    public class ButtonControl : InputControl<float>
+    public class ButtonControl : InputControl
     {
         const float PressPoint = 0.5f;
         float live;
         bool nowFrame, prevFrame;
-
-        public override float ReadValue() => live;
         public bool isPressed => live >= PressPoint;
         public bool wasPressedThisFrame => nowFrame && !prevFrame;
         public bool wasReleasedThisFrame => !nowFrame && prevFrame;
@@ -90,11 +79,11 @@ namespace UnityEngine.InputSystem.Controls
         public Key keyCode { get; internal set; }
     }
 
-    public class Vector2Control : InputControl<Vector2>
+    public class Vector2Control : InputControl
     {
         internal Vector2 live = new Vector2(0f, 0f);
 
-        public override Vector2 ReadValue() => live;
+        public Vector2 ReadValue() => live;
 
         internal override void WriteValue(object value)
         {
@@ -118,30 +107,5 @@ namespace UnityEngine.InputSystem.Controls
         }
 
         internal override void OnFrameStarted() { live = pending; pending = new Vector2(0f, 0f); }
-    }
-
-    /// <summary>Four direction buttons; the value is right-left, up-down.</summary>
-    public class DpadControl : Vector2Control
-    {
-        public ButtonControl up { get; }
-        public ButtonControl down { get; }
-        public ButtonControl left { get; }
-        public ButtonControl right { get; }
-
-        public DpadControl()
-        {
-            up = Add(new ButtonControl(), "up"); down = Add(new ButtonControl(), "down");
-            left = Add(new ButtonControl(), "left"); right = Add(new ButtonControl(), "right");
-        }
-
-        public override Vector2 ReadValue()
-            => new Vector2((right.isPressed ? 1f : 0f) - (left.isPressed ? 1f : 0f), (up.isPressed ? 1f : 0f) - (down.isPressed ? 1f : 0f));
-
-        internal override void WriteValue(object value)
-        {
-            if (!(value is Vector2 v)) throw new ArgumentException("A dpad takes a Vector2");
-            right.WriteValue(v.x > 0.5f); left.WriteValue(v.x < -0.5f);
-            up.WriteValue(v.y > 0.5f); down.WriteValue(v.y < -0.5f);
-        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Input System's devices: an attached keyboard and mouse with nothing pressed, and a gamepad class (none attached unless added in code).
+// Stand-in for the Input System's devices: an attached keyboard and mouse with nothing pressed, and a gamepad class (none is attached).
 using System;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.Utilities;
@@ -7,22 +7,15 @@ namespace UnityEngine.InputSystem
 {
     public abstract class InputDevice : InputControl
     {
-        protected InputDevice()
+        internal InputDevice()
         {
             name = GetType().Name;
-            device = this;
             InputSystem.Track(this);
         }
 
-        internal T Control<T>(string controlName) where T : InputControl, new()
-        {
-            var c = Add(new T(), controlName);
-            foreach (var d in c.SelfAndDescendants()) d.device = this;
-            return c;
-        }
+        internal T Control<T>(string controlName) where T : InputControl, new() => Add(new T(), controlName);
 
         internal virtual void MakeCurrent() { }
-        internal virtual void OnRemoved() { }
         internal override void WriteValue(object value) => throw new ArgumentException("A device has no value of its own; change one of its controls");
     }
 
@@ -66,17 +59,15 @@ namespace UnityEngine.InputSystem
         }
 
         internal override void MakeCurrent() => currentKeyboard = this;
-        internal override void OnRemoved() { if (currentKeyboard == this) currentKeyboard = null; }
     }
 
     public class Pointer : InputDevice
     {
-        public Vector2Control position { get; }
         public DeltaControl delta { get; }
 
-        public Pointer()
+        internal Pointer()
         {
-            position = Control<Vector2Control>("position");
+            Control<Vector2Control>("position");
             delta = Control<DeltaControl>("delta");
         }
     }
@@ -105,30 +96,14 @@ namespace UnityEngine.InputSystem
         public static Mouse current { get { InputSystem.Init(); return currentMouse; } }
 
         internal override void MakeCurrent() => currentMouse = this;
-        internal override void OnRemoved() { if (currentMouse == this) currentMouse = null; }
     }
 
     public class Gamepad : InputDevice
     {
-        static Gamepad currentPad;
-
         public StickControl leftStick { get; }
         public StickControl rightStick { get; }
 
-        public Gamepad()
-        {
-            Control<DpadControl>("dpad");
-            foreach (var b in new[] { "buttonSouth", "buttonWest", "buttonNorth", "buttonEast", "leftStickButton", "rightStickButton",
-                                      "start", "select", "leftShoulder", "rightShoulder", "leftTrigger", "rightTrigger" })
-                Control<ButtonControl>(b);
-            leftStick = Control<StickControl>("leftStick");
-            rightStick = Control<StickControl>("rightStick");
-        }
-
-        /// <summary>The gamepad added last; null while none is attached.</summary>
-        public static Gamepad current { get { InputSystem.Init(); return currentPad; } }
-
-        internal override void MakeCurrent() => currentPad = this;
-        internal override void OnRemoved() { if (currentPad == this) currentPad = null; }
+        /// <summary>None is ever attached.</summary>
+        public static Gamepad current => null;
     }
 }

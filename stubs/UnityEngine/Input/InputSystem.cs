@@ -6,9 +6,8 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.InputSystem
 {
-    public static class InputSystem
+    internal static class InputSystem
     {
-        static readonly List<InputDevice> attached = new List<InputDevice>();
         // Every device created, attached or not, so controls of a device built in code still update.
         static readonly List<WeakReference<InputDevice>> created = new List<WeakReference<InputDevice>>();
 
@@ -24,21 +23,12 @@ namespace UnityEngine.InputSystem
 
         internal static void Track(InputDevice d) { lock (created) created.Add(new WeakReference<InputDevice>(d)); }
 
-        public static Utilities.ReadOnlyArray<InputDevice> devices => new Utilities.ReadOnlyArray<InputDevice>(attached.ToArray());
-
         /// <summary>Creates and attaches a device, which becomes the current one of its kind.</summary>
-        public static TDevice AddDevice<TDevice>() where TDevice : InputDevice, new()
+        internal static TDevice AddDevice<TDevice>() where TDevice : InputDevice, new()
         {
             var d = new TDevice();
-            attached.Add(d);
             d.MakeCurrent();
             return d;
-        }
-
-        public static void RemoveDevice(InputDevice device)
-        {
-            if (device == null || !attached.Remove(device)) return;
-            device.OnRemoved();
         }
 
         static void OnFrameStarted()
@@ -76,7 +66,7 @@ namespace UnityEngine.InputSystem.Utilities
     {
         readonly TValue[] items;
 
-        public ReadOnlyArray(TValue[] array) { items = array; }
+        internal ReadOnlyArray(TValue[] array) { items = array; }
 
         public int Count => items?.Length ?? 0;
         public TValue this[int index] => items[index];

@@ -1,5 +1,4 @@
 // Stand-in for Unity's PlayerPrefs: string preferences kept in prefs.json under persistentDataPath.
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Encodings.Web;

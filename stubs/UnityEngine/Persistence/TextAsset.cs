@@ -6,7 +6,5 @@ namespace UnityEngine
         internal TextAsset(string name, string text) { this.name = name; this.text = text; }
 
         public string text { get; }
-
-        public override string ToString() => text;
     }
 }

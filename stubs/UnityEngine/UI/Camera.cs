@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     public sealed class Camera : Behaviour
     {
@@ -37,8 +37,8 @@ namespace UnityEngine
         public bool allowHDR { get; set; } = true;
 
         /// <summary>The target texture's size, else the screen's.</summary>
-        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
-        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
+        internal int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
+        internal int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
         /// <summary>Width over height of the target (texture or screen) unless set.</summary>
         public float aspect
         {

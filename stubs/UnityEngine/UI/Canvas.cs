@@ -4,7 +4,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0 }
 
     public sealed class Canvas : Behaviour
     {
@@ -27,8 +27,6 @@ namespace UnityEngine
     {
         float a = 1f;
         public float alpha { get => a; set => a = Math.Clamp(value, 0f, 1f); }
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
     }
 }
 
@@ -45,12 +43,12 @@ namespace UnityEngine.UI
 
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
 
         public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public float matchWidthOrHeight { get; set; }
-        public float scaleFactor { get; set; } = 1f;
+        internal float scaleFactor { get; set; } = 1f;
 
         internal float ScaleFactor
         {

@@ -9,16 +9,10 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        public BaseEventData(EventSystem eventSystem) { currentEventSystem = eventSystem; }
-        public EventSystem currentEventSystem { get; }
+        internal BaseEventData() { }
     }
 
-    public enum EventTriggerType
-    {
-        PointerEnter = 0, PointerExit = 1, PointerDown = 2, PointerUp = 3, PointerClick = 4, Drag = 5, Drop = 6,
-        Scroll = 7, UpdateSelected = 8, Select = 9, Deselect = 10, Move = 11, InitializePotentialDrag = 12,
-        BeginDrag = 13, EndDrag = 14, Submit = 15, Cancel = 16,
-    }
+    public enum EventTriggerType { PointerEnter = 0, Select = 9, Deselect = 10 }
 
     public class EventTrigger : MonoBehaviour
     {
@@ -30,8 +24,8 @@ namespace UnityEngine.EventSystems
             public TriggerEvent callback = new TriggerEvent();
         }
 
-        List<Entry> list = new List<Entry>();
-        public List<Entry> triggers { get => list; set => list = value ?? new List<Entry>(); }
+        readonly List<Entry> list = new List<Entry>();
+        public List<Entry> triggers => list;
 
         /// <summary>Runs every entry for the event, as Unity's EventTrigger handlers do.</summary>
         internal void Fire(EventTriggerType id, BaseEventData data)
@@ -62,14 +56,12 @@ namespace UnityEngine.EventSystems
             set { if (value != null) { systems.Remove(value); systems.Add(value); } }
         }
 
-        public GameObject currentSelectedGameObject => selected != null ? selected : null;
-
         public void SetSelectedGameObject(GameObject selected)
         {
             if (this.selected == selected) return;
             var old = this.selected;
             this.selected = selected;
-            var data = new BaseEventData(this);
+            var data = new BaseEventData();
             Send(old, EventTriggerType.Deselect, data);
             Send(selected, EventTriggerType.Select, data);
         }

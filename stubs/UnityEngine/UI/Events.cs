@@ -9,7 +9,6 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         internal abstract void ClearListeners();
-        public void RemoveAllListeners() => ClearListeners();
     }
 
     public class UnityEvent : UnityEventBase
@@ -17,7 +16,6 @@ namespace UnityEngine.Events
         readonly List<UnityAction> calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) { if (call != null) calls.Add(call); }
-        public void RemoveListener(UnityAction call) => calls.RemoveAll(c => c == call);
         internal override void ClearListeners() => calls.Clear();
         // A listener added or removed during Invoke takes effect from the next Invoke.
         public void Invoke() { foreach (var c in calls.ToArray()) c(); }
@@ -28,8 +26,7 @@ namespace UnityEngine.Events
         readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) { if (call != null) calls.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) => calls.RemoveAll(c => c == call);
         internal override void ClearListeners() => calls.Clear();
-        public void Invoke(T0 arg0) { foreach (var c in calls.ToArray()) c(arg0); }
+        internal void Invoke(T0 arg0) { foreach (var c in calls.ToArray()) c(arg0); }
     }
 }

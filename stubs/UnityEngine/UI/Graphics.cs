@@ -17,8 +17,8 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+        public enum Type { Simple = 0, Filled = 3 }
+        public enum FillMethod { Horizontal = 0, Radial360 = 4 }
 
         float fill = 1f;
         public Sprite sprite { get; set; }

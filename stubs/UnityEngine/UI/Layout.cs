@@ -25,20 +25,14 @@ namespace UnityEngine.UI
 
     public class LayoutElement : UIBehaviour
     {
-        public bool ignoreLayout { get; set; }
-        public float minWidth { get; set; } = -1f;
         public float minHeight { get; set; } = -1f;
         public float preferredWidth { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
     }
 
     public class ContentSizeFitter : UIBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
-
-        public FitMode horizontalFit { get; set; } = FitMode.Unconstrained;
+        public enum FitMode { Unconstrained = 0, PreferredSize = 2 }
         public FitMode verticalFit { get; set; } = FitMode.Unconstrained;
 
         internal override void OnStandInAdded() { UIUtil.EnsureRect(this); }

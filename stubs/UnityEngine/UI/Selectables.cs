@@ -14,7 +14,7 @@ namespace UnityEngine.UI
         public float colorMultiplier { get; set; }
         public float fadeDuration { get; set; }
 
-        public static ColorBlock defaultColorBlock => new ColorBlock
+        internal static ColorBlock defaultColorBlock => new ColorBlock
         {
             normalColor = new Color(1f, 1f, 1f, 1f),
             highlightedColor = new Color(245f / 255f, 245f / 255f, 245f / 255f, 1f),
@@ -44,7 +44,6 @@ namespace UnityEngine.UI
         public class SliderEvent : UnityEvent<float> { }
 
         float min, max = 1f, val;
-        bool whole;
         RectTransform fill, handle;
 
         public RectTransform fillRect { get => fill; set { fill = value; UpdateVisuals(); } }
@@ -53,14 +52,12 @@ namespace UnityEngine.UI
 
         public float minValue { get => min; set { if (min != value) { min = value; Set(val); } } }
         public float maxValue { get => max; set { if (max != value) { max = value; Set(val); } } }
-        public bool wholeNumbers { get => whole; set { if (whole != value) { whole = value; Set(val); } } }
         public float value { get => val; set => Set(value); }
 
         float Clamp(float v)
         {
             // Lower bound first, as Mathf.Clamp does: with min above max the value sits at min.
-            v = v < min ? min : v > max ? max : v;
-            return whole ? (float)Math.Round(v) : v;
+            return v < min ? min : v > max ? max : v;
         }
 
         // Fires onValueChanged only when the stored value actually changes.
@@ -95,7 +92,6 @@ namespace UnityEngine.UI
         int limit;
 
         public Text textComponent { get; set; }
-        public Graphic placeholder { get; set; }
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
 
         public string text { get => txt; set => SetText(value); }
@@ -120,12 +116,11 @@ namespace UnityEngine.UI
 
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Elastic = 1, Clamped = 2 }
 
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public float scrollSensitivity { get; set; } = 1f;
 

@@ -1,27 +1,21 @@
 // Stand-in for Unity's legacy UI Text and TextGenerator: text settings are held, and preferred sizes are plain estimates (a glyph is half the font size wide, a line 1.15 font sizes tall).
 using System;
 using System.Text.RegularExpressions;
-using UnityEngine.UI;
 
 namespace UnityEngine
 {
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum HorizontalWrapMode { Wrap, Overflow }
+    public enum HorizontalWrapMode { Wrap }
     public enum VerticalWrapMode { Truncate, Overflow }
 
     public struct TextGenerationSettings
     {
-        public Font font;
-        public Color color;
-        public int fontSize;
-        public float lineSpacing;
-        public bool richText;
-        public float scaleFactor;
-        public TextAnchor textAnchor;
-        public HorizontalWrapMode horizontalOverflow;
-        public VerticalWrapMode verticalOverflow;
-        public Vector2 generationExtents;
-        public Vector2 pivot;
+        internal int fontSize;
+        internal float lineSpacing;
+        internal bool richText;
+        internal float scaleFactor;
+        internal HorizontalWrapMode horizontalOverflow;
+        internal Vector2 generationExtents;
     }
 
     public sealed class TextGenerator
@@ -35,7 +29,7 @@ namespace UnityEngine
         static float Px(TextGenerationSettings s) => (s.fontSize > 0 ? s.fontSize : 14) * (s.scaleFactor > 0f ? s.scaleFactor : 1f);
 
         /// <summary>Widest line, in pixels.</summary>
-        public float GetPreferredWidth(string str, TextGenerationSettings settings)
+        internal float GetPreferredWidth(string str, TextGenerationSettings settings)
         {
             int longest = 0;
             foreach (var line in Visible(str, settings.richText).Split('\n')) longest = Math.Max(longest, line.TrimEnd('\r').Length);
@@ -110,27 +104,14 @@ namespace UnityEngine.UI
 
         public TextGenerationSettings GetGenerationSettings(Vector2 extents)
         {
-            var rt = rectTransform;
             return new TextGenerationSettings
             {
-                font = font, color = color, fontSize = fontSize, lineSpacing = lineSpacing, richText = supportRichText,
-                scaleFactor = pixelsPerUnit, textAnchor = alignment, horizontalOverflow = horizontalOverflow,
-                verticalOverflow = verticalOverflow, generationExtents = extents,
-                pivot = rt != null ? rt.pivot : new Vector2(0.5f, 0.5f),
+                fontSize = fontSize, lineSpacing = lineSpacing, richText = supportRichText,
+                scaleFactor = pixelsPerUnit, horizontalOverflow = horizontalOverflow, generationExtents = extents,
             };
         }
 
         public float preferredWidth
             => cachedTextGeneratorForLayout.GetPreferredWidth(text, GetGenerationSettings(new Vector2(0f, 0f))) / pixelsPerUnit;
-
-        public float preferredHeight
-        {
-            get
-            {
-                var rt = rectTransform;
-                float w = rt != null ? rt.RectSize.x : 0f;
-                return cachedTextGeneratorForLayout.GetPreferredHeight(text, GetGenerationSettings(new Vector2(w, 0f))) / pixelsPerUnit;
-            }
-        }
     }
 }
