@@ -9,6 +9,7 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         internal abstract void ClearListeners();
+        public void RemoveAllListeners() => ClearListeners();
     }
 
     public class UnityEvent : UnityEventBase

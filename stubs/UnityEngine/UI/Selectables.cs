@@ -53,11 +53,14 @@ namespace UnityEngine.UI
         public float minValue { get => min; set { if (min != value) { min = value; Set(val); } } }
         public float maxValue { get => max; set { if (max != value) { max = value; Set(val); } } }
         public float value { get => val; set => Set(value); }
+        public bool wholeNumbers { get => whole; set { whole = value; Set(val); } }
+        bool whole;
 
         float Clamp(float v)
         {
             // Lower bound first, as Mathf.Clamp does: with min above max the value sits at min.
-            return v < min ? min : v > max ? max : v;
+            v = v < min ? min : v > max ? max : v;
+            return whole ? Mathf.Round(v) : v;
         }
 
         // Fires onValueChanged only when the stored value actually changes.

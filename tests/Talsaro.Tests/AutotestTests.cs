@@ -1,0 +1,34 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Talsaro.Tests
+{
+    public class AutotestTests
+    {
+        [Fact]
+        public void TheAutotestPlaythroughPassesEveryCheckButTheMissingModels()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "talsaro-autotest-" + Guid.NewGuid().ToString("N"));
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Player.dll"), "-autotest", "-autotestOut", Path.Combine(dir, "out") })
+                start.ArgumentList.Add(a);
+            start.Environment["XDG_CONFIG_HOME"] = dir;
+            using var player = Process.Start(start);
+            var output = player.StandardOutput.ReadToEndAsync();
+            var errors = player.StandardError.ReadToEndAsync();
+            Assert.True(player.WaitForExit(15 * 60 * 1000), "the autotest did not end by itself");
+            var report = File.ReadAllLines(Path.Combine(dir, "out", "report.md"));
+            var checks = report.Where(l => l.StartsWith("- PASS") || l.StartsWith("- **FAIL**")).ToList();
+            Assert.True(checks.Count > 40, output.Result);
+            var failed = checks.Where(l => l.StartsWith("- **FAIL**")).ToList();
+            Assert.True(failed.Count == 1 && failed[0].Contains("`npc.models`"), string.Join("\n", failed) + "\n" + errors.Result);
+            Assert.Contains(checks, l => l.StartsWith("- PASS `runtime.no_exceptions`"));
+            Assert.Equal(0, player.ExitCode);
+        }
+    }
+}
