@@ -18,9 +18,7 @@ namespace UnityEngine
         public float slopeLimit { get; set; } = 45f;
         public float stepOffset { get; set; } = 0.3f;
         public float skinWidth { get; set; } = 0.08f;
-        public float minMoveDistance { get; set; } = 0.001f;
         public bool isGrounded { get; private set; }
-        public Vector3 velocity { get; private set; }
 
         internal override void UpdateShape()
         {
@@ -31,14 +29,13 @@ namespace UnityEngine
         public CollisionFlags Move(Vector3 motion)
         {
             if (!enabled || !gameObject.activeInHierarchy) return CollisionFlags.None;
-            if (motion.sqrMagnitude < minMoveDistance * minMoveDistance) { velocity = Vector3.zero; return CollisionFlags.None; }
+            // Unity's minMoveDistance: shorter moves are ignored.
+            if (motion.sqrMagnitude < 0.001f * 0.001f) return CollisionFlags.None;
             var t = transform;
             var start = t.position;
             var end = CharacterMotor.Move(this, start, motion, out var flags, out bool grounded);
             t.position = end;
             isGrounded = grounded;
-            float dt = Time.deltaTime;
-            velocity = dt > 0f ? (end - start) / dt : Vector3.zero;
             return flags;
         }
     }

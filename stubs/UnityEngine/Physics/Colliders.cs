@@ -23,8 +23,8 @@ namespace UnityEngine
 
         /// <summary>Disabled colliders take no part in queries or movement.</summary>
         public bool enabled { get => isEnabled; set { isEnabled = value; Invalidate(); } }
-        public bool isTrigger { get => trigger; set => trigger = value; }
-        public Bounds bounds { get { Sync(); return new Bounds((wmin + wmax) * 0.5f, wmax - wmin); } }
+        internal bool isTrigger { get => trigger; set => trigger = value; }
+        internal Bounds bounds { get { Sync(); return new Bounds((wmin + wmax) * 0.5f, wmax - wmin); } }
 
         // World placement, re-read whenever the transform's world version or the collider's own shape values have
         // changed since it was last read, so every query sees where the collider is now.
@@ -142,7 +142,7 @@ namespace UnityEngine
         public float radius { get => r; set { r = value; Invalidate(); } }
         public float height { get => h; set { h = value; Invalidate(); } }
         /// <summary>0 = X, 1 = Y, 2 = Z.</summary>
-        public int direction { get => dir; set { dir = value; Invalidate(); } }
+        internal int direction { get => dir; set { dir = value; Invalidate(); } }
 
         internal override void UpdateShape()
         {

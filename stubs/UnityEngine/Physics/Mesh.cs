@@ -52,32 +52,14 @@ namespace UnityEngine
             normalsData = n;
         }
 
-        internal Mesh Copy() => new Mesh
-        {
-            name = name, V = (Vector3[])V.Clone(), T = (int[])T.Clone(), normalsData = (Vector3[])normalsData.Clone(),
-            uvData = (Vector2[])uvData.Clone(), colorsData = (Color[])colorsData.Clone(), indexFormat = indexFormat, bounds = bounds,
-        };
-
         internal MeshBvh Bvh => bvh ??= new MeshBvh(V, T);
     }
 
     public class MeshFilter : Component
     {
         Mesh shared;
-        bool ownsMesh;
 
-        public Mesh sharedMesh { get => shared; set { shared = value; ownsMesh = false; } }
-
-        /// <summary>As in Unity, the first read gives this filter its own copy of a shared mesh.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (shared != null && !ownsMesh) { shared = shared.Copy(); shared.name = shared.name + " Instance"; ownsMesh = true; }
-                return shared;
-            }
-            set => sharedMesh = value;
-        }
+        public Mesh sharedMesh { get => shared; set => shared = value; }
     }
 
     /// <summary>Bounding-volume tree over a mesh's triangles, in the mesh's own space.</summary>

@@ -33,8 +33,8 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public float distance { get; set; }
-        public bool hit { get; set; }
+        internal float distance { get; set; }
+        internal bool hit { get; set; }
     }
 
     public class NavMeshPath
