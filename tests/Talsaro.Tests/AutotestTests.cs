@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -11,7 +13,7 @@ namespace Talsaro.Tests
     public class AutotestTests
     {
         [Fact]
-        public void TheAutotestPlaythroughPassesEveryCheckButTheMissingModels()
+        public async Task TheAutotestPlaythroughPassesEveryCheckButTheMissingModels()
         {
             var dir = Path.Combine(Path.GetTempPath(), "talsaro-autotest-" + Guid.NewGuid().ToString("N"));
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
@@ -21,12 +23,17 @@ namespace Talsaro.Tests
             using var player = Process.Start(start);
             var output = player.StandardOutput.ReadToEndAsync();
             var errors = player.StandardError.ReadToEndAsync();
-            Assert.True(player.WaitForExit(15 * 60 * 1000), "the autotest did not end by itself");
+            using (var limit = new CancellationTokenSource(TimeSpan.FromMinutes(15)))
+            {
+                try { await player.WaitForExitAsync(limit.Token); }
+                catch (OperationCanceledException) { player.Kill(true); Assert.Fail("the autotest did not end by itself"); }
+            }
+            string log = await output, err = await errors;
             var report = File.ReadAllLines(Path.Combine(dir, "out", "report.md"));
             var checks = report.Where(l => l.StartsWith("- PASS") || l.StartsWith("- **FAIL**")).ToList();
-            Assert.True(checks.Count > 40, output.Result);
+            Assert.True(checks.Count > 40, log);
             var failed = checks.Where(l => l.StartsWith("- **FAIL**")).ToList();
-            Assert.True(failed.Count == 1 && failed[0].Contains("`npc.models`"), string.Join("\n", failed) + "\n" + errors.Result);
+            Assert.True(failed.Count == 1 && failed[0].Contains("`npc.models`"), string.Join("\n", failed) + "\n" + err);
             Assert.Contains(checks, l => l.StartsWith("- PASS `runtime.no_exceptions`"));
             Assert.Equal(0, player.ExitCode);
         }
