@@ -1,7 +1,6 @@
 // Stand-in for Unity's Component, Behaviour and MonoBehaviour: the script side of the object model.
 using System;
 using System.Collections;
-using System.Reflection;
 using UnityEngine.StandIn;
 
 namespace UnityEngine
@@ -32,14 +31,7 @@ namespace UnityEngine
         {
             bool received = false;
             foreach (var c in owner.Components.ToArray())
-            {
-                if (!(c is MonoBehaviour mb) || mb.IsDestroyed) continue;
-                var m = Messages.Find(mb.GetType(), methodName);
-                if (m == null || m.GetParameters().Length != 0) continue;
-                received = true;
-                try { m.Invoke(mb, null); }
-                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-            }
+                if (c is MonoBehaviour mb && !mb.IsDestroyed && Loop.Call(mb, methodName)) received = true;
             if (!received && options == SendMessageOptions.RequireReceiver)
                 Debug.LogError($"SendMessage {methodName} has no receiver!");
         }

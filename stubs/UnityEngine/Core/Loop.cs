@@ -248,12 +248,14 @@ namespace UnityEngine.StandIn
             if (!(c is Transform)) c.gameObject.Components.Remove(c);
         }
 
-        static void Call(MonoBehaviour mb, string message)
+        /// <summary>Calls the script's parameterless method of that name, if it has one; false when it has none.</summary>
+        internal static bool Call(MonoBehaviour mb, string message)
         {
             var m = Messages.Find(mb.GetType(), message);
-            if (m == null) return;
+            if (m == null) return false;
             try { m.Invoke(mb, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+            return true;
         }
 
         static void Safe(Action a)
