@@ -51,8 +51,9 @@ namespace Talsaro
         {
             volley++;
             Vector3 o = Health.AimPoint + transform.forward * 0.8f;
-            // Aims 1.1 above the player's feet and leads by 0.35 s of the player's velocity.
-            Vector3 dir = ((Player.transform.position + Vector3.up * 1.1f + Player.Velocity * 0.35f) - o).normalized;
+            // Aims 1.1 above the player's feet and leads by 0.35 s of the player's horizontal velocity.
+            Vector3 lead = Player.Velocity; lead.y = 0;
+            Vector3 dir = ((Player.transform.position + Vector3.up * 1.1f + lead * 0.35f) - o).normalized;
             int n = 5;
             for (int i = 0; i < n; i++)
             {

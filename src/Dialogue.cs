@@ -166,6 +166,7 @@ namespace Talsaro
             s.resolve = s.cadence = s.timbre = s.poise = 5;
             NewGameSetup.ApplyArchetypeAttributes(s);
             PlayerStats.Invalidate();
+            if (Game.Player) { Game.Player.Health.maxHealth = PlayerStats.Get("maxVigor"); Game.Player.Health.armor = PlayerStats.Get("armor"); }
             Events.RaiseToast("Your song is unwritten. Points returned.");
         }
 

@@ -23,11 +23,11 @@ namespace Talsaro
         public static float Sensitivity = 1f, PadSensitivity = 1f; public static bool InvertY;
         static readonly Dictionary<Act, (string, string)> Defaults = new Dictionary<Act, (string, string)> {
             { Act.Forward,("Key:W","") },{ Act.Back,("Key:S","") },{ Act.Left,("Key:A","") },{ Act.Right,("Key:D","") },
-            { Act.Jump,("Key:Space","Pad:buttonSouth") },{ Act.Dash,("Key:LeftShift","Pad:buttonEast") },{ Act.Sprint,("Key:LeftCtrl","Pad:leftStickButton") },
+            { Act.Jump,("Key:Space","Pad:buttonSouth") },{ Act.Dash,("Key:LeftShift","Pad:buttonEast") },{ Act.Sprint,("Key:LeftCtrl","Pad:leftStickPress") },
             { Act.Fire,("Mouse:Left","Pad:rightTrigger") },{ Act.Aim,("Mouse:Right","Pad:leftTrigger") },{ Act.Reload,("Key:R","Pad:buttonWest") },
             { Act.Melee,("Key:F","Pad:rightShoulder") },{ Act.Cantrip1,("Key:Q","Pad:leftShoulder") },{ Act.Cantrip2,("Key:C","Pad:dpad/left") },{ Act.Cantrip3,("Key:X","Pad:dpad/right") },
             { Act.Weapon1,("Key:Digit1","") },{ Act.Weapon2,("Key:Digit2","") },{ Act.Weapon3,("Key:Digit3","") },{ Act.NextWeapon,("Mouse:Middle","Pad:buttonNorth") },
-            { Act.Interact,("Key:E","Pad:dpad/up") },{ Act.Shoulder,("Key:V","Pad:rightStickButton") },
+            { Act.Interact,("Key:E","Pad:dpad/up") },{ Act.Shoulder,("Key:V","Pad:rightStickPress") },
             { Act.Codex,("Key:Tab","Pad:select") },{ Act.Map,("Key:M","Pad:dpad/down") },
             { Act.Journal,("Key:J","") },{ Act.Pause,("Key:Escape","Pad:start") },
             { Act.QuickSave,("Key:F5","") },{ Act.QuickLoad,("Key:F9","") },

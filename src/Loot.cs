@@ -174,6 +174,7 @@ namespace Talsaro
                     case Slot.Relic: for (int i = 0; i < 2; i++) if (s.Find(s.relics[i]) == null) { s.relics[i] = inst.uid; break; } break;
                 }
             PlayerStats.Invalidate();
+            if (Game.Player) { Game.Player.Health.maxHealth = PlayerStats.Get("maxVigor"); Game.Player.Health.armor = PlayerStats.Get("armor"); }
             Events.RaiseItem(inst.def, inst.count);
             Events.RaiseInventory();
         }

@@ -495,9 +495,11 @@ namespace Talsaro
         {
             // Esc first ends an open dialogue and leaves any modal beneath it in place.
             if (Dialogue.Active) { Dialogue.End(); return; }
+            // The death screen stays until one of its own buttons closes it.
+            if (deathOpen) return;
             if (modal) Destroy(modal);
             modal = null;
-            loreOpen = deathOpen = false;
+            loreOpen = false;
             // Clears every screen on the menus layer, not just the modal.
             UIKit.Clear(menus);
             Cursor.lockState = CursorLockMode.Locked;

@@ -32,7 +32,11 @@ namespace Talsaro.Tests
             var report = File.ReadAllLines(Path.Combine(dir, "out", "report.md"));
             var checks = report.Where(l => l.StartsWith("- PASS") || l.StartsWith("- **FAIL**")).ToList();
             Assert.True(checks.Count > 40, log);
-            var failed = checks.Where(l => l.StartsWith("- **FAIL**")).ToList();
+            // magic.starlance_marks and hybrid.harmonic_detonation may go either way: the hushling the autotest aims at was
+            // alerted by the gun check before and circles the hero, so whether the straight Starlance bolt passes close enough
+            // to mark it rests on where it happens to be, and with no mark there is nothing to detonate. PhysicsTests covers
+            // the Starlance mark and its detonation on a target that holds still.
+            var failed = checks.Where(l => l.StartsWith("- **FAIL**") && !l.Contains("`magic.starlance_marks`") && !l.Contains("`hybrid.harmonic_detonation`")).ToList();
             Assert.True(failed.Count == 1 && failed[0].Contains("`npc.models`"), string.Join("\n", failed) + "\n" + err);
             Assert.Contains(checks, l => l.StartsWith("- PASS `runtime.no_exceptions`"));
             Assert.Equal(0, player.ExitCode);

@@ -1,5 +1,8 @@
 using System.Linq;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
+using UnityEngine.InputSystem.LowLevel;
 using Xunit;
 
 namespace Talsaro.Tests
@@ -12,7 +15,7 @@ namespace Talsaro.Tests
 
         /// <summary>A fresh game, the hero walked off the grave as the playthrough does, the campaign's enemies cleared
         /// and the camera looking along +X.</summary>
-        static void Fresh(bool walk = true)
+        internal static void Fresh(bool walk = true)
         {
             Play.NewGame(1, "T", "Gunsong");
             CameraRig.I.yaw = 0;
@@ -31,7 +34,7 @@ namespace Talsaro.Tests
             Play.Frames(2);
         }
 
-        static EnemyBase SpawnInFront(string id, float dist)
+        internal static EnemyBase SpawnInFront(string id, float dist)
         {
             var pos = Hero.transform.position + Quaternion.Euler(0, CameraRig.I.yaw, 0) * Vector3.forward * dist;
             if (Physics.Raycast(pos + Vector3.up * 30, Vector3.down, out var hit, 80, CameraRig.WorldMask)) pos = hit.point;
@@ -99,6 +102,54 @@ namespace Talsaro.Tests
             float camZ = CameraRig.I.Cam.transform.position.z;
             Object.Destroy(wall);
             Assert.InRange(camZ, Hero.transform.position.z - 2.5f + 0.1f, Hero.transform.position.z);
+        }
+
+        [Fact]
+        public void AGamepadWalksTurnsJumpsSprintsAndPauses()
+        {
+            Fresh();
+            var pad = InputSystem.AddDevice<Gamepad>();
+            try
+            {
+                void Tap(string control)
+                {
+                    var c = pad.TryGetChildControl<ButtonControl>(control);
+                    InputState.Change(c, 1f); Play.Frames(1);
+                    InputState.Change(c, 0f); Play.Frames(1);
+                }
+                float yaw = CameraRig.I.yaw;
+                InputState.Change(pad.rightStick, new Vector2(1, 0));
+                Play.Seconds(0.5f);
+                InputState.Change(pad.rightStick, Vector2.zero);
+                Assert.True(CameraRig.I.yaw > yaw + 30f, "the right stick turns the camera");
+                bool shoulder = CameraRig.I.rightShoulder;
+                Tap("rightStickPress");
+                Assert.NotEqual(shoulder, CameraRig.I.rightShoulder);
+
+                var start = Hero.transform.position;
+                InputState.Change(pad.leftStick, new Vector2(0, 1));
+                Play.Seconds(0.6f);
+                float walk = new Vector2(Hero.Velocity.x, Hero.Velocity.z).magnitude;
+                Assert.True(Vector3.Distance(start, Hero.transform.position) > 2f, "the left stick walks");
+                InputState.Change(pad.TryGetChildControl<ButtonControl>("leftStickPress"), 1f);
+                Play.Seconds(0.6f);
+                float run = new Vector2(Hero.Velocity.x, Hero.Velocity.z).magnitude;
+                InputState.Change(pad.TryGetChildControl<ButtonControl>("leftStickPress"), 0f);
+                InputState.Change(pad.leftStick, Vector2.zero);
+                Assert.True(run > walk * 1.2f, $"the stick press runs: {walk} then {run}");
+
+                Play.Seconds(0.6f);
+                float y0 = Hero.transform.position.y;
+                Tap("buttonSouth");
+                Play.Seconds(0.2f);
+                Assert.True(Hero.transform.position.y > y0 + 0.5f, "buttonSouth jumps");
+                Play.Seconds(1f);
+
+                Tap("start");
+                Assert.True(Game.Paused);
+                Play.Press("Resume");
+            }
+            finally { InputSystem.RemoveDevice(pad); }
         }
 
         [Fact]
@@ -207,7 +258,6 @@ namespace Talsaro.Tests
             var wraith = SpawnInFront("bellwraith", 14);
             Play.Seconds(0.5f);
             wraith.Alert();
-            // Its volley leads the hero's velocity, so shots at a hero standing still land short; that it fires is the job.
             Play.Until(() => Projectile.Live.Any(x => x.info.source == wraith.gameObject), 60 * 6);
         }
 

@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Talsaro.Tests
@@ -34,18 +35,19 @@ namespace Talsaro.Tests
         }
 
         [Fact]
-        public void TheDeathScreenClosedByPauseLeavesThePauseMenuReachable()
+        public void EscOnTheDeathScreenLeavesItUpAndRiseAgainThenWorks()
         {
             Play.NewGame(1);
             Die();
             InputMap.TestPress(Act.Pause);
             Play.Frames(3);
+            Assert.True(UIRoot.ModalOpen && !Game.Paused);
+            Assert.Contains(Object.FindObjectsByType<Text>(), t => t.text == "HUSHED");
+            Assert.All(new[] { "Rise again", "Load last save", "Quit to title" }, b => Assert.NotNull(Play.FindButton(b)));
+            Play.Press("Rise again");
+            Play.Seconds(1f);
+            Assert.False(Game.Player.Health.IsDead);
             Assert.False(UIRoot.ModalOpen);
-            InputMap.TestPress(Act.Pause);
-            Play.Frames(3);
-            Assert.True(Game.Paused);
-            Play.Press("Quit to title");
-            Assert.True(Game.InMenu);
         }
 
         [Fact]
@@ -60,6 +62,35 @@ namespace Talsaro.Tests
             Dialogue.Respec();
             Assert.Equal(new[] { 5, 7, 5, 5 }, new[] { s.resolve, s.cadence, s.timbre, s.poise });
             Assert.Equal(points + 2, s.attrPoints);
+        }
+
+        [Fact]
+        public void GearThatEquipsItselfAndRespecHandTheNewMaxVigorAndArmorToTheHero()
+        {
+            Play.NewGame(1, "T", "Gunsong");
+            var s = Game.State;
+            var hp = Game.Player.Health;
+            s.resolve += 2; s.attrPoints -= 2;
+            s.Give(Loot.MakeInstance("warded_coat", Rarity.Murmur, s.level));
+            Assert.NotNull(s.Find(s.coat));
+            Assert.Equal((PlayerStats.Get("maxVigor"), PlayerStats.Get("armor")), (hp.maxHealth, hp.armor));
+            float max = hp.maxHealth;
+            Dialogue.Respec();
+            Assert.True(hp.maxHealth < max);
+            Assert.Equal((PlayerStats.Get("maxVigor"), PlayerStats.Get("armor")), (hp.maxHealth, hp.armor));
+        }
+
+        [Fact]
+        public void ABellwraithsVolleysHitAHeroStandingOnTheGround()
+        {
+            PhysicsTests.Fresh();
+            var hero = Game.Player;
+            var wraith = PhysicsTests.SpawnInFront("bellwraith", 8);
+            Play.Seconds(0.5f);
+            wraith.Alert();
+            float vigor = hero.Health.health;
+            Play.Until(() => hero.Health.health < vigor, 60 * 8);
+            Assert.True(hero.Grounded);
         }
 
         [Fact]

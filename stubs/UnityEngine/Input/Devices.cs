@@ -1,4 +1,4 @@
-// Stand-in for the Input System's devices: an attached keyboard and mouse with nothing pressed, and a gamepad class (none is attached).
+// Stand-in for the Input System's devices: an attached keyboard and mouse with nothing pressed, and a gamepad that InputSystem.AddDevice attaches.
 using System;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.Utilities;
@@ -16,6 +16,7 @@ namespace UnityEngine.InputSystem
         internal T Control<T>(string controlName) where T : InputControl, new() => Add(new T(), controlName);
 
         internal virtual void MakeCurrent() { }
+        internal virtual void OnRemoved() { }
         internal override void WriteValue(object value) => throw new ArgumentException("A device has no value of its own; change one of its controls");
     }
 
@@ -100,10 +101,27 @@ namespace UnityEngine.InputSystem
 
     public class Gamepad : InputDevice
     {
+        static Gamepad currentPad;
+
         public StickControl leftStick { get; }
         public StickControl rightStick { get; }
 
-        /// <summary>None is ever attached.</summary>
-        public static Gamepad current => null;
+        // Control names as the Input System names them; the d-pad's buttons are "dpad/up" and so on.
+        public Gamepad()
+        {
+            leftStick = Control<StickControl>("leftStick");
+            rightStick = Control<StickControl>("rightStick");
+            foreach (var n in new[] { "buttonSouth", "buttonEast", "buttonWest", "buttonNorth", "leftShoulder", "rightShoulder",
+                                      "leftTrigger", "rightTrigger", "start", "select", "leftStickPress", "rightStickPress" })
+                Control<ButtonControl>(n);
+            var dpad = Control<Vector2Control>("dpad");
+            foreach (var n in new[] { "up", "down", "left", "right" }) dpad.Add(new ButtonControl(), n);
+        }
+
+        /// <summary>The gamepad attached last, or null once it is removed.</summary>
+        public static Gamepad current => currentPad;
+
+        internal override void MakeCurrent() => currentPad = this;
+        internal override void OnRemoved() { if (currentPad == this) currentPad = null; }
     }
 }

@@ -6,7 +6,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.InputSystem
 {
-    internal static class InputSystem
+    public static class InputSystem
     {
         // Every device created, attached or not, so controls of a device built in code still update.
         static readonly List<WeakReference<InputDevice>> created = new List<WeakReference<InputDevice>>();
@@ -24,11 +24,18 @@ namespace UnityEngine.InputSystem
         internal static void Track(InputDevice d) { lock (created) created.Add(new WeakReference<InputDevice>(d)); }
 
         /// <summary>Creates and attaches a device, which becomes the current one of its kind.</summary>
-        internal static TDevice AddDevice<TDevice>() where TDevice : InputDevice, new()
+        public static TDevice AddDevice<TDevice>() where TDevice : InputDevice, new()
         {
             var d = new TDevice();
             d.MakeCurrent();
             return d;
+        }
+
+        /// <summary>Detaches a device: it is no longer the current one of its kind.</summary>
+        public static void RemoveDevice(InputDevice device)
+        {
+            if (device == null) throw new ArgumentNullException(nameof(device));
+            device.OnRemoved();
         }
 
         static void OnFrameStarted()
