@@ -127,8 +127,9 @@ namespace Talsaro
                         if (!can) return;
                         s.scrip -= cost; s.RemoveItem("resonant_shard", shards);
                         // The level is raised on the instance itself. Invalidating stats lets
-                        // equipped gear pick up the change.
-                        item.level++; PlayerStats.Invalidate(); AudioManager.Play2D("parry", 0.5f, 1.2f);
+                        // equipped gear pick up the change, and worn gear's max vigor and armor
+                        // are handed to the hero.
+                        item.level++; PlayerStats.Invalidate(); if (Game.Player) { Game.Player.Health.maxHealth = PlayerStats.Get("maxVigor"); Game.Player.Health.armor = PlayerStats.Get("armor"); } AudioManager.Play2D("parry", 0.5f, 1.2f);
                         OpenCrafting();
                     }, 16, 44);
                 b.GetComponentInChildren<Text>().alignment = TextAnchor.MiddleLeft;

@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -78,6 +79,25 @@ namespace Talsaro.Tests
             Dialogue.Respec();
             Assert.True(hp.maxHealth < max);
             Assert.Equal((PlayerStats.Get("maxVigor"), PlayerStats.Get("armor")), (hp.maxHealth, hp.armor));
+        }
+
+        [Fact]
+        public void RetuningTheWornCoatAtTheForgeHandsTheNewArmorToTheHero()
+        {
+            Play.NewGame(1, "T", "Gunsong");
+            var s = Game.State;
+            var hp = Game.Player.Health;
+            s.Give(Loot.MakeInstance("warded_coat", Rarity.Murmur, 3));
+            s.scrip = 10_000; s.AddItem("resonant_shard", 5);
+            float armor = hp.armor;
+            UIRoot.I.OpenCrafting();
+            Play.Frames(2);
+            UnityEngine.Object.FindObjectsByType<Button>().First(b => b.gameObject.activeInHierarchy && b.name.Contains("Warded Coat") && b.name.Contains("Lv 3")).onClick.Invoke();
+            Play.Frames(2);
+            Assert.Equal(4, s.Find(s.coat).level);
+            Assert.True(hp.armor > armor);
+            Assert.Equal((PlayerStats.Get("maxVigor"), PlayerStats.Get("armor")), (hp.maxHealth, hp.armor));
+            UIRoot.I.CloseModal();
         }
 
         [Fact]
