@@ -63,7 +63,9 @@ namespace Talsaro
         public void OnShot(DamageInfo info)
         {
             // Melee and shotgun hits count double. The default 4 takes two of those or four other
-            // hits. hits may go below zero.
+            // hits. hits may go below zero; hits that land after the break, in the same frame as
+            // the ones that broke it, do nothing.
+            if (hits <= 0) return;
             hits -= info.family == "melee" || info.family == "shotgun" ? 2 : 1;
             VFX.Impact(info.point, -info.dir, new Color(0.9f, 0.85f, 0.7f), 10, 6f);
             AudioManager.Play("porcelain", transform.position, 0.8f, 0.6f);

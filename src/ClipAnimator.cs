@@ -189,7 +189,7 @@ namespace Talsaro
             // Rewinds even when Play returned early because the same attack was already current.
             slots[current].p.SetTime(0);
             // Release a touch before the clip's true end so the combo can re-trigger cleanly.
-            oneShotEnd = Time.time + clip.length / Mathf.Max(0.1f, speed) * 0.92f;
+            oneShotEnd = Time.time + clip.length / Mathf.Max(0.1f, speed * Speed) * 0.92f;
             returnTo = then;
         }
 

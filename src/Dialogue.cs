@@ -63,9 +63,9 @@ namespace Talsaro
                 else if (c.StartsWith("hasquest:")) ok = s.Quest(c.Substring(9)) != null;
                 else if (c.StartsWith("quest:")) { var (id, op, n) = Split(c.Substring(6)); var q = s.Quest(id); ok = Compare(q == null ? -1 : (q.done ? 999 : q.step), op, n); }
                 else if (c.StartsWith("item:")) { var (id, op, n) = Split(c.Substring(5)); ok = Compare(s.CountOf(id), op, n); }
-                else if (c.StartsWith("scrip")) { var (_, op, n) = Split(c); ok = Compare(s.scrip, op, n); }
-                else if (c.StartsWith("level")) { var (_, op, n) = Split(c); ok = Compare(s.level, op, n); }
-                else if (c.StartsWith("trust")) { var (_, op, n) = Split(c); ok = Compare(s.vesperTrust, op, n); }
+                else if (Split(c).Item1.TrimEnd() == "scrip") { var (_, op, n) = Split(c); ok = Compare(s.scrip, op, n); }
+                else if (Split(c).Item1.TrimEnd() == "level") { var (_, op, n) = Split(c); ok = Compare(s.level, op, n); }
+                else if (Split(c).Item1.TrimEnd() == "trust") { var (_, op, n) = Split(c); ok = Compare(s.vesperTrust, op, n); }
                 else if (c.StartsWith("knows:")) ok = s.cantripsKnown.Contains(c.Substring(6));
                 else ok = s.Flag(c);
                 if (ok == neg) return false;

@@ -37,9 +37,10 @@ namespace Talsaro
             }
             Rooms[CriticalPath[0]].type = RoomType.Start;
             Rooms[CriticalPath[^1]].type = bossFloor ? RoomType.Boss : RoomType.Exit;
-            // On boss floors the shrine sits directly before the boss room.
+            // On boss floors the shrine sits directly before the boss room. Elsewhere it sits
+            // mid-path, but before the hymn lock room placed below (6 rooms: the third room).
             if (bossFloor) Rooms[CriticalPath[^2]].type = RoomType.Shrine;
-            else Rooms[CriticalPath[CriticalPath.Count / 2]].type = RoomType.Shrine;
+            else Rooms[CriticalPath[Mathf.Min(CriticalPath.Count / 2, CriticalPath.Count - 4)]].type = RoomType.Shrine;
             // hymn lock: place a blocker before a locked later room if path is long
             if (CriticalPath.Count >= 6 && !bossFloor)
             {

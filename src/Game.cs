@@ -89,7 +89,7 @@ namespace Talsaro
                     // Writes the detected index back into Current, so the next Save stores it and
                     // detection does not run again. Falls back to 0 when no mode fits.
                     s.resIndex = 0;
-                    for (int r = 0; r < 3; r++)
+                    for (int r = 0; r < Resolutions.Length; r++)
                         if (Resolutions[r].x <= Screen.currentResolution.width && Resolutions[r].y <= Screen.currentResolution.height)
                             s.resIndex = r;
                 }

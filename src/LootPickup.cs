@@ -13,6 +13,7 @@ namespace Talsaro
         Color color;
         Transform vis;
         Light glow;
+        Material beamMat;
 
         public static void SpawnScrip(Vector3 pos, int amount) => Make(pos, Kind.Scrip, amount, null, null, new Color(1f, .8f, .35f), .22f);
         public static void SpawnOrb(Vector3 pos, string orb, int amount) => Make(pos, Kind.Orb, amount, orb, null, orb == "vigor" ? new Color(1f, .35f, .45f) : orb == "shells" ? new Color(.3f, .75f, 1f) : new Color(.6f, 1f, .95f), orb == "vigor" ? .35f : .25f);
@@ -31,7 +32,7 @@ namespace Talsaro
                 beam.transform.localPosition = Vector3.up * 3f;
                 beam.transform.localScale = new Vector3(.12f, 3f, .12f);
                 var m = Mats.Glow(c, 1.2f, "soft"); m.SetFloat("_Soft", 1f);
-                beam.GetComponent<MeshRenderer>().sharedMaterial = m;
+                beam.GetComponent<MeshRenderer>().sharedMaterial = p.beamMat = m;
                 beam.GetComponent<MeshRenderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 AudioManager.Play("rare", pos, .6f);
             }
@@ -110,6 +111,9 @@ namespace Talsaro
             // Scrip and orbs despawn after 120 s, while gear stays until collected.
             if (t > 120f && kind != Kind.Item) Destroy(gameObject);
         }
+
+        // The beam's material is its own (Mats.Glow), so it goes with the pickup.
+        void OnDestroy() { if (beamMat) Destroy(beamMat); }
 
         void Collect()
         {

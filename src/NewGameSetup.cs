@@ -67,9 +67,9 @@ namespace Talsaro
                 var v = Loot.MakeInstance("vesper", Rarity.Aria, s.level); v.affixes.Clear();
                 s.inventory.Add(v); s.guns[0] = v.uid;
             }
-            // Falls back to the lowest filled slot. After the repair above, at least one filled
-            // slot exists.
-            if (s.Find(s.guns[s.activeGun]) == null)
+            // Falls back to the lowest filled slot, also for an index outside the three slots. After
+            // the repair above, at least one filled slot exists.
+            if (s.activeGun < 0 || s.activeGun > 2 || s.Find(s.guns[s.activeGun]) == null)
                 for (int i = 0; i < 3; i++) if (s.Find(s.guns[i]) != null) { s.activeGun = i; break; }
             s.inventory.RemoveAll(i => i == null || i.Def == null);
         }

@@ -300,9 +300,9 @@ namespace Talsaro
             int n = Phase == 3 ? 4 : 3;
             for (int i = 0; i < n; i++)
             {
-                // Minions spawn 5 units out at 120° steps, starting 60° off facing. A failed spawn
-                // is skipped.
-                Vector3 p = transform.position + Quaternion.Euler(0, i * 120f + 60, 0) * transform.forward * 5f;
+                // Minions spawn 5 units out, spread evenly (120° steps for three, 90° for four),
+                // starting 60° off facing. A failed spawn is skipped.
+                Vector3 p = transform.position + Quaternion.Euler(0, i * 360f / n + 60, 0) * transform.forward * 5f;
                 var h = EnemyFactory.Spawn("hushling", p, Level, transform.parent);
                 if (h) { h.Alert(); VFX.Burst(p + Vector3.up, new Color(.7f, .6f, 1f), 1.2f, 20); }
             }

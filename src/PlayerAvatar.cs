@@ -109,7 +109,8 @@ namespace Talsaro
         void BuildFallback()
         {
             // Blocky figure used when the model is missing.
-            var cloth = Mats.Lit(new Color(0.08f, 0.11f, 0.28f) * (Game.State != null ? CoatDyes[Game.State.coatColor % 4] : Color.white), 0f, 0.35f);
+            // Undyed: the coat recolour after the build dyes it once.
+            var cloth = Mats.Lit(new Color(0.08f, 0.11f, 0.28f), 0f, 0.35f);
             var ornate = Mats.Lit(new Color(0.9f, 0.7f, 0.3f), 1f, 0.6f);
             var skin = Mats.Lit(new Color(0.95f, 0.93f, 0.88f), 0f, 0.8f);
             var hairMat = Mats.Lit(new Color(0.85f, 0.85f, 0.9f), 0f, 0.5f);
@@ -167,7 +168,9 @@ namespace Talsaro
                 // Primitive fallback if a weapon model is ever missing.
                 var gun = Mats.Lit(new Color(0.08f, 0.08f, 0.10f), 0.9f, 0.7f);
                 var brass = Mats.Lit(new Color(0.85f, 0.65f, 0.3f), 1f, 0.6f);
-                ModelLib.Prim(PrimitiveType.Cylinder, holder.transform, new Vector3(0, 0.03f, reach * 0.5f), new Vector3(0.05f, reach * 0.5f, 0.05f) * (w.family == "shotgun" ? 1.6f : 1f), gun, Quaternion.Euler(90, 0, 0));
+                // A shotgun's barrel is 1.6 times as thick, not longer.
+                float bore = w.family == "shotgun" ? 0.08f : 0.05f;
+                ModelLib.Prim(PrimitiveType.Cylinder, holder.transform, new Vector3(0, 0.03f, reach * 0.5f), new Vector3(bore, reach * 0.5f, bore), gun, Quaternion.Euler(90, 0, 0));
                 ModelLib.Prim(PrimitiveType.Cube, holder.transform, new Vector3(0, 0, 0.05f), new Vector3(0.07f, 0.12f, 0.20f), brass);
                 ModelLib.Prim(PrimitiveType.Cube, holder.transform, new Vector3(0, -0.09f, -0.03f), new Vector3(0.05f, 0.14f, 0.07f), Mats.Lit(new Color(0.5f, 0.35f, 0.25f), 0f, 0.4f), Quaternion.Euler(-15, 0, 0));
                 ModelLib.Prim(PrimitiveType.Cube, holder.transform, new Vector3(0, .07f, reach * 0.4f), new Vector3(0.015f, 0.015f, reach * 0.6f), Mats.Emissive(Color.black, w.TracerColor, 3f, 0f, 0.5f));

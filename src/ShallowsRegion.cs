@@ -220,7 +220,7 @@ namespace Talsaro
                         // wall.
                         ModelLib.Prim(PrimitiveType.Cube, t, q * new Vector3(0, 3 + row * 4, 2.02f), new Vector3(0.8f, 1.8f, 0.05f), window, q, false);
                     }
-                ModelLib.Prim(PrimitiveType.Cylinder, t, Vector3.up * (h + 1.2f), new Vector3(1.8f, 1f, 1.8f), copperCap, null, false);
+                ModelLib.Prim(PrimitiveType.Cylinder, t, Vector3.up * (h + 4f), new Vector3(1.8f, 1f, 1.8f), copperCap, null, false);
                 PointLight(t.position + Vector3.up * (h * 0.4f), new Color(1f, 0.7f, 0.35f), 16f, 2.2f);
             }
             Markers["wreck"] = new Vector3(110f, 0, -40f);

@@ -109,7 +109,8 @@ namespace Talsaro
             {
                 float t = (i - s0) / (float)SR;
                 float env = Mathf.Exp(-t / decay) * Mathf.Min(1f, t * 400f);
-                if (env < 0.0005f) break;
+                // The 2.5 ms attack starts at zero, so only the tail ends the bell.
+                if (env < 0.0005f && t > 0.0025f) break;
                 // The modulation index decays 2.5 times faster than the amplitude, so the tone
                 // moves from bright toward a pure sine at f.
                 float I = index * Mathf.Exp(-t / (decay * 0.4f));
@@ -837,6 +838,9 @@ namespace Talsaro
                     for (int c = 0; c < 2; c++)
                         st[i * 2 + c] = st[i * 2 + c] * a + st[(N2 - fade + i) * 2 + c] * (1f - a);
                 }
+                // The tail second now lives in the start, so it is cut: the last frame runs on into
+                // the first.
+                Array.Resize(ref st, (N2 - fade) * 2);
             }
             StereoReverb(st, 0.6f);
             Normalize(st, 0.9f);

@@ -31,8 +31,9 @@ namespace Talsaro
         /// </summary>
         public static void Init()
         {
-            Body = Resources.Load<Font>("Fonts/Inter-Regular");
-            // Resources.Load returns null for a missing asset, so the ?? falls back to Body.
+            // Resources.Load returns null for a missing asset, so Body falls back to Unity's
+            // built-in font and BodyBold to Body.
+            Body = Resources.Load<Font>("Fonts/Inter-Regular") ?? Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
             BodyBold = Resources.Load<Font>("Fonts/Inter-SemiBold") ?? Body;
             // Creating an OS font can throw on some platforms. Either failure ends at BodyBold.
             try { Heading = Font.CreateDynamicFontFromOSFont(new[] { "Palatino Linotype", "Book Antiqua", "Georgia", "Constantia" }, 48); }

@@ -101,7 +101,7 @@ namespace Talsaro
                 var st = SaveSystem.Peek(i);
                 string label = st == null
                     ? $"Slot {i + 1} — empty"
-                    : $"Slot {i + 1} — {st.heroName}, Level {st.level} · {RegionName(st.region)} · {TimeSpan.FromSeconds(st.playSeconds).ToString(@"hh\:mm")} · {st.lastSaved}";
+                    : $"Slot {i + 1} — {st.heroName}, Level {st.level} · {RegionName(st.region)} · {(int)(st.playSeconds / 3600):00}:{TimeSpan.FromSeconds(st.playSeconds):mm} · {st.lastSaved}";
                 var b = UIKit.Button(list, label, () =>
                 {
                     if (newGame) { ShowCreation(slot); return; }

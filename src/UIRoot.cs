@@ -17,6 +17,7 @@ namespace Talsaro
         string selectedUid;
         Camera mapCam;
         RenderTexture mapRT;
+        int mapRenders; bool mapFog;
 
         /// <summary>
         /// Every modal goes through here. HideMenus runs first because it clears the menus layer
@@ -316,7 +317,7 @@ namespace Talsaro
             Stat("Times Hushed", s.deaths.ToString());
             Stat("Deepest Choir floor", s.deepestFloor.ToString());
             Stat("Secrets found", s.Counter("secrets").ToString());
-            Stat("Time sung", System.TimeSpan.FromSeconds(s.playSeconds).ToString(@"hh\:mm\:ss"));
+            Stat("Time sung", $"{(int)(s.playSeconds / 3600):00}:" + System.TimeSpan.FromSeconds(s.playSeconds).ToString(@"mm\:ss"));
         }
 
         void AttrRow(Transform parent, string name, string desc, System.Func<int> get, System.Action inc)
@@ -462,9 +463,9 @@ namespace Talsaro
             void Mark(Vector3 world, Color c, float size, Sprite sp)
             {
                 // 496 and 366 are half the 1000×740 panel minus the 4 px inset. A point half world
-                // units from center along x lands on the edge of the image.
+                // units from center along x, or half * 0.74 along z, lands on the edge of the image.
                 var m = UIKit.Box(raw.rectTransform, "Mark", new Vector2(.5f, .5f),
-                    new Vector2((world.x - center.x) / half * 496f, (world.z - center.z) / half * 366f), new Vector2(size, size));
+                    new Vector2((world.x - center.x) / half * 496f, (world.z - center.z) / (half * 0.74f) * 366f), new Vector2(size, size));
                 var icon = m.gameObject.AddComponent<Image>(); icon.sprite = sp; icon.color = c;
             }
             Quests.TrackedText(out var trackMarker);
@@ -502,8 +503,8 @@ namespace Talsaro
             mapCam.transform.SetPositionAndRotation(center + Vector3.up * 300, Quaternion.Euler(90, 0, 0));
             mapCam.farClipPlane = 600;
             // Fog is a global render setting, so it is turned off only for this capture and
-            // restored afterwards.
-            bool oldFog = RenderSettings.fog;
+            // restored afterwards. Overlapping captures keep the fog from before the first.
+            if (mapRenders++ == 0) mapFog = RenderSettings.fog;
             RenderSettings.fog = false;
             mapCam.enabled = true;
             // The camera has to stay enabled through one full rendered frame before it is disabled
@@ -511,7 +512,7 @@ namespace Talsaro
             yield return new WaitForEndOfFrame();
             yield return null;
             mapCam.enabled = false;
-            RenderSettings.fog = oldFog;
+            if (--mapRenders == 0) RenderSettings.fog = mapFog;
             // The tab may have been switched or the Codex closed while this was waiting, which
             // destroys the RawImage.
             if (target) target.texture = mapRT;

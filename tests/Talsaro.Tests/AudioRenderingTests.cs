@@ -67,6 +67,7 @@ namespace Talsaro.Tests
             int at = calm.timeSamples;
             Play.Seconds(0.5f);
             Assert.True(calm.isPlaying && calm.timeSamples != at, "the music does not advance");
+            Assert.True(Synth.MakeData("hymnlock").Max(Math.Abs) > 0.1f, "a bell-only sound is silent");
         }
 
         [Fact]

@@ -57,6 +57,20 @@ namespace Talsaro.Tests
         }
 
         [Fact]
+        public void ASaveWithItsFourthGunSlotActiveLoadsArmed()
+        {
+            Play.NewGame(1, "Saver");
+            var s = Game.State;
+            System.Array.Resize(ref s.guns, 4);
+            s.activeGun = 3;
+            Assert.True(Game.I.SaveGame(false));
+            Game.I.LoadGame(1);
+            Play.Seconds(1.5f);
+            Assert.Equal(0, Game.State.activeGun);
+            Assert.Equal("vesper", Game.Player.Combat.ActiveGun?.def);
+        }
+
+        [Fact]
         public void QuickSaveAndLoadRestoreTheHeroAndContinueTakesTheLatestSlot()
         {
             Play.NewGame(1, "Saver");

@@ -101,6 +101,29 @@ namespace Talsaro.Tests
         }
 
         [Fact]
+        public void PelletsLandingInOneFrameBreakACrackedWallOnce()
+        {
+            Play.NewGame(1);
+            int secrets = Game.State.Counter("secrets");
+            var wall = new GameObject("Cracked").AddComponent<BreakableWall>();
+            for (int i = 0; i < 4; i++)
+                wall.OnShot(DamageInfo.Make(10, Key.Physical, "shotgun", null, Team.Player, wall.transform.position, Vector3.forward));
+            Play.Frames(1);
+            Assert.Equal(secrets + 1, Game.State.Counter("secrets"));
+        }
+
+        [Fact]
+        public void EveryOssuaryFloorKeepsItsShrine()
+        {
+            for (int floor = 0; floor < 4; floor++)
+                for (int seed = 0; seed < 10; seed++)
+                {
+                    var gen = new DungeonGenerator();
+                    if (gen.Generate(seed, floor, floor == 3)) Assert.Contains(gen.Rooms.Values, r => r.type == RoomType.Shrine);
+                }
+        }
+
+        [Fact]
         public void ABellwraithsVolleysHitAHeroStandingOnTheGround()
         {
             PhysicsTests.Fresh();

@@ -59,6 +59,7 @@ namespace Talsaro.Tests
                 Game.I.ShowMainMenu();
                 Play.Frames(3);
                 Assert.Null(Btn("Continue"));
+                Assert.All(UnityEngine.Object.FindObjectsByType<Text>(), t => Assert.NotNull(t.font));
 
                 Click("New Song");
                 Click("Slot 2");
@@ -243,6 +244,8 @@ namespace Talsaro.Tests
             Click("Map");
             Play.Frames(3);
             Assert.Contains(UnityEngine.Object.FindObjectsByType<RawImage>(), r => r.gameObject.name == "Render" && r.texture != null);
+            var you = UnityEngine.Object.FindObjectsByType<Image>().Single(i => i.gameObject.name == "Mark" && i.color == UIKit.Cyan);
+            Assert.Equal(Game.Player.transform.position.z / (190f * 0.74f) * 366f, you.rectTransform.anchoredPosition.y, 1);
             Tap(IKey.Escape);
             Assert.False(UIRoot.ModalOpen);
         }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Resources: text files from Resources/ beside the build output; all other art is missing.
+// Stand-in for Unity's Resources: text files from Resources/ beside the build output and Unity's built-in font; all other art is missing.
 using System;
 using System.IO;
 using System.Linq;
@@ -42,6 +42,12 @@ namespace UnityEngine
                 .Select(f => (T)(Object)Read(Path.Combine(dir, f)))
                 .ToArray();
         }
+
+        static Font builtinFont;
+
+        /// <summary>Unity's built-in legacy font, one for the run, whose name is the path; any other name or type gives null.</summary>
+        public static T GetBuiltinResource<T>(string path) where T : Object =>
+            typeof(T) == typeof(Font) && path == "LegacyRuntime.ttf" ? (T)(Object)(builtinFont ??= new Font { name = path, fontNames = new[] { path } }) : null;
 
         static TextAsset Read(string file) => new TextAsset(Path.GetFileNameWithoutExtension(file), File.ReadAllText(file));
     }

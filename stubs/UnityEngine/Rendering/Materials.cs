@@ -162,7 +162,7 @@ namespace UnityEngine
         internal string[] fontNames = new string[0];
         internal int fontSize;
 
-        Font() { }
+        internal Font() { }
 
         /// <summary>Nothing is rasterised, so the font is the request itself: the first name and the size.</summary>
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size)
