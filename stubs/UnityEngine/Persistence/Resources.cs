@@ -47,7 +47,7 @@ namespace UnityEngine
 
         /// <summary>Unity's built-in legacy font, one for the run, whose name is the path; any other name or type gives null.</summary>
         public static T GetBuiltinResource<T>(string path) where T : Object =>
-            typeof(T) == typeof(Font) && path == "LegacyRuntime.ttf" ? (T)(Object)(builtinFont ??= new Font { name = path, fontNames = new[] { path } }) : null;
+            typeof(T) == typeof(Font) && path == "LegacyRuntime.ttf" ? (T)(Object)(builtinFont ??= new Font { name = path }) : null;
 
         static TextAsset Read(string file) => new TextAsset(Path.GetFileNameWithoutExtension(file), File.ReadAllText(file));
     }
