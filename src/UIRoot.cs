@@ -1,521 +1,631 @@
+using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using UnityEngine;
 using UnityEngine.UI;
 
 namespace Talsaro
 {
     /// <summary>
-    /// The Codex: character, inventory & equipment, skills, journal and map, all
-    /// in one tabbed modal.
+    /// Builds and runs the entire interface. One canvas, created in code.
     /// </summary>
-    public partial class UIRoot
+    public partial class UIRoot : MonoBehaviour
     {
-        RectTransform codexContent;
-        int codexTab;
-        string selectedUid;
-        Camera mapCam;
-        RenderTexture mapRT;
-        int mapRenders; bool mapFog;
+        public static UIRoot I { get; private set; }
+        public RectTransform Root => root;
+        public RectTransform FloatLayer => floatLayer;
 
         /// <summary>
-        /// Every modal goes through here. HideMenus runs first because it clears the menus layer
-        /// and sets modal back to null, so the new screen must be assigned to modal after it.
-        /// HideMenus can also lock the cursor, which is why the cursor is unlocked only after that
-        /// call.
+        /// Creates the one UI root. Later calls do nothing. UIKit must be set up before Build
+        /// creates any widgets.
         /// </summary>
-        RectTransform OpenModal(string title, Vector2 size)
+        public static void Create()
         {
-            HideMenus();
-            Cursor.lockState = CursorLockMode.None;
-            Cursor.visible = true;
-            var scr = MakeScreen("Modal");
-            modal = scr.gameObject;
-            var panel = UIKit.Box(scr, "Panel", new Vector2(.5f, .5f), Vector2.zero, size);
-            UIKit.Panel(panel);
-            UIKit.LabelAt(panel, title, 34, UIKit.Gold, new Vector2(.5f, 1), new Vector2(0, -36),
-                new Vector2(size.x - 100, 50), TextAnchor.MiddleCenter, UIKit.Heading);
-            var close = UIKit.Box(panel, "Close", new Vector2(1, 1), new Vector2(-16, -16), new Vector2(150, 44), new Vector2(1, 1));
-            UIKit.VList(close, 8, 0, TextAnchor.UpperCenter);
-            UIKit.Button(close, "Close [Esc]", CloseModal, 18, 44);
-            return panel;
+            if (I != null) return;
+            UIKit.Init();
+            var go = new GameObject("UI");
+            DontDestroyOnLoad(go);
+            I = go.AddComponent<UIRoot>();
+            I.Build();
         }
 
-        /// <summary>
-        /// Builds the Codex shell: title, tab bar and content area. Switching tabs only rebuilds
-        /// the content area through RefreshCodex, so the tab bar keeps the highlight of the tab it
-        /// was opened with.
-        /// </summary>
-        public void OpenCodex(int tab)
+        // ------------------------------------------------------------ build
+
+        Canvas canvas;
+        RectTransform root, hud, menus, toastArea, floatLayer;
+        GameObject modal;      // at most one menu/modal open
+        bool deathOpen, loreOpen;
+
+        void Build()
         {
-            codexTab = tab;
-            var panel = OpenModal("Codex", new Vector2(1640, 920));
-            var tabs = UIKit.Box(panel, "Tabs", new Vector2(.5f, 1), new Vector2(0, -84), new Vector2(1200, 48), new Vector2(.5f, 1));
-            ((HorizontalLayoutGroup)UIKit.HList(tabs, 8)).childForceExpandWidth = true;
-            string[] names = { "Equipment", "Character", "Skills", "Journal", "Map" };
-            Button first = null;
-            for (int i = 0; i < names.Length; i++)
+            canvas = gameObject.AddComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            canvas.sortingOrder = 10;
+            var scaler = gameObject.AddComponent<CanvasScaler>();
+            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+            // A larger interface scale shrinks the reference resolution, so everything draws
+            // bigger. Example: 1.25 gives 1536×864. The value is read only here, so changes need a
+            // restart.
+            scaler.referenceResolution = new Vector2(1920, 1080) / Mathf.Clamp(GameSettings.Current.uiScale, 0.75f, 1.5f);
+            scaler.matchWidthOrHeight = 0.5f;
+            gameObject.AddComponent<GraphicRaycaster>();
+
+            // The new Input System UI module, so buttons and keyboards work.
+            if (FindAnyObjectByType<UnityEngine.EventSystems.EventSystem>() == null)
             {
-                int idx = i;
-                var s = Game.State;
-                // && binds tighter than ||, so the marker shows on Character only when attribute
-                // points are unspent, and on Skills only when skill points are unspent.
-                string dot = i == 1 && s.attrPoints > 0 || (i == 2 && s.skillPoints > 0) ? " ◆" : "";
-                var b = UIKit.Button(tabs, names[i] + dot, () => { codexTab = idx; RefreshCodex(); }, 20, 46, primary: i == tab);
-                if (i == tab) first = b;
+                var es = new GameObject("EventSystem");
+                DontDestroyOnLoad(es);
+                es.AddComponent<UnityEngine.EventSystems.EventSystem>();
+                es.AddComponent<UnityEngine.InputSystem.UI.InputSystemUIInputModule>();
             }
-            codexContent = UIKit.Box(panel, "Content", new Vector2(.5f, 0), new Vector2(0, 30), new Vector2(1580, 760), new Vector2(.5f, 0));
-            RefreshCodex();
-            Select(first);
+
+            // Later siblings draw on top, so the order runs: floating numbers, HUD, menus, toasts,
+            // then the fader over everything.
+            root = UIKit.Fill(transform, "Root");
+            floatLayer = UIKit.Fill(root, "Floats");
+
+            hud = UIKit.Fill(root, "HUD");
+            BuildHUD();
+
+            menus = UIKit.Fill(root, "Menus");
+            toastArea = UIKit.Box(root, "Toasts", new Vector2(1, .5f), new Vector2(-30, 40), new Vector2(560, 400), new Vector2(1, .5f));
+            ((VerticalLayoutGroup)UIKit.VList(toastArea, 6, 0, TextAnchor.LowerRight)).childControlWidth = true;
+
+            // Full-screen fader.
+            var fadeRT = UIKit.Fill(root, "Fade");
+            fade = fadeRT.gameObject.AddComponent<Image>();
+            fade.sprite = UIKit.White;
+            fade.color = new Color(0, 0, 0, 0);
+            // The fader never blocks clicks, even when fully black.
+            fade.raycastTarget = false;
+
+            // The UI object lives for the whole session, so these handlers stay attached for all
+            // of it.
+            Events.Toast += Toast;
+            Events.Bark += Bark;
+            Events.LevelUp += l => { Toast($"<b>LEVEL {l}</b> — +3 attribute points, +1 skill point");
+                                     AudioManager.Play2D("levelup", 0.8f); };
+            Events.Damaged += OnDamaged;
+            VFX.FloatTextHandler = (w, t, c, s) => SpawnFloat(w, t, c, s);
+
+            // Update turns the HUD on only once a player exists and no menu, pause, modal or
+            // dialogue is up.
+            hud.gameObject.SetActive(false);
         }
 
+        // ---------------------------------------------------------------------- HUD
+
+        static readonly string[] Tips =
+        {
+            "Starlance brands enemies as <color=#F2C66B>Marked</color>. Any gunshot on a Marked enemy detonates a starburst.",
+            "Fire into a <color=#8CFFE6>Stillwater</color> field: your bullets freeze. Recast (or wait) to release them all at your target.",
+            "Shotgun hits on enemies caught in <color=#4F9EFF>Undertow</color> deal +60% and launch them.",
+            "Enemies glowing gold are in <color=#F2C66B>Crescendo</color>. Melee them for a Coda: health, ammo and Chorus.",
+            "Strike the instant an attack lands to <b>parry</b>. Gold notes can be sent back to their singer.",
+            "Coral Templars guard their front. Flank them, or lift them with Undertow.",
+            "Hymn Bells can be rung with bullets or blades.",
+            "The Glide-dash has invulnerability frames. Dash <i>through</i> attacks, not away from them.",
+        };
+
+        // HUD widgets
+        Image vigorFill, vigorGhost, chorusFill, chorusGhost, xpFill, reloadFill, fade;
         /// <summary>
-        /// Rebuilds the active tab from scratch. Every action in the Codex ends by calling this, so
-        /// the lists never show stale counts.
+        /// Four pips is the most dash charges the HUD can show.
         /// </summary>
-        void RefreshCodex()
+        readonly Image[] dashPips = new Image[4];
+        readonly Image[] cantripIcons = new Image[3];
+        readonly Image[] cantripCd = new Image[3];
+        readonly Text[] cantripKeys = new Text[3];
+        readonly Text[] cantripCost = new Text[3];
+        readonly Image[] crossTicks = new Image[4];
+        Text vigorText, ammoText, weaponText, objectiveText, interactText, levelText, scripText;
+        Image bossFill, bossGhost, requiemFill, saveIcon;
+        Text bossName, barkText, regionTitle, regionSub, compassText;
+        RectTransform crosshair, hitMarker, compass, compassMarker, bossBar, barkBox, interactBox, regionCard;
+
+        void BuildHUD()
         {
-            // Returns when the Codex has never been opened in this session.
-            if (codexContent == null) return;
-            UIKit.Clear(codexContent);
-            switch (codexTab)
+            // ---- Vigor & Chorus (bottom left) ----
+            var bl = UIKit.Box(hud, "Vitals", new Vector2(0, 0), new Vector2(40, 40), new Vector2(460, 120), new Vector2(0, 0));
+
+            levelText = UIKit.LabelAt(bl, "", 20, UIKit.Gold, new Vector2(0, 1), new Vector2(0, 4), new Vector2(460, 28), TextAnchor.LowerLeft, UIKit.Heading);
+            levelText.rectTransform.pivot = new Vector2(0, 0);
+
+            var vigR = UIKit.Box(bl, "Vigor", new Vector2(0, 1), new Vector2(0, -8), new Vector2(420, 22), new Vector2(0, 1));
+            vigorFill = UIKit.Bar(vigR, UIKit.Crimson, new Color(.08f, .02f, .04f, .85f), out vigorGhost);
+            vigorText = UIKit.Label(vigR, "", 16, Color.white, TextAnchor.MiddleCenter, UIKit.BodyBold);
+
+            var chorR = UIKit.Box(bl, "Chorus", new Vector2(0, 1), new Vector2(0, -36), new Vector2(340, 12), new Vector2(0, 1));
+            chorusFill = UIKit.Bar(chorR, UIKit.Cyan, new Color(.02f, .05f, .08f, .85f), out chorusGhost);
+
+            var xpR = UIKit.Box(bl, "XP", new Vector2(0, 1), new Vector2(0, -54), new Vector2(420, 4), new Vector2(0, 1));
+            xpFill = UIKit.Bar(xpR, UIKit.Gold, new Color(0, 0, 0, .6f), out _);
+
+            // Glide-dash pips.
+            for (int i = 0; i < 4; i++)
             {
-                case 0: Equipment(); break;
-                case 1: Character(); break;
-                case 2: Skills(); break;
-                case 3: Journal(); break;
-                case 4: Map(); break;
+                var pip = UIKit.Box(bl, "Dash" + i, new Vector2(0, 1), new Vector2(i * 22, -70), new Vector2(18, 18), new Vector2(0, 1));
+                dashPips[i] = pip.gameObject.AddComponent<Image>();
+                dashPips[i].sprite = UIKit.Star;
+                dashPips[i].color = UIKit.Cyan;
             }
-        }
 
-        // ------------------------------------------------------------ equipment
+            scripText = UIKit.LabelAt(bl, "", 18, UIKit.Gold, new Vector2(0, 1), new Vector2(110, -68), new Vector2(300, 24), TextAnchor.MiddleLeft);
+            scripText.rectTransform.pivot = new Vector2(0, 1);
 
-        void Equipment()
-        {
-            var s = Game.State;
-            // LEFT: equipped. MIDDLE: inventory. RIGHT: detail.
-            var left = UIKit.Box(codexContent, "Slots", new Vector2(0, 1), Vector2.zero, new Vector2(520, 760), new Vector2(0, 1));
-            UIKit.Panel(left, UIKit.InkSoft, false);
-            UIKit.Scroll(left, out var lc);
-            UIKit.VList(lc, 6, 10, TextAnchor.UpperCenter);
-            UIKit.Row(lc, "EQUIPPED", 18, UIKit.Gold, 28, UIKit.Heading);
-            for (int i = 0; i < 3; i++) SlotRow(lc, $"Hymnal {i + 1}", s.Find(s.guns[i]));
-            SlotRow(lc, "Blade", s.Find(s.melee));
-            SlotRow(lc, "Mask", s.Find(s.mask));
-            SlotRow(lc, "Coat", s.Find(s.coat));
-            SlotRow(lc, "Gloves", s.Find(s.gloves));
-            SlotRow(lc, "Boots", s.Find(s.boots));
-            for (int i = 0; i < 2; i++) SlotRow(lc, $"Relic {i + 1}", s.Find(s.relics[i]));
-            UIKit.Row(lc, "CANTRIPS", 18, UIKit.Gold, 28, UIKit.Heading);
+            // ---- Weapon + ammo (bottom right) ----
+            var br = UIKit.Box(hud, "Weapon", new Vector2(1, 0), new Vector2(-40, 40), new Vector2(520, 150), new Vector2(1, 0));
+            ammoText = UIKit.LabelAt(br, "", 46, UIKit.Bone, new Vector2(1, 0), new Vector2(0, 40), new Vector2(360, 60), TextAnchor.LowerRight, UIKit.Heading);
+            ammoText.rectTransform.pivot = new Vector2(1, 0);
+            weaponText = UIKit.LabelAt(br, "", 18, UIKit.Gold, new Vector2(1, 0), new Vector2(0, 14), new Vector2(460, 26), TextAnchor.LowerRight, UIKit.BodyBold);
+            weaponText.rectTransform.pivot = new Vector2(1, 0);
+
+            var reloadR = UIKit.Box(br, "Reload", new Vector2(1, 0), new Vector2(0, 6), new Vector2(240, 5), new Vector2(1, 0));
+            reloadFill = UIKit.Bar(reloadR, UIKit.Gold, new Color(0, 0, 0, .5f), out _);
+
+            // Cantrip runes.
             for (int i = 0; i < 3; i++)
             {
-                int slot = i;
-                // CantripIn is read from the live player. With no player spawned, all three rows
-                // show as empty even when state has cantrips slotted.
-                var c = Game.Player?.Combat.CantripIn(i);
-                var b = UIKit.Button(lc, $"[{InputMap.Pretty(InputMap.Primary[Act.Cantrip1 + i])}]  " +
-                    (c != null ? $"<color={UIKit.Hex(Defs.KeyColor(c.KeyEnum))}>{c.name}</color>  <color=#9aa0b8>{c.cost:0} Chorus</color>" : "<color=#666>— empty —</color>"),
-                    () => CycleCantrip(slot), 18, 40);
-                b.GetComponentInChildren<Text>().alignment = TextAnchor.MiddleLeft;
-            }
-            // Ids with no matching definition are listed by their raw id, so unknown entries stay
-            // visible.
-            UIKit.Row(lc, "<color=#9aa0b8>Known: " + string.Join(", ", s.cantripsKnown.Select(k => Defs.Cantrips.TryGetValue(k, out var c) ? c.name : k)) + ". Click a slot to cycle.</color>",
-                15, UIKit.Muted, 44);
-
-            var mid = UIKit.Box(codexContent, "Inventory", new Vector2(0, 1), new Vector2(540, 0), new Vector2(560, 760), new Vector2(0, 1));
-            UIKit.Panel(mid, UIKit.InkSoft, false);
-            UIKit.Scroll(mid, out var mc);
-            UIKit.VList(mc, 4, 10, TextAnchor.UpperCenter);
-            UIKit.Row(mc, $"SATCHEL  <color=#9aa0b8>({s.inventory.Count} items · {s.scrip} scrip · Notes {s.Ammo("notes")} · Shells {s.Ammo("shells")} · Chords {s.Ammo("chords")})</color>",
-                17, UIKit.Gold, 30, UIKit.Heading);
-            // Items are grouped by slot, with the highest rarity first in each group. Items whose
-            // definition is missing sort as Slot.None and are then skipped below.
-            foreach (var it in s.inventory.OrderBy(x => x.Def?.SlotEnum ?? Slot.None).ThenByDescending(x => x.rarity))
-            {
-                var item = it; var def = it.Def; if (def == null) continue;
-                string eq = s.IsEquipped(it.uid) ? " <color=#7fe6ff>[E]</color>" : "";
-                UIKit.Button(mc, $"<color={UIKit.Hex(Defs.RarityColor(it.Rarity))}>{it.DisplayName}</color>{(it.count > 1 ? " ×" + it.count : "")}{eq}   <color=#9aa0b8>{def.SlotEnum}</color>",
-                    () => { selectedUid = item.uid; RefreshCodex(); }, 17, 36)
-                    .GetComponentInChildren<Text>().alignment = TextAnchor.MiddleLeft;
+                // Sockets are left-pivoted at x = -490, -424 and -358, 66 px apart.
+                var socket = UIKit.Box(br, "Cantrip" + i, new Vector2(1, 1), new Vector2(-370 + i * 66 - 120, 0), new Vector2(58, 58), new Vector2(0, 1));
+                UIKit.Panel(socket, new Color(.04f, .05f, .1f, .85f));
+                cantripIcons[i] = UIKit.Img(socket, Color.white, UIKit.Sigil, "Icon");
+                cantripIcons[i].rectTransform.offsetMin = new Vector2(6, 6);
+                cantripIcons[i].rectTransform.offsetMax = new Vector2(-6, -6);
+                cantripCd[i] = UIKit.Img(socket, new Color(0, 0, 0, .7f), null, "Cd");
+                cantripCd[i].type = Image.Type.Filled; cantripCd[i].fillMethod = Image.FillMethod.Radial360;
+                cantripCd[i].fillAmount = 0;
+                cantripKeys[i] = UIKit.LabelAt(socket, "", 14, UIKit.Bone, new Vector2(0, 1), new Vector2(3, -1), new Vector2(40, 18), TextAnchor.UpperLeft, UIKit.BodyBold);
+                cantripKeys[i].rectTransform.pivot = new Vector2(0, 1);
+                cantripCost[i] = UIKit.LabelAt(socket, "", 13, UIKit.Cyan, new Vector2(1, 0), new Vector2(-3, 2), new Vector2(40, 16), TextAnchor.LowerRight);
+                cantripCost[i].rectTransform.pivot = new Vector2(1, 0);
             }
 
-            var right = UIKit.Box(codexContent, "Detail", new Vector2(0, 1), new Vector2(1120, 0), new Vector2(460, 760), new Vector2(0, 1));
-            UIKit.Panel(right, UIKit.InkSoft, false);
-            // selectedUid can point to an item that has since been sold, discarded or used up.
-            // Find then yields null and the panel falls back to the prompt.
-            var sel = s.Find(selectedUid);
-            if (sel == null)
+            // ---- Crosshair ----
+            crosshair = UIKit.Box(hud, "Crosshair", new Vector2(.5f, .5f), Vector2.zero, new Vector2(60, 60));
+            var dot = UIKit.Box(crosshair, "Dot", new Vector2(.5f, .5f), Vector2.zero, new Vector2(4, 4));
+            dot.gameObject.AddComponent<Image>().color = new Color(1, 1, 1, .9f);
+            for (int i = 0; i < 4; i++)
             {
-                UIKit.Label(right, "\n  Select an item.", 18, UIKit.Muted, TextAnchor.UpperLeft);
-                return;
+                // Even ticks are vertical bars and odd ones horizontal, matching the
+                // up/right/down/left order in Update.
+                var t = UIKit.Box(crosshair, "Tick" + i, new Vector2(.5f, .5f), Vector2.zero, i % 2 == 0 ? new Vector2(2, 10) : new Vector2(10, 2));
+                crossTicks[i] = t.gameObject.AddComponent<Image>();
+                crossTicks[i].color = new Color(1, 1, 1, .85f);
             }
-            UIKit.LabelAt(right, $"<color={UIKit.Hex(Defs.RarityColor(sel.Rarity))}>{sel.DisplayName}</color>\n<size=16><color=#9aa0b8>{sel.Rarity} {sel.Def.SlotEnum}</color></size>",
-                26, UIKit.Bone, new Vector2(.5f, 1), new Vector2(0, -16), new Vector2(420, 80), TextAnchor.UpperLeft, UIKit.Heading).rectTransform.pivot = new Vector2(.5f, 1);
-            UIKit.LabelAt(right, Loot.Describe(sel), 17, UIKit.Bone, new Vector2(.5f, 1), new Vector2(0, -100), new Vector2(420, 460), TextAnchor.UpperLeft).rectTransform.pivot = new Vector2(.5f, 1);
+            hitMarker = UIKit.Box(hud, "Hit", new Vector2(.5f, .5f), Vector2.zero, new Vector2(34, 34));
+            var hm = hitMarker.gameObject.AddComponent<Image>();
+            hm.sprite = UIKit.Star; hm.color = new Color(1, 1, 1, 0);
 
-            var act = UIKit.Box(right, "Actions", new Vector2(.5f, 0), new Vector2(0, 16), new Vector2(420, 170), new Vector2(.5f, 0));
-            UIKit.VList(act, 6, 0, TextAnchor.UpperCenter);
-            var slotType = sel.Def.SlotEnum;
-            if (slotType == Slot.Gun)
-            {
-                for (int i = 0; i < 3; i++) { int gi = i; UIKit.Button(act, $"Equip as Hymnal {i + 1}", () => Equip(sel, Slot.Gun, gi), 18, 38); }
-            }
-            else if (slotType == Slot.Melee || slotType == Slot.Mask || slotType == Slot.Coat || slotType == Slot.Gloves || slotType == Slot.Boots)
-            {
-                UIKit.Button(act, s.IsEquipped(sel.uid) ? "Equipped" : "Equip", () => Equip(sel, slotType, 0), 18, 40);
-            }
-            else if (slotType == Slot.Relic)
-            {
-                for (int i = 0; i < 2; i++) { int ri = i; UIKit.Button(act, $"Equip in Relic slot {i + 1}", () => Equip(sel, Slot.Relic, ri), 18, 38); }
-            }
-            else if (slotType == Slot.Consumable)
-            {
-                UIKit.Button(act, "Use", () => UseItem(sel), 18, 40, primary: true);
-            }
-            // Equipped items and the "vesper" item can't be discarded. Salvage is a sixth of the
-            // value with a minimum of 1, e.g. value 50 gives 8 scrip, value 3 gives 1.
-            if (!s.IsEquipped(sel.uid) && sel.def != "vesper")
-                UIKit.Button(act, $"Discard (salvage {Mathf.Max(1, Loot.Value(sel) / 6)} scrip)", () =>
-                {
-                    s.inventory.Remove(sel);
-                    // Value is read again after removal. The amount matches the label only if
-                    // Loot.Value depends on the instance alone.
-                    s.scrip += Mathf.Max(1, Loot.Value(sel) / 6);
-                    selectedUid = null;
-                    Events.RaiseInventory();
-                    RefreshCodex();
-                }, 16, 36);
+            // ---- Interaction prompt ----
+            interactBox = UIKit.Box(hud, "Interact", new Vector2(.5f, .5f), new Vector2(0, -120), new Vector2(520, 44));
+            UIKit.Panel(interactBox, new Color(.03f, .04f, .08f, .8f));
+            interactText = UIKit.Label(interactBox, "", 20, UIKit.Bone, TextAnchor.MiddleCenter, UIKit.BodyBold);
+
+            // ---- Compass ----
+            compass = UIKit.Box(hud, "Compass", new Vector2(.5f, 1), new Vector2(0, -24), new Vector2(560, 30), new Vector2(.5f, 1));
+            var cImg = compass.gameObject.AddComponent<Image>();
+            cImg.sprite = UIKit.White;
+            cImg.color = new Color(0, 0, 0, .35f);
+            compassText = UIKit.Label(compass, "", 15, UIKit.Muted, TextAnchor.MiddleCenter);
+            compassMarker = UIKit.Box(compass, "Marker", new Vector2(.5f, .5f), Vector2.zero, new Vector2(26, 26));
+            var cm = compassMarker.gameObject.AddComponent<Image>(); cm.sprite = UIKit.Star; cm.color = UIKit.Gold;
+
+            // ---- Objective tracker ----
+            objectiveText = UIKit.LabelAt(hud, "", 19, UIKit.Bone, new Vector2(1, 1), new Vector2(-40, -30), new Vector2(460, 120), TextAnchor.UpperRight);
+            objectiveText.rectTransform.pivot = new Vector2(1, 1);
+
+            // ---- Boss bar ----
+            bossBar = UIKit.Box(hud, "Boss", new Vector2(.5f, 1), new Vector2(0, -78), new Vector2(900, 64), new Vector2(.5f, 1));
+            bossName = UIKit.LabelAt(bossBar, "", 24, UIKit.Gold, new Vector2(.5f, 1), Vector2.zero, new Vector2(900, 30), TextAnchor.UpperCenter, UIKit.Heading);
+            bossName.rectTransform.pivot = new Vector2(.5f, 1);
+            var bfR = UIKit.Box(bossBar, "Bar", new Vector2(.5f, 1), new Vector2(0, -34), new Vector2(880, 14), new Vector2(.5f, 1));
+            bossFill = UIKit.Bar(bfR, new Color(.78f, .6f, 1f), new Color(.05f, .02f, .08f, .85f), out bossGhost);
+            var rqR = UIKit.Box(bossBar, "Requiem", new Vector2(.5f, 1), new Vector2(0, -52), new Vector2(600, 6), new Vector2(.5f, 1));
+            requiemFill = UIKit.Bar(rqR, UIKit.Crimson, new Color(0, 0, 0, .6f), out _);
+            bossBar.gameObject.SetActive(false);
+
+            // ---- Barks ----
+            barkBox = UIKit.Box(hud, "Bark", new Vector2(.5f, 0), new Vector2(0, 210), new Vector2(1000, 70), new Vector2(.5f, 0));
+            barkText = UIKit.Label(barkBox, "", 22, UIKit.Bone, TextAnchor.MiddleCenter);
+            barkBox.gameObject.SetActive(false);
+
+            // ---- Region title card ----
+            regionCard = UIKit.Box(root, "RegionCard", new Vector2(.5f, .68f), Vector2.zero, new Vector2(1400, 160));
+            regionTitle = UIKit.LabelAt(regionCard, "", 64, UIKit.Bone, new Vector2(.5f, .6f), Vector2.zero, new Vector2(1400, 90), TextAnchor.MiddleCenter, UIKit.Heading);
+            regionSub = UIKit.LabelAt(regionCard, "", 24, UIKit.Gold, new Vector2(.5f, .15f), Vector2.zero, new Vector2(1400, 40), TextAnchor.MiddleCenter, UIKit.Heading);
+            regionCard.gameObject.SetActive(false);
+
+            // ---- Save indicator ----
+            var saveR = UIKit.Box(root, "SaveIcon", new Vector2(1, 0), new Vector2(-30, 200), new Vector2(40, 40), new Vector2(1, 0));
+            saveIcon = saveR.gameObject.AddComponent<Image>();
+            saveIcon.sprite = UIKit.Sigil;
+            saveIcon.color = new Color(1, 1, 1, 0);
         }
 
-        void SlotRow(Transform parent, string label, ItemInstance it)
-        {
-            var b = UIKit.Button(parent, $"<color=#9aa0b8>{label}</color>   " +
-                (it != null ? $"<color={UIKit.Hex(Defs.RarityColor(it.Rarity))}>{it.DisplayName}</color>" : "<color=#555>— empty —</color>"),
-                () => { if (it != null) { selectedUid = it.uid; RefreshCodex(); } }, 18, 40);
-            b.GetComponentInChildren<Text>().alignment = TextAnchor.MiddleLeft;
-        }
+        // ---------------------------------------------------------------------- frame
 
-        /// <summary>
-        /// Writes the uid into the slot, then refreshes everything that derives from gear. Stats
-        /// are invalidated before maxHealth is read, so the new Vigor total already counts the new
-        /// item.
-        /// </summary>
-        void Equip(ItemInstance it, Slot slot, int index)
+        void Update()
         {
+            var p = Game.Player;
+            // This one flag both shows the HUD and gates all the per-frame HUD updates below.
+            bool inGame = p != null && !Game.InMenu && !Game.Paused && modal == null && !Dialogue.Active;
+            if (hud.gameObject.activeSelf != inGame) hud.gameObject.SetActive(inGame);
+
+            UpdateFloats();
+
+            // Barks.
+            if (barkT > 0) { barkT -= Time.unscaledDeltaTime; if (barkT <= 0) barkBox.gameObject.SetActive(false); }
+
+            // Region title card.
+            if (regionT > 0)
+            {
+                // Timers run on unscaled time, so cards and barks finish while the game is paused.
+                regionT -= Time.unscaledDeltaTime;
+                // Over 5 s, the card fades in during the first 0.8 s and out during the last 0.8
+                // s. Example: regionT = 4.6 gives alpha 0.5.
+                float a = Mathf.Clamp01(Mathf.Min(regionT, 5f - regionT) / 0.8f);
+                regionTitle.color = new Color(UIKit.Bone.r, UIKit.Bone.g, UIKit.Bone.b, a);
+                regionSub.color = new Color(UIKit.Gold.r, UIKit.Gold.g, UIKit.Gold.b, a);
+                if (regionT <= 0) regionCard.gameObject.SetActive(false);
+            }
+            if (saveT > 0)
+            {
+                saveT -= Time.unscaledDeltaTime;
+                saveIcon.color = new Color(UIKit.Cyan.r, UIKit.Cyan.g, UIKit.Cyan.b, Mathf.Clamp01(saveT) * (0.6f + 0.4f * Mathf.Sin(Time.unscaledTime * 8)));
+                saveIcon.rectTransform.Rotate(0, 0, -90 * Time.unscaledDeltaTime);
+            }
+
+            // Everything below reads the live player, so it is skipped whenever the HUD is hidden.
+            if (!inGame) return;
+
             var s = Game.State;
-            switch (slot)
+            var h = p.Health;
+
+            // Vigor.
+            float vf = h.Frac;
+            vigorFill.fillAmount = vf;
+            // The ghost bar jumps up at once on a heal, then drains 0.35 of the bar per second
+            // toward the real value after damage.
+            ghostV = Mathf.MoveTowards(Mathf.Max(ghostV, vf), vf, Time.deltaTime * 0.35f);
+            vigorGhost.fillAmount = ghostV;
+            // Below 30% Vigor, the bar pulses toward white.
+            vigorFill.color = vf < 0.3f ? Color.Lerp(UIKit.Crimson, Color.white, Mathf.PingPong(Time.time * 3, .5f)) : UIKit.Crimson;
+            vigorText.text = $"{Mathf.CeilToInt(h.health)} / {Mathf.CeilToInt(h.maxHealth)}";
+
+            // Chorus.
+            float cf = p.Combat.Chorus / Mathf.Max(1f, p.Combat.MaxChorus);
+            // Max(1) keeps a zero maximum from dividing by zero.
+            chorusFill.fillAmount = cf;
+            ghostC = Mathf.MoveTowards(Mathf.Max(ghostC, cf), cf, Time.deltaTime * 0.5f);
+            chorusGhost.fillAmount = ghostC;
+
+            xpFill.fillAmount = (float)s.xp / PlayerState.XpForLevel(s.level);
+            levelText.text = $"{s.heroName}  <color=#9aa0b8>·</color>  Level {s.level}" +
+                             (s.attrPoints + s.skillPoints > 0 ? "  <color=#7fe6ff>◆ points to spend [Tab]</color>" : "");
+            scripText.text = $"{s.scrip} scrip";
+
+            int charges = Mathf.RoundToInt(PlayerStats.Get("dashCharges"));
+            for (int i = 0; i < 4; i++)
             {
-                case Slot.Gun:
-                    // ensure it's not already in another slot
-                    for (int i = 0; i < 3; i++) if (s.guns[i] == it.uid) s.guns[i] = null;
-                    // Earlier it cleared this uid from every Hymnal slot, so one item never fills
-                    // two slots. Equipping also makes the chosen slot the active gun.
-                    s.guns[index] = it.uid; s.activeGun = index; break;
-                case Slot.Melee: s.melee = it.uid; break;
-                case Slot.Mask: s.mask = it.uid; break;
-                case Slot.Coat: s.coat = it.uid; break;
-                case Slot.Gloves: s.gloves = it.uid; break;
-                case Slot.Boots: s.boots = it.uid; break;
-                case Slot.Relic:
-                    // The same uniqueness rule as for Hymnals, applied across the two relic slots.
-                    for (int i = 0; i < 2; i++) if (s.relics[i] == it.uid) s.relics[i] = null;
-                    s.relics[index] = it.uid; break;
+                // Pips show up to the dash charge stat, and a pip is lit only for each whole
+                // charge available.
+                dashPips[i].enabled = i < charges;
+                dashPips[i].color = i < Mathf.FloorToInt(p.DashCharges) ? UIKit.Cyan : new Color(.3f, .35f, .45f, .6f);
             }
-            PlayerStats.Invalidate();
-            if (Game.Player)
+
+            // Weapon.
+            var gun = p.Combat.ActiveGun;
+            var wd = gun?.Weapon;
+            if (wd != null)
             {
-                Game.Player.Health.maxHealth = PlayerStats.Get("maxVigor");
-                Game.Player.Health.armor = PlayerStats.Get("armor");
-                Game.Player.Combat.EquipVisual();
+                int mag = PlayerCombat.MagSize(wd, gun);
+                // A negative magazine count is shown as a full magazine.
+                int inMag = gun.ammoInMag < 0 ? mag : gun.ammoInMag;
+                // "voice" weapons draw no reserve ammo.
+                string reserve = wd.ammo == "voice" ? "∞" : s.Ammo(wd.ammo).ToString();
+                ammoText.text = $"{inMag}<size=26><color=#9aa0b8> / {reserve}</color></size>";
+                ammoText.color = inMag == 0 ? UIKit.Crimson : UIKit.Bone;
+                weaponText.text = $"<color={UIKit.Hex(Defs.RarityColor(gun.Rarity))}>{gun.DisplayName}</color>  <color=#9aa0b8>[{s.activeGun + 1}]</color>";
             }
-            AudioManager.Play2D("reload", 0.5f, 1.3f);
-            Events.RaiseInventory();
-            RefreshCodex();
+            reloadFill.transform.parent.gameObject.SetActive(p.Combat.Reloading);
+            reloadFill.fillAmount = p.Combat.ReloadFrac;
+
+            // Cantrips.
+            for (int i = 0; i < 3; i++)
+            {
+                var cd = p.Combat.CantripIn(i);
+                cantripIcons[i].color = cd == null ? new Color(1, 1, 1, .08f) : Defs.KeyColor(cd.KeyEnum) * (p.Combat.Chorus >= cd.cost ? 1 : .45f);
+                cantripCd[i].fillAmount = cd == null ? 0 : Mathf.Clamp01(p.Combat.CantripCd[i] / Mathf.Max(.01f, cd.cooldown));
+                cantripKeys[i].text = InputMap.Pretty(InputMap.Primary[Act.Cantrip1 + i]);
+                cantripCost[i].text = cd == null ? "" : cd.cost.ToString("0");
+            }
+
+            // Crosshair.
+            bool targeted = false;
+            var cam = CameraRig.I;
+            if (cam && Physics.Raycast(cam.AimRay, out var th, 120f, PlayerCombat.HitMask, QueryTriggerInteraction.Ignore))
+            {
+                var d = th.collider.GetComponentInParent<Damageable>();
+                targeted = d && d.team == Team.Enemy && !d.IsDead;
+            }
+            // 8 px base, +6 when not aiming or firing, +6 in the air, +6 × hitT just after a hit.
+            // Example: idle and airborne right after a hit gives 26.
+            float spread = 8 + (p.Combat.AimingOrFiring ? 0 : 6) + (p.Grounded ? 0 : 6) + hitT * 6;
+            Color tickC = GameSettings.Current.highContrastReticle
+                ? (targeted ? new Color(1, .2f, .2f) : new Color(.2f, 1f, .3f))
+                : (targeted ? new Color(1, .55f, .5f) : new Color(1, 1, 1, .85f));
+            for (int i = 0; i < 4; i++)
+            {
+                Vector2 dir = i == 0 ? Vector2.up : i == 1 ? Vector2.right : i == 2 ? Vector2.down : Vector2.left;
+                crossTicks[i].rectTransform.anchoredPosition = dir * spread;
+                crossTicks[i].color = tickC;
+            }
+            // The hit marker fades over 0.2 s, a crit over 0.25 s.
+            hitT = Mathf.MoveTowards(hitT, 0, Time.deltaTime * 5);
+            critT = Mathf.MoveTowards(critT, 0, Time.deltaTime * 4);
+            hitMarker.GetComponent<Image>().color = new Color(1, critT > 0 ? .8f : 1f, critT > 0 ? .3f : 1f, Mathf.Max(hitT, critT));
+            hitMarker.localScale = Vector3.one * (0.6f + hitT * 0.5f + critT * 0.6f);
+
+            // Interaction prompt.
+            var focus = p.Focus;
+            interactBox.gameObject.SetActive(focus != null);
+            if (focus != null) interactText.text = $"<color=#F2C66B>[{InputMap.Pretty(InputMap.Primary[Act.Interact])}]</color>  {focus.prompt}";
+
+            // Objective + compass.
+            objectiveText.text = Quests.TrackedText(out var marker);
+            UpdateCompass(marker);
+
+            // Boss.
+            var boss = Game.ActiveBoss;
+            bossBar.gameObject.SetActive(boss != null && boss.Alerted);
+            if (boss != null)
+            {
+                bossName.text = boss.Def.name + (boss.Vulnerable ? "  <color=#F2C66B>— EXPOSED</color>" : $"  <size=18><color=#9aa0b8>Movement {ToRoman(boss.Phase)}</color></size>");
+                bossFill.fillAmount = boss.Health.Frac;
+                ghostB = Mathf.MoveTowards(Mathf.Max(ghostB, boss.Health.Frac), boss.Health.Frac, Time.deltaTime * 0.2f);
+                bossGhost.fillAmount = ghostB;
+                requiemFill.transform.parent.gameObject.SetActive(boss.RequiemFrac > 0);
+                requiemFill.fillAmount = boss.RequiemFrac;
+            }
         }
 
-        /// <summary>
-        /// Effects apply only while a player exists. Otherwise nothing is consumed.
-        /// </summary>
-        void UseItem(ItemInstance it)
+        static string ToRoman(int n) => n == 1 ? "I" : n == 2 ? "II" : n == 3 ? "III" : n.ToString();
+
+        void UpdateCompass(Vector3? marker)
         {
-            var def = it.Def;
-            if (Game.Player == null) return;
-            if (def.vigor > 0) Game.Player.Health.Heal(def.vigor);
-            if (def.chorus > 0) Game.Player.Combat.AddChorus(def.chorus);
-            if (!string.IsNullOrEmpty(def.use)) Dialogue.Exec(def.use);
-            // Removes one unit by definition id, not this exact instance.
-            Game.State.RemoveItem(it.def, 1);
-            AudioManager.Play2D("pickup", 0.6f, 1.0f);
-            Events.RaiseInventory();
-            RefreshCodex();
+            var cam = CameraRig.I;
+            if (!cam) return;
+            float yaw = cam.yaw;
+            string[] dirs = { "N", "NE", "E", "SE", "S", "SW", "W", "NW" };
+            // Yaw is wrapped to 0–360 and rounded to the nearest 45° sector. Example: -30 becomes
+            // 330, which is sector 7 (NW).
+            int center = Mathf.RoundToInt(((yaw % 360) + 360) % 360 / 45f) % 8;
+            // Shows the facing direction with two neighbours on each side.
+            compassText.text = dirs[(center + 6) % 8] + "        " + dirs[(center + 7) % 8] + "        <color=#F2C66B><b>" + dirs[center] + "</b></color>        " + dirs[(center + 1) % 8] + "        " + dirs[(center + 2) % 8];
+            if (marker != null && Game.Player)
+            {
+                var to = marker.Value - Game.Player.transform.position;
+                to.y = 0;
+                // Atan2(x, z) gives 0° along +Z, matching yaw.
+                float bearing = Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg;
+                float rel = Mathf.DeltaAngle(yaw, bearing);
+                compassMarker.gameObject.SetActive(true);
+                // ±90° maps to ±270 px. Targets further round are pinned to the edge and drawn
+                // faint.
+                compassMarker.anchoredPosition = new Vector2(Mathf.Clamp(rel / 90f * 270f, -270f, 270f), 0);
+                compassMarker.GetComponent<Image>().color = Mathf.Abs(rel) > 90 ? new Color(UIKit.Gold.r, UIKit.Gold.g, UIKit.Gold.b, .4f) : UIKit.Gold;
+            }
+            else compassMarker.gameObject.SetActive(false);
         }
 
-        /// <summary>
-        /// Moves the slot to the next known cantrip that no other slot holds. Past the end of the
-        /// known list it wraps to empty. Example: known [a,b,c], this slot holds a, another holds
-        /// b. The first press skips b and picks c. The next press empties the slot. Pressing from
-        /// empty starts again at a.
-        /// </summary>
-        void CycleCantrip(int slot)
+        // ---------------------------------------------------------------------- combat feedback
+
+        void OnDamaged(Damageable target, DamageInfo info, float amount)
         {
-            var s = Game.State;
-            var known = s.cantripsKnown;
-            if (known.Count == 0) return;
-            // An empty or unknown slot gives -1, so the scan starts at index 0.
-            int cur = known.IndexOf(s.cantrips[slot]);
-            // Find the next known cantrip that isn't already slotted elsewhere.
-            for (int step = 1; step <= known.Count + 1; step++)
+            // Only player hits on enemies give hit feedback. Key A damage is shown in white.
+            if (info.team == Team.Player && target.team == Team.Enemy)
             {
-                int next = cur + step;
-                // Running past the end yields null, which always succeeds and empties the slot.
-                // The loop therefore ends by Count+1 at the latest.
-                string cand = next >= known.Count ? null : known[next];
-                if (cand == null || !s.cantrips.Contains(cand))
+                hitT = 1f;
+                if (info.crit) critT = 1f;
+                if (GameSettings.Current.damageNumbers)
+                    SpawnFloat(info.point + UnityEngine.Random.insideUnitSphere * 0.2f,
+                        Mathf.RoundToInt(amount).ToString(),
+                        info.crit ? new Color(1f, .8f, .3f) : info.key == Key.Physical ? Color.white : Defs.KeyColor(info.key),
+                        info.crit ? 1.25f : 0.85f);
+            }
+        }
+
+        // Floating combat text pool.
+        readonly Queue<Text> floatPool = new Queue<Text>();
+        /// <summary>
+        /// These tuples are value copies, so every change must be written back with floats[i] = f.
+        /// </summary>
+        readonly List<(Text t, Vector3 world, float age, float life, Vector3 vel)> floats = new List<(Text, Vector3, float, float, Vector3)>();
+
+        void SpawnFloat(Vector3 world, string text, Color c, float scale)
+        {
+            Text t;
+            // Labels come back from the pool after expiring, so new objects are made only at peak
+            // count.
+            if (floatPool.Count > 0) t = floatPool.Dequeue();
+            else
+            {
+                t = UIKit.LabelAt(floatLayer, "", 26, Color.white, Vector2.zero, Vector2.zero, new Vector2(300, 40), TextAnchor.MiddleCenter, UIKit.Heading);
+                t.rectTransform.pivot = new Vector2(.5f, .5f);
+            }
+            t.gameObject.SetActive(true);
+            t.text = text;
+            t.color = c;
+            t.fontSize = Mathf.RoundToInt(26 * scale);
+            floats.Add((t, world, 0, 0.9f, new Vector3(UnityEngine.Random.Range(-0.6f, .6f), 1.8f, 0)));
+        }
+
+        void UpdateFloats()
+        {
+            var cam = Camera.main;
+            // Iterates backwards so RemoveAt doesn't skip the next entry.
+            for (int i = floats.Count - 1; i >= 0; i--)
+            {
+                var f = floats[i];
+                f.age += Time.unscaledDeltaTime;
+                f.world += f.vel * Time.unscaledDeltaTime;
+                f.vel.y -= 2.5f * Time.unscaledDeltaTime;
+                floats[i] = f;
+                // When there is no main camera, every float is returned to the pool at once.
+                if (f.age >= f.life || cam == null)
                 {
-                    s.cantrips[slot] = cand;
-                    break;
+                    f.t.gameObject.SetActive(false);
+                    floatPool.Enqueue(f.t);
+                    floats.RemoveAt(i);
+                    continue;
                 }
+                var sp = cam.WorldToScreenPoint(f.world);
+                // A negative z means the point is behind the camera. The label is hidden but keeps
+                // ageing.
+                if (sp.z < 0) { f.t.enabled = false; continue; }
+                f.t.enabled = true;
+                // A null camera is correct for a screen-space overlay canvas. lp is relative to
+                // the layer's pivot, and the half-size offset moves it onto the labels'
+                // bottom-left anchor, assuming that pivot is centered.
+                UnityEngine.RectTransformUtility.ScreenPointToLocalPointInRectangle((RectTransform)floatLayer, sp, null, out var lp);
+                f.t.rectTransform.anchoredPosition = lp + ((RectTransform)floatLayer).rect.size * 0.5f;
+                // The cubic curve keeps the text mostly solid and fades it late. At half life,
+                // alpha is 0.875.
+                var col = f.t.color; col.a = 1 - Mathf.Pow(f.age / f.life, 3);
+                f.t.color = col;
+                floats[i] = f;
             }
-            RefreshCodex();
         }
 
-        // ------------------------------------------------------------ character
+        // ---------------------------------------------------------------------- toasts & barks
 
-        void Character()
+        void Toast(string msg)
         {
-            var s = Game.State;
-            var left = UIKit.Box(codexContent, "Attrs", new Vector2(0, 1), Vector2.zero, new Vector2(760, 760), new Vector2(0, 1));
-            UIKit.Panel(left, UIKit.InkSoft, false);
-            UIKit.VList(left, 8, 20, TextAnchor.UpperCenter);
-            UIKit.Row(left, $"{s.heroName}, the Reprise", 32, UIKit.Bone, 46, UIKit.Heading);
-            UIKit.Row(left, $"Level {s.level} · {s.xp}/{PlayerState.XpForLevel(s.level)} XP · Lean: {s.archetype}", 19, UIKit.Muted, 30);
-            UIKit.Row(left, $"<color=#7fe6ff>{s.attrPoints} attribute point(s) to spend</color>", 20, UIKit.Cyan, 34);
-            AttrRow(left, "Resolve", "Vigor and blade damage", () => s.resolve, () => s.resolve++);
-            AttrRow(left, "Cadence", "Hymnal damage, reload speed, critical chance", () => s.cadence, () => s.cadence++);
-            AttrRow(left, "Timbre", "Cantrip power, Chorus gain, cooldowns", () => s.timbre, () => s.timbre++);
-            AttrRow(left, "Poise", "Armor and stagger power", () => s.poise, () => s.poise++);
-
-            var right = UIKit.Box(codexContent, "Stats", new Vector2(0, 1), new Vector2(780, 0), new Vector2(800, 760), new Vector2(0, 1));
-            UIKit.Panel(right, UIKit.InkSoft, false);
-            UIKit.VList(right, 4, 20, TextAnchor.UpperCenter);
-            UIKit.Row(right, "Resonance profile", 24, UIKit.Gold, 36, UIKit.Heading);
-            void Stat(string n, string v) => UIKit.Row(right, $"<color=#9aa0b8>{n}</color>   {v}", 19, UIKit.Bone, 30);
-            Stat("Max Vigor", PlayerStats.Get("maxVigor").ToString("0"));
-            Stat("Max Chorus", PlayerStats.Get("maxChorus").ToString("0"));
-            Stat("Armor", PlayerStats.Get("armor").ToString("0"));
-            Stat("Hymnal damage", $"+{PlayerStats.Get("gunDmg") * 100:0}%");
-            Stat("Blade damage", $"+{PlayerStats.Get("meleeDmg") * 100:0}%");
-            Stat("Cantrip power", $"+{PlayerStats.Get("spellDmg") * 100:0}%");
-            Stat("Critical chance", $"{PlayerStats.Get("critChance") * 100:0.0}%");
-            Stat("Reload speed", $"+{PlayerStats.Get("reload") * 100:0}%");
-            Stat("Chorus gain", $"+{PlayerStats.Get("chorusGain") * 100:0}%");
-            Stat("Glide-dash charges", PlayerStats.Get("dashCharges").ToString("0"));
-            UIKit.Row(right, "", 10, UIKit.Muted, 16);
-            Stat("Enemies silenced", s.kills.ToString());
-            Stat("Times Hushed", s.deaths.ToString());
-            Stat("Deepest Choir floor", s.deepestFloor.ToString());
-            Stat("Secrets found", s.Counter("secrets").ToString());
-            Stat("Time sung", $"{(int)(s.playSeconds / 3600):00}:" + System.TimeSpan.FromSeconds(s.playSeconds).ToString(@"mm\:ss"));
+            var t = UIKit.Rect(toastArea, "Toast", Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero);
+            t.gameObject.AddComponent<LayoutElement>().preferredHeight = 38;
+            UIKit.Panel(t, new Color(.03f, .04f, .08f, .82f));
+            var txt = UIKit.Label(t, msg, 18, UIKit.Bone, TextAnchor.MiddleRight);
+            txt.rectTransform.offsetMin = new Vector2(14, 0); txt.rectTransform.offsetMax = new Vector2(-14, 0);
+            // At most 7 toasts are kept, and the oldest are removed first. DestroyImmediate is
+            // used so childCount drops inside the loop. A plain Destroy waits until frame end, so
+            // the loop would never finish.
+            StartCoroutine(FadeToast(t.gameObject, 4.5f));
+            // Cap the stack.
+            while (toastArea.childCount > 7) DestroyImmediate(toastArea.GetChild(0).gameObject);
         }
 
-        void AttrRow(Transform parent, string name, string desc, System.Func<int> get, System.Action inc)
+        IEnumerator FadeToast(GameObject go, float life)
         {
-            var s = Game.State;
-            var r = UIKit.Rect(parent, name, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero);
-            r.gameObject.AddComponent<LayoutElement>().preferredHeight = 70;
-            UIKit.HList(r, 10);
-            UIKit.Row(r, $"<b>{name}</b>  {get()}\n<size=15><color=#9aa0b8>{desc}</color></size>", 22, UIKit.Bone, 70)
-                .GetComponent<LayoutElement>().preferredWidth = 560;
-            // Points are checked again inside the click, because the button can still be clicked
-            // in the frame before a rebuild. Stats are invalidated first, then maxHealth is
-            // reapplied, as in Equip.
-            var b = UIKit.Button(r, "+", () => { if (s.attrPoints > 0) { s.attrPoints--; inc(); PlayerStats.Invalidate(); if (Game.Player) { Game.Player.Health.maxHealth = PlayerStats.Get("maxVigor"); Game.Player.Health.armor = PlayerStats.Get("armor"); } RefreshCodex(); } }, 28, 60, s.attrPoints > 0);
-            b.GetComponent<LayoutElement>().preferredWidth = 80;
-            // Greys the button out when no points are left. The click handler checks on its own.
-            b.interactable = s.attrPoints > 0;
+            yield return new WaitForSecondsRealtime(life);
+            // The toast may already have been removed by the stack cap, so every step checks go.
+            var cg = go ? go.AddComponent<CanvasGroup>() : null;
+            for (float t = 0; t < 0.5f && go; t += Time.unscaledDeltaTime) { cg.alpha = 1 - t / 0.5f; yield return null; }
+            if (go) Destroy(go);
         }
 
-        // ------------------------------------------------------------ skills
-
-        void Skills()
+        void Bark(string speaker, string line)
         {
-            var s = Game.State;
-            UIKit.LabelAt(codexContent, $"<color=#7fe6ff>{s.skillPoints} skill point(s)</color>   <color=#9aa0b8>Earn one per level. Brother Amon can unwrite your choices.</color>",
-                19, UIKit.Bone, new Vector2(.5f, 1), new Vector2(0, -6), new Vector2(1500, 30), TextAnchor.MiddleCenter).rectTransform.pivot = new Vector2(.5f, 1);
-            string[] trees = { "Gunsong", "Cantor", "Bladeward", "Reverie" };
-            string[] flavor = { "the Hymnal sings", "the held chord", "steel that answers", "between the notes" };
-            for (int ti = 0; ti < trees.Length; ti++)
+            barkBox.gameObject.SetActive(true);
+            barkText.fontSize = Mathf.RoundToInt(22 * GameSettings.Current.subtitleSize);
+            barkText.text = $"<color=#7fe6ff><b>{speaker}</b></color>  {line}";
+            // Shown for 0.065 s per character, clamped to 3–8 s. Example: an 80-character line
+            // lasts 5.2 s.
+            barkT = Mathf.Clamp(line.Length * 0.065f, 3.0f, 8.0f);
+        }
+
+        public void ShowRegionName(string title, string sub)
+        {
+            regionCard.gameObject.SetActive(true);
+            // Five seconds matches the fade window in Update.
+            regionTitle.text = title; regionSub.text = sub; regionT = 5;
+        }
+
+        public void ShowTitleCard(string act, string title) => ShowRegionName(act, title);
+
+        // Additional HUD state
+        float hitT, critT, barkT, regionT, saveT;
+        float ghostV, ghostC, ghostB;
+        GameObject loading;
+
+        public void SaveIndicator(bool ok) { saveT = 2.2f; }
+
+        public void ShowLoading(bool on)
+        {
+            // Creating and removing are idempotent. Repeated calls with the same flag do nothing.
+            if (on && loading == null)
             {
-                var col = UIKit.Box(codexContent, trees[ti], new Vector2(0, 1), new Vector2(ti * 395, -44), new Vector2(385, 716), new Vector2(0, 1));
-                UIKit.Panel(col, UIKit.InkSoft, false);
-                UIKit.VList(col, 6, 12, TextAnchor.UpperCenter);
-                UIKit.Row(col, $"{trees[ti]}\n<size=15><color=#9aa0b8>{flavor[ti]}</color></size>", 26, UIKit.Gold, 60, UIKit.Heading, TextAnchor.MiddleCenter);
-                // Each tree is one column, 395 px apart and 385 px wide, filled in order of tier.
-                foreach (var skill in Defs.Skills.Values.Where(k => k.tree == trees[ti]).OrderBy(k => k.tier))
-                {
-                    int rank = s.SkillRankOf(skill.id);
-                    // A prerequisite counts as met at rank 1 or more.
-                    bool prereqOk = string.IsNullOrEmpty(skill.requires) || s.SkillRankOf(skill.requires) > 0;
-                    // The level gate is tier*2-1: tier 1 unlocks at level 1, tier 2 at 3, tier 3
-                    // at 5. can is fixed when the tab is built, and every purchase rebuilds the
-                    // tab.
-                    bool can = rank < skill.maxRank && prereqOk && s.skillPoints >= skill.cost && s.level >= skill.tier * 2 - 1;
-                    var b = UIKit.Button(col,
-                        $"<b>{skill.name}</b>  <color=#9aa0b8>{rank}/{skill.maxRank}</color>\n<size=14>{skill.desc}</size>" +
-                        (s.level < skill.tier * 2 - 1 ? $"\n<size=13><color=#c96>Requires level {skill.tier * 2 - 1}</color></size>" :
-                         !prereqOk ? $"\n<size=13><color=#c96>Requires the skill above</color></size>" : ""),
-                        () =>
-                        {
-                            if (!can) return;
-                            s.skillPoints -= skill.cost;
-                            var r = s.skills.FirstOrDefault(x => x.id == skill.id);
-                            // The first purchase creates the rank entry. Later purchases raise it.
-                            if (r == null) s.skills.Add(new SkillRank { id = skill.id, rank = 1 }); else r.rank++;
-                            PlayerStats.Invalidate();
-                            if (Game.Player) Game.Player.Health.maxHealth = PlayerStats.Get("maxVigor");
-                            AudioManager.Play2D("levelup", 0.4f, 1.4f);
-                            RefreshCodex();
-                        }, 17, 96, primary: rank > 0);
-                    b.GetComponentInChildren<Text>().alignment = TextAnchor.MiddleLeft;
-                    // Skills the player already owns stay interactive even at max rank or with no
-                    // points. The click still does nothing unless can is true.
-                    b.interactable = can || rank > 0;
-                }
+                var o = UIKit.Fill(root, "Loading");
+                var bg = o.gameObject.AddComponent<Image>();
+                bg.sprite = UIKit.White; bg.color = new Color(.02f, .02f, .06f, 1f); bg.raycastTarget = true;
+                var t = UIKit.Label(o, "TALSARO", 96, new Color(1f, .85f, .55f), TextAnchor.MiddleCenter, UIKit.Heading, "Title");
+                t.rectTransform.anchoredPosition = new Vector2(0, 40);
+                var sub = UIKit.Label(o, "Requiem of the Singing Sky", 30, new Color(.75f, .8f, 1f), TextAnchor.MiddleCenter, UIKit.Heading, "Sub");
+                sub.rectTransform.anchoredPosition = new Vector2(0, -50);
+                var lt = UIKit.Label(o, "the song is waking…", 22, new Color(.6f, .62f, .75f), TextAnchor.LowerCenter, UIKit.Body, "Hint");
+                lt.rectTransform.anchoredPosition = new Vector2(0, 60);
+                loading = o.gameObject;
+                // Placed last, so it covers the fader and toasts too and its image blocks clicks.
+                loading.transform.SetAsLastSibling();
             }
+            else if (!on && loading != null) { Destroy(loading); loading = null; }
         }
 
-        // ------------------------------------------------------------ journal
+        public void Fade(float to, float dur) => StartCoroutine(FadeRoutine(to, dur));
 
-        void Journal()
+        IEnumerator FadeRoutine(float to, float dur)
         {
-            var s = Game.State;
-            var left = UIKit.Box(codexContent, "Quests", new Vector2(0, 1), Vector2.zero, new Vector2(780, 760), new Vector2(0, 1));
-            UIKit.Panel(left, UIKit.InkSoft, false);
-            UIKit.Scroll(left, out var lc);
-            UIKit.VList(lc, 6, 14, TextAnchor.UpperCenter);
-            UIKit.Row(lc, "Songs in progress", 24, UIKit.Gold, 36, UIKit.Heading);
-            // Unfinished quests come first, main quests first within each group. A quest whose
-            // definition is missing sorts as not main.
-            foreach (var prog in s.quests.OrderBy(q => q.done).ThenByDescending(q => Defs.Quests.TryGetValue(q.id, out var d) && d.main))
+            // Starts from the current alpha, so a fade can begin midway through another.
+            float from = fade.color.a;
+            for (float t = 0; t < dur; t += Time.unscaledDeltaTime)
             {
-                if (!Defs.Quests.TryGetValue(prog.id, out var def)) continue;
-                var sb = new StringBuilder();
-                for (int i = 0; i < def.steps.Length; i++)
-                {
-                    // Active quests show steps only up to the current one. Finished quests show
-                    // all of them.
-                    if (i > prog.step && !prog.done) break;
-                    sb.Append((i < prog.step || prog.done ? "<color=#6c7088>✓ " : "<color=#f0e6d2>◆ ") + def.steps[i].text + "</color>\n");
-                }
-                // Height is 60 + 22 per visible step + a quarter of the description length.
-                // Example: 3 visible steps and a 120-character description give 60+66+30 = 156.
-                var b = UIKit.Button(lc,
-                    $"<b>{(def.main ? "<color=#F2C66B>" : "")}{def.name}{(def.main ? "</color>" : "")}</b>{(prog.done ? "  <color=#6c7088>(complete)</color>" : (s.trackedQuest == def.id ? "  <color=#7fe6ff>(tracked)</color>" : ""))}\n" +
-                    $"<size=15><color=#9aa0b8>{def.desc}</color></size>\n<size=15>{sb}</size>",
-                    () => { if (!prog.done) { s.trackedQuest = prog.id; RefreshCodex(); } }, 18,
-                    60 + 22 * Mathf.Min(def.steps.Length, prog.done ? def.steps.Length : prog.step + 1) + (def.desc?.Length ?? 0) / 4);
-                b.GetComponentInChildren<Text>().alignment = TextAnchor.UpperLeft;
+                fade.color = new Color(0, 0, 0, Mathf.Lerp(from, to, t / dur));
+                yield return null;
             }
-
-            var right = UIKit.Box(codexContent, "Lore", new Vector2(0, 1), new Vector2(800, 0), new Vector2(780, 760), new Vector2(0, 1));
-            UIKit.Panel(right, UIKit.InkSoft, false);
-            UIKit.Scroll(right, out var rc);
-            UIKit.VList(rc, 6, 14, TextAnchor.UpperCenter);
-            UIKit.Row(rc, $"Echoes ({s.lore.Count}/{Defs.Lore.Count})", 24, UIKit.Gold, 36, UIKit.Heading);
-            foreach (var id in s.lore)
-                if (Defs.Lore.TryGetValue(id, out var lo))
-                    UIKit.Button(rc, lo.title, () => ShowLore(lo), 18, 42).GetComponentInChildren<Text>().alignment = TextAnchor.MiddleLeft;
-            if (s.lore.Count == 0) UIKit.Row(rc, "<i>Echo Stones keep the voices of the world before the Hush. Listen for them.</i>", 17, UIKit.Muted, 60);
+            // Sets the exact target alpha even when dur is 0 and the loop never runs.
+            fade.color = new Color(0, 0, 0, to);
         }
 
-        // ------------------------------------------------------------ map
-
-        void Map()
+        // Modals / menus (menus are in MainMenus.cs, codex in Codex.cs)
+        RectTransform MakeScreen(string name, bool dim = true)
         {
-            // A null region still draws the panel and the player mark. Only region markers and the
-            // region title are skipped.
-            var reg = Game.CurrentRegion;
-            var panel = UIKit.Box(codexContent, "Map", new Vector2(.5f, .5f), Vector2.zero, new Vector2(1000, 740));
-            UIKit.Panel(panel, new Color(.02f, .02f, .04f, 1));
-            // render the region miniature into a texture for this panel
-            var img = UIKit.Fill(panel, "Render");
-            var raw = img.gameObject.AddComponent<RawImage>();
-            raw.rectTransform.offsetMin = new Vector2(4, 4);
-            raw.rectTransform.offsetMax = new Vector2(-4, -4);
-            // Half-width in world units of the area shown. It depends on the region type.
-            float half = reg is ShallowsRegion ? 190 : reg is VigilRegion ? 80 : 90;
-            Vector3 center = Vector3.zero;
-            // Ossuary maps are centered on the middle of their layout grid. Example: W=5 gives
-            // x=52. Other regions are centered on the world origin.
-            if (reg is OssuaryRegion oss) center = new Vector3((oss.Layout.W - 1) * 13, 0, (oss.Layout.H - 1) * 13);
-            // The render runs as a coroutine, so the image is filled one frame after the panel
-            // appears.
-            StartCoroutine(RenderMap(raw, center, half));
-
-            var legend = UIKit.Box(codexContent, "Legend", new Vector2(1, 1), Vector2.zero, new Vector2(270, 740), new Vector2(1, 1));
-            UIKit.VList(legend, 6, 8, TextAnchor.UpperCenter);
-            UIKit.Row(legend, reg?.DisplayName ?? "", 22, UIKit.Gold, 60, UIKit.Heading);
-            UIKit.Row(legend, "<color=#7fe6ff>◆</color> You\n<color=#F2C66B>★</color> Objective\n<color=#c8a8ff>●</color> Points of interest", 17, UIKit.Bone, 90);
-            UIKit.Row(legend, "Regions:\n" + string.Join("\n", Game.State.unlockedRegions.Select(x => "· " + RegionName(x))), 16, UIKit.Muted, 120);
-
-            void Mark(Vector3 world, Color c, float size, Sprite sp)
+            // Every screen is a child of the menus layer, so HideMenus and CloseModal can clear
+            // them all together.
+            var t = UIKit.Fill(menus, name);
+            if (dim)
             {
-                // 496 and 366 are half the 1000×740 panel minus the 4 px inset. A point half world
-                // units from center along x, or half * 0.74 along z, lands on the edge of the image.
-                var m = UIKit.Box(raw.rectTransform, "Mark", new Vector2(.5f, .5f),
-                    new Vector2((world.x - center.x) / half * 496f, (world.z - center.z) / (half * 0.74f) * 366f), new Vector2(size, size));
-                var icon = m.gameObject.AddComponent<Image>(); icon.sprite = sp; icon.color = c;
+                var bg = t.gameObject.AddComponent<Image>();
+                bg.sprite = UIKit.White;
+                bg.color = new Color(.01f, .01f, .03f, .72f);
             }
-            Quests.TrackedText(out var trackMarker);
-            if (reg != null)
-                foreach (var mk in reg.Markers)
-                    Mark(mk.Value, new Color(.78f, .66f, 1, .8f), 18, UIKit.Soft);
-            if (trackMarker.HasValue) Mark(trackMarker.Value, UIKit.Gold, 40, UIKit.Star);
-            if (Game.Player) Mark(Game.Player.transform.position, UIKit.Cyan, 34, UIKit.Star);
+            return t;
         }
 
         /// <summary>
-        /// Renders one top-down frame into mapRT, then turns the camera off again, so it costs
-        /// nothing while the Codex is closed.
+        /// Runs the pending rebind capture once per frame, after Update.
         /// </summary>
-        System.Collections.IEnumerator RenderMap(RawImage target, Vector3 center, float half)
+        void LateUpdate() => pendingRebind?.Invoke();
+
+        Action pendingRebind;
+        float rebindStart;
+
+        static void Select(Component c)
         {
-            // The camera and texture are created once and kept across scene loads. Later calls
-            // only move the camera.
-            if (mapCam == null)
-            {
-                mapCam = new GameObject("MapCam").AddComponent<Camera>();
-                DontDestroyOnLoad(mapCam.gameObject);
-                mapCam.orthographic = true;
-                mapCam.clearFlags = CameraClearFlags.SolidColor;
-                mapCam.backgroundColor = new Color(.02f, .02f, .05f);
-                mapRT = new RenderTexture(1000, 740, 24);
-            }
-            mapCam.targetTexture = mapRT;
-            // With aspect 1000/740, an orthographic size of half*0.74 gives a horizontal
-            // half-width of exactly half world units.
-            mapCam.orthographicSize = half * 0.74f;
-            mapCam.aspect = 1000f / 740f;
-            // It looks straight down from 300 units up. The 600 far plane reaches 300 below
-            // center.
-            mapCam.transform.SetPositionAndRotation(center + Vector3.up * 300, Quaternion.Euler(90, 0, 0));
-            mapCam.farClipPlane = 600;
-            // Fog is a global render setting, so it is turned off only for this capture and
-            // restored afterwards. Overlapping captures keep the fog from before the first.
-            if (mapRenders++ == 0) mapFog = RenderSettings.fog;
-            RenderSettings.fog = false;
-            mapCam.enabled = true;
-            // The camera has to stay enabled through one full rendered frame before it is disabled
-            // again.
-            yield return new WaitForEndOfFrame();
-            yield return null;
-            mapCam.enabled = false;
-            if (--mapRenders == 0) RenderSettings.fog = mapFog;
-            // The tab may have been switched or the Codex closed while this was waiting, which
-            // destroys the RawImage.
-            if (target) target.texture = mapRT;
+            // Selecting the first button lets gamepad and keyboard navigation start on it. This
+            // needs an EventSystem.
+            if (c && UnityEngine.EventSystems.EventSystem.current)
+                UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(c.gameObject);
+        }
+
+        public void HideMenus()
+        {
+            UIKit.Clear(menus);
+            mainMenu = pauseMenu = dialogueBox = modal = null;
+            deathOpen = loreOpen = false;
+            // Resets all screen references and flags. The cursor is locked only during gameplay,
+            // never on the title screen or while paused.
+            if (!Game.InMenu && !Game.Paused) { Cursor.lockState = CursorLockMode.Locked; Cursor.visible = false; }
         }
     }
 }
