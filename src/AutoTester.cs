@@ -267,7 +267,7 @@ namespace Talsaro
             int s = Array.IndexOf(state.guns, legend.uid);
             // If the new gun landed in no slot it is forced into the third one, index 2.
             if (s < 0) { state.guns[2] = legend.uid; s = 2; }
-            // Gun slot actions follow SwitchGun in the enum, so slot index 2 maps to SwitchGun +
+            // Gun slot actions follow Weapon1 in the enum, so slot index 2 maps to Weapon1 +
             // 2.
             InputMap.TestPress((Act)((int)Act.Weapon1 + s));
             yield return Wait(0.4f);
@@ -341,13 +341,13 @@ namespace Talsaro
             int shotIdx = 0;
             foreach (var id in new[] { "ilse", "pell", "odile", "wick" })
             {
-                Npc target2 = null;
-                foreach (var n in npcs) if (n.id == id) target2 = n;
-                if (target2 == null) continue;
-                var front = target2.transform.forward; front.y = 0;
+                Npc npc = null;
+                foreach (var n in npcs) if (n.id == id) npc = n;
+                if (npc == null) continue;
+                var front = npc.transform.forward; front.y = 0;
                 front = front.sqrMagnitude < 0.01f ? Vector3.forward : front.normalized;
-                var at = target2.transform.position + front * 3.4f;
-                float fyaw = Quaternion.LookRotation(target2.transform.position - at).eulerAngles.y;
+                var at = npc.transform.position + front * 3.4f;
+                float fyaw = Quaternion.LookRotation(npc.transform.position - at).eulerAngles.y;
                 Game.Player.Teleport(at, fyaw);
                 // Yaw is offset 22° from facing the NPC so the shot is framed at an angle.
                 CameraRig.I.yaw = fyaw - 22f; CameraRig.I.pitch = 2f;

@@ -26,13 +26,13 @@ namespace Talsaro
             strafeT -= dt;
             if (strafeT <= 0f) { strafe = -strafe; strafeT = Random.Range(1.5f, 3f); }
             // This points away from the player.
-            Vector3 toP = -ToPlayerFlat.normalized;
+            Vector3 away = -ToPlayerFlat.normalized;
             Vector3 want;
             // Inside 9 it backs off. Beyond 20, or without line of sight, it closes in. Otherwise
             // it strafes across, flipping side every 1.5–3 s.
-            if (dist < 9f) want = transform.position + toP * 4f;
+            if (dist < 9f) want = transform.position + away * 4f;
             else if (dist > 20f || !CanSeePlayer()) want = Player.transform.position;
-            else want = transform.position + Vector3.Cross(Vector3.up, toP) * strafe * 3f;
+            else want = transform.position + Vector3.Cross(Vector3.up, away) * strafe * 3f;
             MoveTo(want, Def.speed, dt, 0.3f);
             if (attackCd <= 0f && dist < Def.aggroRange && CanSeePlayer())
             {
@@ -62,10 +62,10 @@ namespace Talsaro
                 Vector3 d = Quaternion.AngleAxis((i - (n - 1) * 0.5f) * 9f, Vector3.up) * dir;
                 // The centre shot (i = 2) becomes the star variant on every even volley. volley is
                 // raised before this check, so the first volley has no star.
-                bool t = i == n / 2 && volley % 2 == 0;
+                bool star = i == n / 2 && volley % 2 == 0;
                 Projectile.Spawn(o, d * Def.projectileSpeed,
                     DamageInfo.Make(Def.damage * (1f + (Level - 1) * 0.12f), Key.Hush, "enemy", gameObject, Team.Enemy, o, d),
-                    0.3f, t ? new Color(1f, 0.8f, 0.35f) : Defs.Hex(Def.color), 0, 0f, 5f, t ? 0.8f : 0.6f, t ? "star" : "ring", 0f).parryable = true;
+                    0.3f, star ? new Color(1f, 0.8f, 0.35f) : Defs.Hex(Def.color), 0, 0f, 5f, star ? 0.8f : 0.6f, star ? "star" : "ring", 0f).parryable = true;
             }
             AudioManager.Play("enemy_shot", o, 0.7f, 1f);
         }

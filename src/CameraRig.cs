@@ -57,9 +57,9 @@ namespace Talsaro
             pitch = Mathf.Clamp(pitch, -60f, 72f);
 
             float targetDist = Aiming ? 2.1f : 4.3f;
-            float targetShouldAbs = (Aiming ? .8f : .65f) * (rightShoulder ? 1 : -1);
+            float targetShoulder = (Aiming ? .8f : .65f) * (rightShoulder ? 1 : -1);
             dist = Mathf.Lerp(dist, targetDist, Time.deltaTime * 12f);
-            shoulder = Mathf.Lerp(shoulder, targetShouldAbs, Time.deltaTime * 10f);
+            shoulder = Mathf.Lerp(shoulder, targetShoulder, Time.deltaTime * 10f);
             float targetFov = GameSettings.Current.fov / (Aiming ? 1.25f : 1f);
             fovCur = Mathf.Lerp(fovCur, targetFov, Time.deltaTime * 12f);
             Cam.fieldOfView = fovCur;

@@ -28,10 +28,10 @@ public static class EnemyFactory {
 
         var body = Talsaro.ModelLib.Spawn(def.model, visual, def.height * def.scale, true);
         if (body != null) {
-            var _clips = Talsaro.ModelLib.Clips(def.model);
-            var _an = body.GetComponentInChildren<Animator>() ?? body.AddComponent<Animator>();
+            var clips = Talsaro.ModelLib.Clips(def.model);
+            var animator = body.GetComponentInChildren<Animator>() ?? body.AddComponent<Animator>();
             // With no clips Anim stays unset, and the brain falls back to procedural motion.
-            if (_clips.Length > 0) { brain.Anim = ((Component)_an).gameObject.AddComponent<ClipAnimator>(); brain.Anim.Init(_clips); }
+            if (clips.Length > 0) { brain.Anim = animator.gameObject.AddComponent<ClipAnimator>(); brain.Anim.Init(clips); }
             // Renderer.materials returns per-renderer copies, so enabling emission here leaves the
             // shared material assets untouched.
             foreach (var r in body.GetComponentsInChildren<Renderer>()) foreach (var m in r.materials) m.EnableKeyword("_EMISSION");
@@ -92,9 +92,9 @@ public static class EnemyFactory {
                     var rot = Quaternion.Euler(0, 0, a);
                     // Spine length runs from 2.3 to 4.7. It is halved for the y scale below
                     // because the cylinder primitive is two units tall. Every third spine is gold.
-                    float h2 = 3.5f + Mathf.Sin(i * 1.7f) * 1.2f;
+                    float spineLen = 3.5f + Mathf.Sin(i * 1.7f) * 1.2f;
                     ModelLib.Prim(PrimitiveType.Cylinder, v, (Vector3.up * 3.2f + rot * Vector3.up * 1.8f + Vector3.back * 0.9f) * s / 2.2f,
-                        new Vector3(0.28f, h2 * 0.5f, 0.28f) * s / 2.2f, i % 3 == 0 ? gold : bone, rot);
+                        new Vector3(0.28f, spineLen * 0.5f, 0.28f) * s / 2.2f, i % 3 == 0 ? gold : bone, rot);
                 }
                 // i < 2 is the left pair and the rest the right pair. Even i is the lower blue orb
                 // at 2.4, odd i the upper red one at 3.8.

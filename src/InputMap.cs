@@ -133,11 +133,11 @@ namespace Talsaro
             var mouse = Mouse.current;
             // Mouse delta is already a per-frame distance, so it is not multiplied by frame time.
             if (mouse != null) { var d = mouse.delta.ReadValue(); if (d.sqrMagnitude > 0) UsingPad = false; v += d * 0.08f * Sensitivity; }
-            var padL = Gamepad.current;
+            var pad = Gamepad.current;
             // Each axis is squared with its sign kept, which gives finer control near the centre.
             // At sensitivity 1, half deflection yields 0.25 × 220 = 55 per second. Unscaled time
             // keeps the stick working while the time scale is 0.
-            if (padL != null) { var s = padL.rightStick.ReadValue(); if (s.sqrMagnitude > 0.02f) { UsingPad = true; v += new Vector2(s.x * Mathf.Abs(s.x), s.y * Mathf.Abs(s.y)) * 220f * PadSensitivity * Time.unscaledDeltaTime; } }
+            if (pad != null) { var s = pad.rightStick.ReadValue(); if (s.sqrMagnitude > 0.02f) { UsingPad = true; v += new Vector2(s.x * Mathf.Abs(s.x), s.y * Mathf.Abs(s.y)) * 220f * PadSensitivity * Time.unscaledDeltaTime; } }
             if (InvertY) v.y = -v.y;
             return v;
         }

@@ -58,8 +58,8 @@ namespace Talsaro
                 // Only rarity 2 and up gets a suffix, taken from the first affix alone. An unknown
                 // affix id leaves the plain name.
                 if (affixes.Count == 0 || rarity < 2) return d.name;
-                string pre = Defs.Affixes.TryGetValue(affixes[0].id, out var a) ? a.name : "";
-                return string.IsNullOrEmpty(pre) ? d.name : $"{d.name}, {pre}";
+                string suffix = Defs.Affixes.TryGetValue(affixes[0].id, out var a) ? a.name : "";
+                return string.IsNullOrEmpty(suffix) ? d.name : $"{d.name}, {suffix}";
             }
         }
     }

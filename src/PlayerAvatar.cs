@@ -316,8 +316,8 @@ namespace Talsaro
                 }
             }
 
-            Vector3 hp = rHand ? rHand.position : transform.position + Vector3.up * 1.3f + transform.right * 0.3f;
-            Vector3 aimDir = (aimP - hp).normalized;
+            Vector3 handPos = rHand ? rHand.position : transform.position + Vector3.up * 1.3f + transform.right * 0.3f;
+            Vector3 aimDir = (aimP - handPos).normalized;
             Vector3 idleDir = Quaternion.AngleAxis(55f, transform.right) * transform.forward;
 
             if (gunObj)
@@ -329,7 +329,7 @@ namespace Talsaro
                 // turned partly toward the aim point even when not aiming.
                 Vector3 fwd = Vector3.Slerp(idleDir, aimDir, Mathf.Max(aimW, 0.15f));
                 Quaternion gr = Quaternion.LookRotation(fwd, Vector3.up) * Quaternion.Euler(-recoilT * 14f, 0, 0);
-                gunObj.transform.SetPositionAndRotation(hp + gr * new Vector3(0f, 0.02f, 0.05f - recoilT * 0.05f), gr);
+                gunObj.transform.SetPositionAndRotation(handPos + gr * new Vector3(0f, 0.02f, 0.05f - recoilT * 0.05f), gr);
             }
 
             if (bladeObj)

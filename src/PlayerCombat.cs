@@ -198,8 +198,8 @@ namespace Talsaro
             Vector3 end = hit ? h.point : origin + dir * range;
             VFX.Tracer(origin, end, w.TracerColor, w.family == "shotgun" ? 0.035f : w.family == "rifle" ? 0.04f : 0.06f, 0.06f);
             if (!hit) return;
-            var dmg = h.collider.GetComponentInParent<Damageable>();
-            if (dmg != null && dmg.team != Team.Player)
+            var target = h.collider.GetComponentInParent<Damageable>();
+            if (target != null && target.team != Team.Player)
             {
                 // Damage is full up to falloffStart and then eases to 35% at max range. For
                 // example, with falloffStart 20, range 60 and a hit at 40, t is 0.5 and the factor
@@ -210,7 +210,7 @@ namespace Talsaro
                 var d = DamageInfo.Make(w.damage * dmgMult * falloff, w.KeyEnum, w.family, gameObject, Team.Player, h.point, dir);
                 // A hit counts as a headshot on a Weakpoint collider or on any point above 1.35 ×
                 // aimHeight.
-                bool headshot = h.collider.name == "Weakpoint" || h.point.y > dmg.transform.position.y + dmg.aimHeight * 1.35f;
+                bool headshot = h.collider.name == "Weakpoint" || h.point.y > target.transform.position.y + target.aimHeight * 1.35f;
                 d.crit = headshot || Random.value < PlayerStats.Get("critChance") + it.Affix("critChance");
                 if (d.crit) d.amount *= w.critMult;
                 d.stagger = w.stagger * (1f + PlayerStats.Get("stagger"));
@@ -220,15 +220,15 @@ namespace Talsaro
                 // Undertow replaces a starbrand mark, and the Lumen revolver roll replaces both.
                 if (it.HasProc("starbrand", out _) && d.crit) { d.applyStatus = "Marked"; d.statusTime = 6; }
                 if (it.HasProc("undertow", out float und) && Random.value < und) { d.applyStatus = "Undertow"; d.statusTime = 2.5f; }
-                if (w.KeyEnum == Key.Lumen && w.family == "revolver" && Random.value < 0.12f && !dmg.Has("Marked")) { d.applyStatus = "Marked"; d.statusTime = 6; }
-                float dealt = dmg.Apply(d);
+                if (w.KeyEnum == Key.Lumen && w.family == "revolver" && Random.value < 0.12f && !target.Has("Marked")) { d.applyStatus = "Marked"; d.statusTime = 6; }
+                float dealt = target.Apply(d);
                 // This grants Chorus per pellet that connects, so shotguns earn half per pellet.
                 AddChorus(1.6f * (w.family == "shotgun" ? 0.5f : 1f) * (1f + PlayerStats.Get("chorusGain")));
                 if (it.HasProc("lifesteal", out float ls)) hp.Heal(dealt * ls);
-                VFX.Blood(h.point, -dir, Defs.Hex(dmg.GetComponent<EnemyBase>()?.Def.color ?? "#b28cff"));
+                VFX.Blood(h.point, -dir, Defs.Hex(target.GetComponent<EnemyBase>()?.Def.color ?? "#b28cff"));
                 AudioManager.Play(d.crit ? "crit" : "hit", h.point, d.crit ? 0.5f : 0.35f, Random.Range(0.95f, 1.1f));
                 // A kill with resonantReload refills the magazine at once.
-                if (dmg.IsDead && it.HasProc("resonantReload", out _)) it.ammoInMag = MagSize(w, it);
+                if (target.IsDead && it.HasProc("resonantReload", out _)) it.ammoInMag = MagSize(w, it);
             }
             else
             {

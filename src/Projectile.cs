@@ -138,8 +138,8 @@ namespace Talsaro
                         info.source = Game.Player.gameObject;
                         info.family = "spell";
                         velocity = (info.source && hit.collider ? velocity * -1.3f : -velocity);
-                        var e0 = EnemyBase.Nearest(transform.position, 40f);
-                        if (e0) { homingTarget = e0.transform; homing = 8f; }
+                        var nearest = EnemyBase.Nearest(transform.position, 40f);
+                        if (nearest) { homingTarget = nearest.transform; homing = 8f; }
                         color = new Color(1f, 0.85f, 0.4f);
                         rend.material.SetColor("_Color", color * 4f);
                         // The shot does not move on the parry frame and flies on next frame with

@@ -778,9 +778,9 @@ namespace Talsaro
         {
             float dur = 24f;
             float[] st = new float[(int)(dur * SR) * 2];
-            int N2 = st.Length / 2;
+            int frames = st.Length / 2;
             float wind = 0f, wind2 = 0f, low = 0f;
-            for (int i = 0; i < N2; i++)
+            for (int i = 0; i < frames; i++)
             {
                 float t = i / (float)SR;
                 // several slow envelopes at different rates so it never sounds like a loop
@@ -836,11 +836,11 @@ namespace Talsaro
                 {
                     float a = i / (float)fade;
                     for (int c = 0; c < 2; c++)
-                        st[i * 2 + c] = st[i * 2 + c] * a + st[(N2 - fade + i) * 2 + c] * (1f - a);
+                        st[i * 2 + c] = st[i * 2 + c] * a + st[(frames - fade + i) * 2 + c] * (1f - a);
                 }
                 // The tail second now lives in the start, so it is cut: the last frame runs on into
                 // the first.
-                Array.Resize(ref st, (N2 - fade) * 2);
+                Array.Resize(ref st, (frames - fade) * 2);
             }
             StereoReverb(st, 0.6f);
             Normalize(st, 0.9f);
