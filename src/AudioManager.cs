@@ -101,7 +101,7 @@ namespace Talsaro
                 // Loops are stereo and interleaved, so the frame count is half the floats. For
                 // example, 88200 floats make 1 s at 44100 Hz.
                 var clip = AudioClip.Create(item.Item1, item.Item3 ? item.Item2.Length / 2 : item.Item2.Length,
-                    item.Item3 ? 2 : 1, 44100, false);
+                    item.Item3 ? 2 : 1, Synth.SR, false);
                 clip.SetData(item.Item2, 0);
                 clips[item.Item1] = clip;
                 Pending--;

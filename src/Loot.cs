@@ -82,7 +82,7 @@ namespace Talsaro
             var pool = Defs.Affixes.Values.Where(a => a.slots.Contains(def.SlotEnum.ToString()) && a.minRarity <= (int)rarity).ToList();
             // From Anthem up, the first affix is a random proc when the pool has one. The flag
             // clears after that pick, so later affixes are random.
-            bool guaranteeProc = (int)rarity >= (int)Rarity.Anthem;
+            bool guaranteeProc = rarity >= Rarity.Anthem;
             for (int i = 0; i < affixCount && pool.Count > 0; i++)
             {
                 AffixDef a;

@@ -74,7 +74,7 @@ namespace Talsaro
 
             // ---- Layout --------------------------------------------------------
             gen = new DungeonGenerator();
-            object seedSource = (object)Game.State?.created ?? "seed";
+            object seedSource = Game.State?.created ?? "seed";
             // Multiplication binds tighter than ^, so the seed is hash ^ (Floor × 7919) ^ (runs ×
             // 104729). The same save, floor and run count give the same layout.
             int seed = seedSource.GetHashCode() ^ Floor * 7919 ^ (Game.State?.Counter("ossuary_runs") ?? 0) * 104729;

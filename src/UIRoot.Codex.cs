@@ -52,7 +52,7 @@ namespace Talsaro
             codexTab = tab;
             var panel = OpenModal("Codex", new Vector2(1640, 920));
             var tabs = UIKit.Box(panel, "Tabs", new Vector2(.5f, 1), new Vector2(0, -84), new Vector2(1200, 48), new Vector2(.5f, 1));
-            ((HorizontalLayoutGroup)UIKit.HList(tabs, 8)).childForceExpandWidth = true;
+            UIKit.HList(tabs, 8).childForceExpandWidth = true;
             string[] names = { "Equipment", "Character", "Skills", "Journal", "Map" };
             Button first = null;
             for (int i = 0; i < names.Length; i++)

@@ -65,7 +65,7 @@ namespace Talsaro
         {
             int best = -1;
             string bestTime = "";
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < SaveSystem.Slots; i++)
             {
                 var st = SaveSystem.Peek(i);
                 if (st == null) continue;
@@ -95,7 +95,7 @@ namespace Talsaro
             var list = UIKit.Box(panel, "List", new Vector2(.5f, .5f), new Vector2(0, -10), new Vector2(760, 360));
             UIKit.VList(list, 12, 0, TextAnchor.UpperCenter);
             Button first = null;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < SaveSystem.Slots; i++)
             {
                 int slot = i;
                 var st = SaveSystem.Peek(i);
@@ -175,7 +175,7 @@ namespace Talsaro
             UIKit.Row(list, "<i>Your lean only sets where you begin. Every Hymnal, cantrip and blade is open to every Reprise.</i>", 17, UIKit.Muted, 40);
 
             var row = UIKit.Box(panel, "Row", new Vector2(.5f, 0), new Vector2(0, 40), new Vector2(860, 60), new Vector2(.5f, 0));
-            ((HorizontalLayoutGroup)UIKit.HList(row, 16)).childForceExpandWidth = true;
+            UIKit.HList(row, 16).childForceExpandWidth = true;
             UIKit.Button(row, "Back", () => ShowSlots(true), 22, 52);
             Select(UIKit.Button(row, "Wake", () =>
             {
@@ -243,7 +243,7 @@ namespace Talsaro
             UIKit.Panel(panel);
             UIKit.LabelAt(panel, "Settings", 40, UIKit.Gold, new Vector2(.5f, 1), new Vector2(0, -40), new Vector2(900, 50), TextAnchor.MiddleCenter, UIKit.Heading);
             var tabs = UIKit.Box(panel, "Tabs", new Vector2(.5f, 1), new Vector2(0, -90), new Vector2(1000, 50), new Vector2(.5f, 1));
-            ((HorizontalLayoutGroup)UIKit.HList(tabs, 10)).childForceExpandWidth = true;
+            UIKit.HList(tabs, 10).childForceExpandWidth = true;
             UIKit.Scroll(UIKit.Box(panel, "Area", new Vector2(.5f, 1), new Vector2(0, -160), new Vector2(1000, 580), new Vector2(.5f, 1)), out var content);
             UIKit.VList(content, 8, 6, TextAnchor.UpperCenter);
             var s = GameSettings.Current;

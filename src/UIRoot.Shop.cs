@@ -26,7 +26,7 @@ namespace Talsaro
                 // Stackable items ignore rarity. Others pay 1 + 0.8 per step of the rarity's
                 // underlying value. Everything scales by 5% per player level. Example: value 100,
                 // rarity value 2, level 10 gives 100 × 2.6 × 1.5 = 390.
-                int price = Mathf.RoundToInt(def.value * (def.stack > 1 ? 1 : 1f + def.RarityEnum.GetHashCode() * 0.8f) * (1 + s.level * 0.05f));
+                int price = Mathf.RoundToInt(def.value * (def.stack > 1 ? 1 : 1f + (int)def.RarityEnum * 0.8f) * (1 + s.level * 0.05f));
                 string item = iid;
                 var b = UIKit.Button(lc, $"<color={UIKit.Hex(Defs.RarityColor(def.RarityEnum))}>{def.name}</color>   <color=#F2C66B>{price}</color>\n<size=14><color=#9aa0b8>{def.desc}</color></size>",
                     () =>

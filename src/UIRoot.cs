@@ -70,7 +70,7 @@ namespace Talsaro
 
             menus = UIKit.Fill(root, "Menus");
             toastArea = UIKit.Box(root, "Toasts", new Vector2(1, .5f), new Vector2(-30, 40), new Vector2(560, 400), new Vector2(1, .5f));
-            ((VerticalLayoutGroup)UIKit.VList(toastArea, 6, 0, TextAnchor.LowerRight)).childControlWidth = true;
+            UIKit.VList(toastArea, 6, 0, TextAnchor.LowerRight).childControlWidth = true;
 
             // Full-screen fader.
             var fadeRT = UIKit.Fill(root, "Fade");
@@ -424,7 +424,7 @@ namespace Talsaro
 
         void OnDamaged(Damageable target, DamageInfo info, float amount)
         {
-            // Only player hits on enemies give hit feedback. Key A damage is shown in white.
+            // Only player hits on enemies give hit feedback. Physical damage is shown in white.
             if (info.team == Team.Player && target.team == Team.Enemy)
             {
                 hitT = 1f;
@@ -489,8 +489,8 @@ namespace Talsaro
                 // A null camera is correct for a screen-space overlay canvas. lp is relative to
                 // the layer's pivot, and the half-size offset moves it onto the labels'
                 // bottom-left anchor, assuming that pivot is centered.
-                UnityEngine.RectTransformUtility.ScreenPointToLocalPointInRectangle((RectTransform)floatLayer, sp, null, out var lp);
-                f.t.rectTransform.anchoredPosition = lp + ((RectTransform)floatLayer).rect.size * 0.5f;
+                UnityEngine.RectTransformUtility.ScreenPointToLocalPointInRectangle(floatLayer, sp, null, out var lp);
+                f.t.rectTransform.anchoredPosition = lp + floatLayer.rect.size * 0.5f;
                 // The cubic curve keeps the text mostly solid and fades it late. At half life,
                 // alpha is 0.875.
                 var col = f.t.color; col.a = 1 - Mathf.Pow(f.age / f.life, 3);
@@ -587,7 +587,7 @@ namespace Talsaro
             fade.color = new Color(0, 0, 0, to);
         }
 
-        // Modals / menus (menus are in MainMenus.cs, codex in Codex.cs)
+        // Modals / menus (menus are in UIRoot.Menus.cs, codex in UIRoot.Codex.cs)
         RectTransform MakeScreen(string name, bool dim = true)
         {
             // Every screen is a child of the menus layer, so HideMenus and CloseModal can clear
