@@ -445,7 +445,7 @@ namespace Talsaro
                 yield return Shot($"12_preset_{(GfxPreset)i}");
             }
             // Restores preset 1 with vsync after measuring.
-            GameSettings.Current.preset = 1; GameSettings.Current.vsync = true;
+            GameSettings.Current.preset = (int)GfxPreset.Medium; GameSettings.Current.vsync = true;
             GameSettings.Apply();
             // Must be set before Finish reads it; a watchdog finish reports an empty performance
             // section.

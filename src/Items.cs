@@ -55,9 +55,9 @@ namespace Talsaro
             {
                 // An unknown definition shows the raw def id instead of a name.
                 var d = Def; if (d == null) return def;
-                // Only rarity 2 and up gets a suffix, taken from the first affix alone. An unknown
+                // Only Aria and up gets a suffix, taken from the first affix alone. An unknown
                 // affix id leaves the plain name.
-                if (affixes.Count == 0 || rarity < 2) return d.name;
+                if (affixes.Count == 0 || rarity < (int)Rarity.Aria) return d.name;
                 string suffix = Defs.Affixes.TryGetValue(affixes[0].id, out var a) ? a.name : "";
                 return string.IsNullOrEmpty(suffix) ? d.name : $"{d.name}, {suffix}";
             }

@@ -127,7 +127,7 @@ namespace Talsaro
                     else { int a = orb == "shells" ? 4 : 10; s.SetAmmo(orb, s.Ammo(orb) + a); VFX.FloatText(transform.position, "+" + a + " " + PlayerCombat.AmmoName(orb), color, .7f); }
                     AudioManager.Play("pickup", transform.position, .3f, 1.2f); break;
                 case Kind.Item:
-                    s.Give(item); AudioManager.Play(item.rarity >= 2 ? "rare" : "pickup", transform.position, .6f, 1f);
+                    s.Give(item); AudioManager.Play(item.rarity >= (int)Rarity.Aria ? "rare" : "pickup", transform.position, .6f, 1f);
                     Events.RaiseToast("<color=#" + ColorUtility.ToHtmlStringRGB(Defs.RarityColor(item.Rarity)) + ">" + item.DisplayName + "</color>" + (item.count > 1 ? " ×" + item.count : ""));
                     break;
             }

@@ -165,8 +165,8 @@ namespace Talsaro
             go.transform.position = pos;
             var l = go.AddComponent<Light>();
             l.type = LightType.Point; l.color = c; l.range = range; l.intensity = intensity;
-            // Shadows are only cast when requested and the quality preset is 2 or higher.
-            l.shadows = shadows && GameSettings.Current.preset >= 2 ? LightShadows.Soft : LightShadows.None;
+            // Shadows are only cast when requested and the quality preset is High or higher.
+            l.shadows = shadows && GameSettings.Current.preset >= (int)GfxPreset.High ? LightShadows.Soft : LightShadows.None;
             return l;
         }
 
